@@ -1,0 +1,11 @@
+using System.Text.Json;
+using FoxNotes.Models;
+
+namespace FoxNotes.Services;
+
+public class FoxNotePackage
+{
+    public string Content { get; set; } = string.Empty;
+    public bool IsEncrypted { get; set; } = false;
+    public Dictionary<string, byte[]> Images { get; set; } = new Dictionary<string, byte[]>();
+}

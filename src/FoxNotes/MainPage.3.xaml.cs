@@ -1,0 +1,7 @@
+using Microsoft.Maui.Controls;
+
+namespace FoxNotes;
+
+public partial class MainPage : ContentPage
+{
+}
