@@ -1,5 +1,4 @@
 using System.Text.Json;
-using FoxNotes.Models;
 
 namespace FoxNotes.Services;
 

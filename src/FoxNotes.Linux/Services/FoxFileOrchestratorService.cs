@@ -105,7 +105,7 @@ namespace FoxNotes.Services
 
         public async Task<FoxNotePackage> ReadNoteAsync(
             string fileName, 
-            byte[]? passwordBytes, 
+            byte[]? passwordBytes = null, 
             IProgress<string>? progress = null)
         {
             RequireBasePath();
@@ -138,7 +138,7 @@ namespace FoxNotes.Services
                     _activeContext = context;
                     
                     var images = new Dictionary<string, byte[]>();
-                    var regex = new Regex(@"\[\[\s*Archivo:\s*([^|\]]+?)(?:\s*\|\s*(?:izquierda|derecha|centro))?(?:\s*\|\s*\d+(?:%|px)?)?\s*\]\]", RegexOptions.Compiled);
+                    var regex = new Regex(@"(?i)\[\[\s*(?:Archivo|File):\s*([^|\]]+?)(?:\s*\|\s*(?:izquierda|left|derecha|right|centro|center))?(?:\s*\|\s*\d+(?:%|px)?)?\s*\]\]", RegexOptions.Compiled);
                     
                     foreach (Match m in regex.Matches(plainText))
                     {
@@ -149,7 +149,7 @@ namespace FoxNotes.Services
                         {
                             var decBytes = await DecryptImageFileAsync(imgPath, passwordBytes);
                             images[imgFile] = decBytes;
-                            _decryptedImageCache[imgFile] = new MemoryStream(decBytes, 0, decBytes.Length, writable: false, publiclyVisible: true);
+                            _decryptedImageCache[imgFile] = new MemoryStream(decBytes.ToArray(), 0, decBytes.Length, writable: false, publiclyVisible: true);
                         }
                     }
                     
@@ -196,7 +196,7 @@ namespace FoxNotes.Services
                 if (passwordBytes == null || passwordBytes.Length == 0)
                     throw new InvalidOperationException("Password required to save encrypted note.");
 
-                var regex = new Regex(@"\[\[\s*Archivo:\s*([^|\]]+?)(?:\s*\|\s*(?:izquierda|derecha|centro))?(?:\s*\|\s*\d+(?:%|px)?)?\s*\]\]", RegexOptions.Compiled);
+                var regex = new Regex(@"(?i)\[\[\s*(?:Archivo|File):\s*([^|\]]+?)(?:\s*\|\s*(?:izquierda|left|derecha|right|centro|center))?(?:\s*\|\s*\d+(?:%|px)?)?\s*\]\]", RegexOptions.Compiled);
                 var usedImages = regex.Matches(package.Content)
                     .Cast<Match>()
                     .Select(m => m.Groups[1].Value.Trim())
@@ -376,7 +376,7 @@ namespace FoxNotes.Services
                 }
                 
                 images[fileName] = imgBytes;
-                _decryptedImageCache[fileName] = new MemoryStream(imgBytes, 0, imgBytes.Length, writable: false, publiclyVisible: true);
+                _decryptedImageCache[fileName] = new MemoryStream(imgBytes.ToArray(), 0, imgBytes.Length, writable: false, publiclyVisible: true);
             }
 
             return new FoxNotePackage { Content = plainText, Images = images, IsEncrypted = true };
@@ -430,6 +430,18 @@ namespace FoxNotes.Services
             bool isContainerNote = (await File.ReadAllTextAsync(foxPath))
                 .StartsWith(CONTAINER_MAGIC, StringComparison.Ordinal);
 
+            // Re-encrypt embedded image files that already exist on disk
+            foreach (var kvp in package.Images)
+            {
+                string? imgPath = ResolveImagePath(kvp.Key);
+                if (imgPath != null && File.Exists(imgPath) && IsEncryptedImageFile(imgPath))
+                {
+                    byte[] newEncImageLine = await _cryptoService.EncryptImageAsync(
+                        kvp.Value, kvp.Key, newPassword);
+                    await File.WriteAllBytesAsync(imgPath, newEncImageLine);
+                }
+            }
+
             if (isContainerNote)
             {
                 // Rebuild the full container with new password: note + all images under one hash
@@ -445,18 +457,6 @@ namespace FoxNotes.Services
                 string newEncrypted = await _cryptoService.EncryptTextAsync(
                     package.Content, newPassword, newIterations);
                 await File.WriteAllTextAsync(foxPath, newEncrypted);
-
-                // Re-encrypt embedded image files that already exist on disk
-                foreach (var kvp in package.Images)
-                {
-                    string? imgPath = ResolveImagePath(kvp.Key);
-                    if (imgPath != null && File.Exists(imgPath) && IsEncryptedImageFile(imgPath))
-                    {
-                        byte[] newEncImageLine = await _cryptoService.EncryptImageAsync(
-                            kvp.Value, kvp.Key, newPassword);
-                        await File.WriteAllBytesAsync(imgPath, newEncImageLine);
-                    }
-                }
             }
 
             ClearPasswordCache();

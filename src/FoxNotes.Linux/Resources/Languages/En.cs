@@ -1,4 +1,3 @@
-using FoxNotes.Interfaces;
 namespace FoxNotes.Resources.Languages
 {
     public class En : ILanguage

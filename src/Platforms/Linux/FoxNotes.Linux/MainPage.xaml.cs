@@ -1,4 +1,3 @@
-using FoxNotes.Models;
 using FoxNotes.Services;
 using FoxNotes.Views;
 using Microsoft.Maui.Controls;

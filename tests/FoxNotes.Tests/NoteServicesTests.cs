@@ -1,0 +1,133 @@
+using System.Text;
+using FoxNotes.Resources.Languages;
+using FoxNotes.Services;
+using FoxNotes.Services.Crypto;
+
+namespace FoxNotes.Tests;
+
+public class NoteServicesTests
+{
+    private static readonly byte[] Png = Convert.FromHexString("89504E470D0A1A0A0000000D49484452000000010000000108060000001F15C4890000000D4944415478DA63F8CFC0F01F0005000201A2DD5C6A0000000049454E44AE426082");
+
+    private static FoxFileOrchestratorService NewOrchestrator(out string folder)
+    {
+        folder = TestEnvironment.NewTempFolder("vault");
+        var orchestrator = new FoxFileOrchestratorService(new CryptoService());
+        orchestrator.SetFolderPath(folder);
+        return orchestrator;
+    }
+
+    private static byte[] Pw(string text) => Encoding.UTF8.GetBytes(text);
+
+    [Fact]
+    public async Task PlainNoteIsSavedAsTextAndReadBack()
+    {
+        var orchestrator = NewOrchestrator(out var folder);
+        await orchestrator.SaveNoteAsync("Diario", new FoxNotePackage { Content = "== Hoy ==\nHola" });
+
+        Assert.Equal("== Hoy ==\nHola", File.ReadAllText(Path.Combine(folder, "Diario.txt")));
+        Assert.False(orchestrator.IsEncryptedFile("Diario"));
+        var package = await orchestrator.ReadNoteAsync("Diario");
+        Assert.Equal("== Hoy ==\nHola", package.Content);
+        Assert.False(package.IsEncrypted);
+        Assert.Equal(folder, Microsoft.Maui.Storage.Preferences.Default.Get("LastFolderPath", ""));
+    }
+
+    [Fact]
+    public async Task EncryptedSingleLineNoteOpensOnlyWithItsPassword()
+    {
+        var orchestrator = NewOrchestrator(out var folder);
+        await orchestrator.SaveNoteAsync("Secreto", new FoxNotePackage { Content = "clave 42", IsEncrypted = true }, Pw("zorro"), 100_000);
+
+        var raw = File.ReadAllText(Path.Combine(folder, "Secreto.fox"));
+        Assert.StartsWith("FoxNotesCYP::", raw);
+        Assert.DoesNotContain("clave 42", raw);
+        Assert.True(orchestrator.IsEncryptedFile("Secreto"));
+
+        var package = await orchestrator.ReadNoteAsync("Secreto", Pw("zorro"));
+        Assert.Equal("clave 42", package.Content);
+        Assert.True(package.IsEncrypted);
+        Assert.Equal(100_000, orchestrator.GetActiveContext()!.Iterations);
+
+        await Assert.ThrowsAsync<System.Security.Cryptography.CryptographicException>(() => orchestrator.ReadNoteAsync("Secreto", Pw("lobo")));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => orchestrator.ReadNoteAsync("Secreto"));
+    }
+
+    [Fact]
+    public async Task EncryptedNoteWithImagesKeepsThemAcrossCacheClearsAndPasswordChange()
+    {
+        var orchestrator = NewOrchestrator(out var folder);
+        await orchestrator.SaveImageAsync("foto.png", Png, isEncrypted: true, Pw("viejo"));
+        Assert.StartsWith("FoxNotesCYPIMG::", File.ReadAllText(Path.Combine(folder, "foto.png")));
+
+        // File: and an alignment are image references too, so the image goes into the container.
+        var content = "Mira\n[[File:foto.png|left]]";
+        await orchestrator.SaveNoteAsync("Album", new FoxNotePackage { Content = content, IsEncrypted = true }, Pw("viejo"));
+        Assert.StartsWith("FoxNotesCON\n", File.ReadAllText(Path.Combine(folder, "Album.fox")));
+
+        var package = await orchestrator.ReadNoteAsync("Album", Pw("viejo"));
+        Assert.Equal(Png, package.Images["foto.png"]);
+        orchestrator.ClearPasswordCache();
+        Assert.Equal(Png, package.Images["foto.png"]);
+
+        await orchestrator.ChangeNotePasswordAsync("Album", Pw("viejo"), Pw("nuevo"), 120_000);
+
+        await Assert.ThrowsAsync<System.Security.Cryptography.CryptographicException>(() => orchestrator.ReadNoteAsync("Album", Pw("viejo")));
+        var reopened = await orchestrator.ReadNoteAsync("Album", Pw("nuevo"));
+        Assert.Equal(content, reopened.Content);
+        Assert.Equal(Png, reopened.Images["foto.png"]);
+        Assert.Equal(120_000, orchestrator.GetActiveContext()!.Iterations);
+        var stream = await orchestrator.GetDecryptedImageStreamAsync("foto.png", Pw("nuevo"));
+        Assert.Equal(Png, stream!.ToArray());
+    }
+
+    [Fact]
+    public void ReaderRendersHeadingsLinksImagesTablesAndCode()
+    {
+        var parser = new WikiParserService();
+        var note = string.Join('\n',
+            "== Título uno ==",
+            "Ver [[Otra nota]] y [[Otra nota|la otra]]; '''negrita''' e ''cursiva''.",
+            "[[graph-style|color: red]]",
+            "[[Archivo:foto.png|center|50%]]",
+            "{|",
+            "! Col A !! Col B",
+            "|-",
+            "| uno || dos",
+            "|}",
+            "```csharp",
+            "var x = 1 < 2;",
+            "```");
+
+        var html = parser.ProcessWikiSyntax(note, "Nota", "/tmp/boveda", new Dictionary<string, string> { ["foto.png"] = "data:image/png;base64,AAAA" });
+
+        Assert.Contains("<h2 id=\"Título_uno\"", html);
+        Assert.Contains("href=\"wiki:///Otra%20nota\"", html);
+        Assert.Contains(">la otra</a>", html);
+        Assert.Contains("<b>negrita</b>", html);
+        Assert.Contains("src=\"data:image/png;base64,AAAA\"", html);
+        Assert.Contains("<th", html);
+        Assert.Contains(">dos<", html);
+        Assert.Contains("var x = 1 &lt; 2;", html);
+        Assert.DoesNotContain("graph-style", html);
+
+        var preview = new PreviewHTMLService().GeneratePreviewHtml(note, "Nota", "/tmp/boveda");
+        Assert.Contains("Título uno</h2>", preview);
+        Assert.Contains("wiki:///Otra%20nota", preview);
+        Assert.DoesNotContain("graph-style", preview);
+    }
+
+    [Fact]
+    public void LanguageSwitchIsKeptInPreferences()
+    {
+        LocalizationManager.SetLanguage("en");
+        Assert.IsType<En>(LocalizationManager.Current);
+        Assert.Equal("Files", LocalizationManager.Current.SidebarFiles);
+
+        LocalizationManager.Initialize();
+        Assert.IsType<En>(LocalizationManager.Current);
+
+        LocalizationManager.SetLanguage("es");
+        Assert.Equal("Archivos", LocalizationManager.Current.SidebarFiles);
+    }
+}
