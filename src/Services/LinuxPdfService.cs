@@ -11,14 +11,19 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using FoxNotes.Services.Graph;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Drawing;
-using PdfSharp.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Fonts;
+using PdfSharpCore.Utils;
 using SixLabors.ImageSharp;
-using Color = MigraDoc.DocumentObjectModel.Color;
+using SixLabors.ImageSharp.PixelFormats;
+using Color = MigraDocCore.DocumentObjectModel.Color;
+using Colors = MigraDocCore.DocumentObjectModel.Colors;
+using VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment;
 using Image = SixLabors.ImageSharp.Image;
 
 namespace FoxNotes.Services;
@@ -110,7 +115,7 @@ public sealed partial class LinuxPdfService : ILinuxPdfService
                 if (File.Exists(outputPath))
                     File.Delete(outputPath);
 
-                var renderer = new PdfDocumentRenderer
+                var renderer = new PdfDocumentRenderer(unicode: true)
                 {
                     Document = document,
                     WorkingDirectory = basePath
@@ -162,7 +167,7 @@ public sealed partial class LinuxPdfService : ILinuxPdfService
 
         Section section = document.AddSection();
         section.PageSetup.PageFormat = PageFormat.A4;
-        section.PageSetup.Orientation = MigraDoc.DocumentObjectModel.Orientation.Portrait;
+        section.PageSetup.Orientation = MigraDocCore.DocumentObjectModel.Orientation.Portrait;
         section.PageSetup.TopMargin = Unit.FromMillimeter(PageMarginMm);
         section.PageSetup.BottomMargin = Unit.FromMillimeter(PageMarginMm);
         section.PageSetup.LeftMargin = Unit.FromMillimeter(PageMarginMm);
@@ -376,8 +381,8 @@ public sealed partial class LinuxPdfService : ILinuxPdfService
             Paragraph languageLabel = section.AddParagraph();
             languageLabel.Format.Font.Name = MonoFontFamily;
             languageLabel.Format.Font.Size = Unit.FromPoint(8.5);
-            languageLabel.Format.Font.Color = Color.FromRgb(51, 51, 51);
-            languageLabel.Format.Shading.Color = Color.FromRgb(238, 238, 238);
+            languageLabel.Format.Font.Color = new Color(51, 51, 51);
+            languageLabel.Format.Shading.Color = new Color(238, 238, 238);
             languageLabel.Format.Borders.Width = Unit.FromPoint(0.5);
             languageLabel.Format.Borders.Color = Colors.LightGray;
             languageLabel.Format.Borders.Distance = Unit.FromPoint(4d);
@@ -389,8 +394,8 @@ public sealed partial class LinuxPdfService : ILinuxPdfService
         Paragraph code = section.AddParagraph();
         code.Format.Font.Name = MonoFontFamily;
         code.Format.Font.Size = Unit.FromPoint(9d);
-        code.Format.Font.Color = Color.FromRgb(51, 51, 51);
-        code.Format.Shading.Color = Color.FromRgb(244, 244, 244);
+        code.Format.Font.Color = new Color(51, 51, 51);
+        code.Format.Shading.Color = new Color(244, 244, 244);
         code.Format.Borders.Width = Unit.FromPoint(0.5);
         code.Format.Borders.Color = Colors.LightGray;
         code.Format.Borders.Distance = Unit.FromPoint(7d);
@@ -440,9 +445,8 @@ public sealed partial class LinuxPdfService : ILinuxPdfService
 
         try
         {
-            MigraDoc.DocumentObjectModel.Shapes.Image image = container.AddImage(imagePath);
+            MigraDocCore.DocumentObjectModel.Shapes.Image image = container.AddImage(ImageSource.FromFile(imagePath));
             image.LockAspectRatio = true;
-            image.Interpolate = true;
             ApplyImageSize(image, imagePath, size);
         }
         catch (Exception ex)
@@ -474,9 +478,8 @@ public sealed partial class LinuxPdfService : ILinuxPdfService
                     {
                         try
                         {
-                            MigraDoc.DocumentObjectModel.Shapes.Image image = paragraph.AddImage(imagePath);
+                            MigraDocCore.DocumentObjectModel.Shapes.Image image = paragraph.AddImage(ImageSource.FromFile(imagePath));
                             image.LockAspectRatio = true;
-                            image.Interpolate = true;
                             ApplyInlineImageSize(image, imagePath, size);
                         }
                         catch (Exception ex)
@@ -544,7 +547,7 @@ public sealed partial class LinuxPdfService : ILinuxPdfService
         FormattedText code = paragraph.AddFormattedText(DecodeText(text));
         code.Font.Name = MonoFontFamily;
         code.Font.Size = Unit.FromPoint(9.5d);
-        code.Font.Color = Color.FromRgb(51, 51, 51);
+        code.Font.Color = new Color(51, 51, 51);
     }
 
     private static void AddDecodedText(Paragraph paragraph, string text)
@@ -684,7 +687,7 @@ public sealed partial class LinuxPdfService : ILinuxPdfService
 
                 if (header)
                 {
-                    cell.Shading.Color = Color.FromRgb(239, 239, 239);
+                    cell.Shading.Color = new Color(239, 239, 239);
                     cell.Format.Font.Bold = true;
                 }
 
@@ -862,7 +865,7 @@ public sealed partial class LinuxPdfService : ILinuxPdfService
         return BuildTempImagePath(imageTempDirectory, logicalName);
     }
 
-    private static void ApplyImageSize(MigraDoc.DocumentObjectModel.Shapes.Image image, string imagePath, string requestedSize)
+    private static void ApplyImageSize(MigraDocCore.DocumentObjectModel.Shapes.Image image, string imagePath, string requestedSize)
     {
         var natural = GetNaturalImageSizeMm(imagePath);
         double naturalW = natural.Width;
@@ -884,7 +887,7 @@ public sealed partial class LinuxPdfService : ILinuxPdfService
         image.Width = Unit.FromMillimeter(widthMm);
     }
 
-    private static void ApplyInlineImageSize(MigraDoc.DocumentObjectModel.Shapes.Image image, string imagePath, string requestedSize)
+    private static void ApplyInlineImageSize(MigraDocCore.DocumentObjectModel.Shapes.Image image, string imagePath, string requestedSize)
     {
         var natural = GetNaturalImageSizeMm(imagePath);
         double naturalW = natural.Width;
@@ -1037,6 +1040,24 @@ public sealed partial class LinuxPdfService : ILinuxPdfService
         }
     }
 
+    private static bool IsCompletePdf(string path)
+    {
+        // A finished PDF starts with the %PDF- header and ends with the %%EOF marker after its trailer.
+        try
+        {
+            byte[] bytes = File.ReadAllBytes(path);
+            if (bytes.Length < 64 || !bytes.AsSpan(0, 5).SequenceEqual("%PDF-"u8))
+                return false;
+
+            int tailLength = Math.Min(1024, bytes.Length);
+            return bytes.AsSpan(bytes.Length - tailLength).IndexOf("%%EOF"u8) >= 0;
+        }
+        catch (IOException)
+        {
+            return false;
+        }
+    }
+
     private static void TryDeleteDirectory(string directory)
     {
         if (string.IsNullOrWhiteSpace(directory))
@@ -1071,7 +1092,8 @@ public sealed partial class LinuxPdfService : ILinuxPdfService
             if (_fontConfigurationDone)
                 return;
 
-            if (GlobalFontSettings.FontResolver == null)
+            // PdfSharpCore's getter installs its own system-font resolver when none is set: that one is replaced too.
+            if (GlobalFontSettings.FontResolver is null or PdfSharpCore.Utils.FontResolver)
             {
                 GlobalFontSettings.FontResolver = new FoxNotesFontResolver();
             }
@@ -1081,13 +1103,8 @@ public sealed partial class LinuxPdfService : ILinuxPdfService
                     "PDFsharp ya tiene un FontResolver ajeno a FoxNotes configurado. No se puede sustituir de forma segura después de inicializar las fuentes.");
             }
 
-            MigraDoc.PredefinedFontsAndChars.ErrorFontName = BodyFontFamily;
-            MigraDoc.PredefinedFontsAndChars.Bullets.Level1FontName = BodyFontFamily;
-            MigraDoc.PredefinedFontsAndChars.Bullets.Level2FontName = BodyFontFamily;
-            MigraDoc.PredefinedFontsAndChars.Bullets.Level3FontName = BodyFontFamily;
-            MigraDoc.PredefinedFontsAndChars.Bullets.Level1Character = '•';
-            MigraDoc.PredefinedFontsAndChars.Bullets.Level2Character = '◦';
-            MigraDoc.PredefinedFontsAndChars.Bullets.Level3Character = '▪';
+            // PdfSharpCore decodes images (MigraDoc images and XImage sizes) through this ImageSharp source.
+            ImageSource.ImageSourceImpl ??= new ImageSharpImageSource<Rgba32>();
 
             _fontConfigurationDone = true;
             Console.WriteLine("[PDF LINUX] PDFsharp fonts=embedded OpenSans/SpaceMono/NotoEmoji");
@@ -1098,8 +1115,10 @@ public sealed partial class LinuxPdfService : ILinuxPdfService
     /// Offline-only font resolver. PDFsharp asks this resolver for every font face; we intentionally do not ask
     /// fontconfig or the host OS. This keeps Flatpak/Linux/Windows exports deterministic and network-free.
     /// </summary>
-    private sealed class FoxNotesFontResolver : IFontResolver, IFontResolverMarker
+    private sealed class FoxNotesFontResolver : IFontResolver
     {
+        public string DefaultFontName => BodyFontFamily;
+
         private const string FaceOpenSansRegular = "FoxNotes.OpenSans.Regular";
         private const string FaceOpenSansSemibold = "FoxNotes.OpenSans.Semibold";
         private const string FaceSpaceMonoRegular = "FoxNotes.SpaceMono.Regular";
