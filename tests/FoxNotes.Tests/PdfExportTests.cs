@@ -5,11 +5,6 @@ using UglyToad.PdfPig;
 
 namespace FoxNotes.Tests;
 
-// SetFolderPath writes the shared LastFolderPath preference that other classes check: run apart from them.
-[CollectionDefinition(nameof(PdfExportTests), DisableParallelization = true)]
-public class PdfExportCollection;
-
-[Collection(nameof(PdfExportTests))]
 public class PdfExportTests
 {
     // A valid 2x2 red PNG (the PDF renderer decodes it, so its checksums must hold).

@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// The tests share one preferences store (and, for the UI, one app): they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace FoxNotes.Tests;
 
 internal static class TestEnvironment
