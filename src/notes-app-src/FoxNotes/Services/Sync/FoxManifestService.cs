@@ -26,7 +26,7 @@ public class FoxManifestService : IFoxManifestService
     private const string PrefsDeviceIdKey = "FoxNotesDeviceId";
     private const string PrefsDeviceAliasKey = "FoxNotesDeviceAlias";
 
-    private static readonly JsonSerializerOptions JsonOptions = new()
+    internal static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
@@ -1101,7 +1101,7 @@ public class FoxManifestService : IFoxManifestService
         return BitConverter.ToString(await sha256.ComputeHashAsync(stream)).Replace("-", "").ToLowerInvariant();
     }
 
-    private static async Task<ManifestFileKind> ClassifyFileKindAsync(string filePath)
+    internal static async Task<ManifestFileKind> ClassifyFileKindAsync(string filePath)
     {
         var ext = Path.GetExtension(filePath).ToLowerInvariant();
 
