@@ -233,7 +233,7 @@ public partial class MainPage : ContentPage
     // =========================================================================
     // LOCAL PASSWORD OVERLAY - no GTK modal, no Entry.Focus from GTK handlers
     // =========================================================================
-    private async Task<(string? Password, int Iterations)> ShowPasswordDialogAsync(string noteName, bool forCreation)
+    private async Task<(string? password, int iterations)> ShowPasswordDialogAsync(string noteName, bool forCreation = false)
     {
         var lang = LocalizationManager.Current;
 
@@ -425,13 +425,13 @@ public partial class MainPage : ContentPage
         {
             await WaitForGtkUiSettledAsync(100);
             var passwordResult = await ShowPasswordDialogAsync(name, true);
-            if (passwordResult.Password == null)
+            if (passwordResult.password == null)
             {
                 Console.WriteLine("[NEW NOTE] cifrada cancelada");
                 return;
             }
-            passwordString = passwordResult.Password;
-            iterations = passwordResult.Iterations;
+            passwordString = passwordResult.password;
+            iterations = passwordResult.iterations;
             passwordBytes = System.Text.Encoding.UTF8.GetBytes(passwordString);
         }
 

@@ -13,10 +13,6 @@ using System.Text.RegularExpressions;
 using FoxNotes.Controls;
 using FoxNotes.Services;
 using FoxNotes.Services.Crypto;
-using FoxNotes.Services.Editing;
-using FoxNotes.Services.Images;
-using FoxNotes.Services.References;
-using FoxNotes.Services.Outline;
 
 namespace FoxNotes;
 

@@ -18,9 +18,7 @@ using GtkSpinner = Gtk.Spinner;
 using GtkCssProvider = Gtk.CssProvider;
 using GtkIconTheme = Gtk.IconTheme;
 using GtkPaned = Gtk.Paned;
-using PdfSharpPdfDocument = PdfSharp.Pdf.PdfDocument;
 using HtmlSanitizerLibrary = Ganss.Xss.HtmlSanitizer;
-using MigraDocDocument = MigraDoc.DocumentObjectModel.Document;
 using ImageSharpColor = SixLabors.ImageSharp.Color;
 using ImageSharpImage = SixLabors.ImageSharp.Image;
 using ImageSharpPoint = SixLabors.ImageSharp.Point;
@@ -833,11 +831,11 @@ public partial class MainPage : ContentPage
 
                     if (GetConfiguredSyncProvider() == SyncProviderWebDav)
                     {
-                        await RunConfiguredWebDavSyncAsync(autoTrigger: true);
+                        await RunConfiguredWebDavSyncAsync(silent: true);
                     }
                     else
                     {
-                        await RunConfiguredLocalFolderSyncAsync(autoTrigger: true);
+                        await RunConfiguredLocalFolderSyncAsync(silent: true);
                     }
 
                     dispatchCompletion.TrySetResult(true);

@@ -377,20 +377,20 @@ button.foxnotes-sidebar-tool:disabled {
         {
             var header = this.FindByName<Grid>("HeaderBar");
             if (header is not null)
-                header.InvalidateMeasure();
+                ((IView)header).InvalidateMeasure();
 
             var actionHost = this.FindByName<Grid>("ActionBarHost");
             if (actionHost is not null)
-                actionHost.InvalidateMeasure();
+                ((IView)actionHost).InvalidateMeasure();
 
             var actionBar = this.FindByName<HorizontalStackLayout>("ActionBar");
             if (actionBar is not null)
             {
-                actionBar.InvalidateMeasure();
+                ((IView)actionBar).InvalidateMeasure();
                 foreach (var child in actionBar.Children)
                 {
                     if (child is VisualElement element)
-                        element.InvalidateMeasure();
+                        ((IView)element).InvalidateMeasure();
                 }
             }
 

@@ -25,6 +25,8 @@ using Color = MigraDocCore.DocumentObjectModel.Color;
 using Colors = MigraDocCore.DocumentObjectModel.Colors;
 using VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment;
 using Image = SixLabors.ImageSharp.Image;
+using ImageSource = MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource;
+using Style = MigraDocCore.DocumentObjectModel.Style;
 
 namespace FoxNotes.Services;
 

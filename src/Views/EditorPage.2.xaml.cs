@@ -9,11 +9,8 @@ using Microsoft.Maui.Layouts;
 
 namespace FoxNotes.Views;
 
-public partial class EditorPage : ContentPage, IQueryAttributable
+public partial class EditorPage : ContentPage
 {
-    private string? editingFilePath;
-    private string saveRelativePath = "default.fox";
-
     private Grid EditorRoot;
     private Label EditorTitleLabel;
     private Label ToolbarStatusLabel;
@@ -51,10 +48,8 @@ public partial class EditorPage : ContentPage, IQueryAttributable
     private Button BtnCloseNotePicker;
     private VerticalStackLayout NotePickerList;
 
-    public EditorPage()
+    private void WireEditorEvents()
     {
-        InitializeComponent();
-
         EditorBody.SizeChanged += (_, _) =>
         {
             BuildImagePickerCards();
@@ -517,37 +512,6 @@ public partial class EditorPage : ContentPage, IQueryAttributable
         return label;
     }
 
-    public void ApplyQueryAttributes(IDictionary<string, object> query)
-    {
-        string? relPath = query.TryGetValue("path", out var pathValue) ? pathValue as string : "default.fox";
-        BeginEditingFile(string.IsNullOrWhiteSpace(relPath) ? "default.fox" : relPath);
-    }
-
-    private void BeginEditingFile(string relativeFile)
-    {
-        editingFilePath = null;
-        saveRelativePath = relativeFile;
-        EditorTitleLabel.Text = relativeFile.Contains(Path.DirectorySeparatorChar) ? relativeFile : $"Notes{Path.DirectorySeparatorChar}{relativeFile}";
-
-        string? contents = StorageManager.ReadText(relativeFile);
-        if (contents is not null)
-            editingFilePath = StorageManager.GetFullVaultPathFromRelative(relativeFile);
-
-        WikiEditor.Text = contents ?? "";
-        ShowEditorMode();
-        UpdateStatus();
-        UpdateFormattingState(FormattingStateTracker.Analyze(WikiEditor.Text, WikiEditor.CursorPosition));
-        try
-        {
-            RampageSession.RecordNoteRead(relativeFile, WikiEditor.Text);
-        }
-        catch (Exception recordError)
-        {
-            System.Diagnostics.Debug.WriteLine($"[EditorPage] rampage read tracker failed: {recordError}");
-        }
-        PreviewWebView.Source = new HtmlWebViewSource { Html = BuildPreviewHtml() };
-    }
-
     async void OnSaveClicked(object? sender, EventArgs e)
     {
         await SaveCurrentNoteAsync();
@@ -555,33 +519,21 @@ public partial class EditorPage : ContentPage, IQueryAttributable
 
     async Task<bool> SaveCurrentNoteAsync()
     {
+        byte[]? passwordBytes = null;
         try
         {
-            if (string.IsNullOrWhiteSpace(WikiEditor.Text))
-                WikiEditor.Text = "";
+            if (_isEncrypted)
+                passwordBytes = _passwordHolder?.GetPasswordBytes()
+                    ?? throw new InvalidOperationException(Lang.PasswordRequiredMessage);
 
-            string fullPath = editingFilePath
-                ?? StorageManager.GetFullVaultPathFromRelative(saveRelativePath);
-
-            string directory = Path.GetDirectoryName(fullPath) ?? StorageManager.NotesFolder;
-            Directory.CreateDirectory(directory);
-            File.WriteAllText(fullPath, WikiEditor.Text);
-            editingFilePath = fullPath;
-
-            string relative = Path.GetRelativePath(Path.GetDirectoryName(StorageManager.VaultPath) ?? "", fullPath);
-            EditorTitleLabel.Text = relative.Contains(Path.DirectorySeparatorChar) ? relative : $"Notes{Path.DirectorySeparatorChar}{saveRelativePath}";
-            saveRelativePath = relative;
-
-            UpdateStatus();
-            PreviewWebView.Source = new HtmlWebViewSource { Html = BuildPreviewHtml() };
-            try
+            var package = new FoxNotePackage
             {
-                RampageSession.RecordWrite(saveRelativePath, WikiEditor.Text);
-            }
-            catch (Exception recordError)
-            {
-                System.Diagnostics.Debug.WriteLine($"[EditorPage] rampage write tracker failed: {recordError}");
-            }
+                Content = WikiEditor.Text ?? string.Empty,
+                IsEncrypted = _isEncrypted,
+                Images = _currentPackage?.Images ?? new()
+            };
+            await _fileOrchestrator.SaveNoteAsync(_noteName, package, passwordBytes, _iterations);
+            await CloseEditorAsync(true);
             return true;
         }
         catch (Exception ex)
@@ -590,20 +542,15 @@ public partial class EditorPage : ContentPage, IQueryAttributable
             await DisplayAlertAsync("Save Error", ex.Message, "OK");
             return false;
         }
+        finally
+        {
+            if (passwordBytes != null)
+                Array.Clear(passwordBytes, 0, passwordBytes.Length);
+        }
     }
 
-    void OnCancelClicked(object? sender, EventArgs e)
+    async void OnCancelClicked(object? sender, EventArgs e)
     {
-        BeginEditingFile(saveRelativePath);
-    }
-
-    void UpdateStatus()
-    {
-        string fullPath = editingFilePath
-            ?? StorageManager.GetFullVaultPathFromRelative(saveRelativePath);
-        FileInfo info = new(fullPath);
-        ToolbarStatusLabel.Text = info.Exists
-            ? $"{info.Length:N0} bytes - saved {info.LastWriteTime:yyyy-MM-dd HH:mm}"
-            : "Draft: save to create this file on disk.";
+        await CloseEditorAsync(false);
     }
 }

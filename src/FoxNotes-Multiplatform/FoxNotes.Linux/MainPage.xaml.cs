@@ -1,7 +1,6 @@
 using Microsoft.Maui.Controls;
 using System.Security.Cryptography;
 using FoxNotes.Services;
-using FoxNotes.Services.Archiving;
 using FoxNotes.Services.Crypto;
 using FoxNotes.Resources.Languages;
 using System.IO;
@@ -97,7 +96,7 @@ public partial class MainPage : ContentPage
                 {
                     Console.WriteLine("[PDF LINUX] password prompt begin");
 
-                    var passResult = await ShowPasswordDialogAsync(_currentlyOpenedNote, isNewNote: false);
+                    var passResult = await ShowPasswordDialogAsync(_currentlyOpenedNote, forCreation: false);
 
                     if (passResult.password == null)
                     {

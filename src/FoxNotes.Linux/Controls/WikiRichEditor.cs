@@ -20,6 +20,9 @@ public class WikiRichEditor : Editor
     private int _lastKnownCaretPosition;
     private int _lastKnownSelectionLength;
 
+    public event EventHandler<int>? CursorPositionChanged;
+    public event EventHandler? SelectionChanged;
+
     public WikiRichEditor()
     {
         AutoSize = EditorAutoSizeOption.Disabled;
@@ -61,6 +64,10 @@ public class WikiRichEditor : Editor
             e.PropertyName == nameof(SelectionLength))
         {
             CaptureBindableSelection();
+            if (e.PropertyName == nameof(CursorPosition))
+                CursorPositionChanged?.Invoke(this, CursorPosition);
+            else
+                SelectionChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 

@@ -6,8 +6,6 @@ using Gtk;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Storage;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
 using Fld = Microsoft.Maui.Controls.FlexLayout;
 using MColor = Microsoft.Maui.Graphics.Color;
 using Path = System.IO.Path;
@@ -81,6 +79,7 @@ namespace FoxNotes.Views
             LocalizationManager.Initialize();
             ApplyEditorThemeResourcesFromSettings();
             InitializeComponent();
+            WireEditorEvents();
 
             _previewService = previewService;
             _fileOrchestrator = fileOrchestrator;
@@ -400,11 +399,11 @@ namespace FoxNotes.Views
 
         private void ForceEditorLayoutRefresh()
         {
-            EditorRoot?.InvalidateMeasure();
-            EditorBody?.InvalidateMeasure();
-            WikiEditor?.InvalidateMeasure();
+            ((IView?)EditorRoot)?.InvalidateMeasure();
+            ((IView?)EditorBody)?.InvalidateMeasure();
+            ((IView?)WikiEditor)?.InvalidateMeasure();
             WikiEditor?.RefreshLayoutAfterHostResize();
-            PreviewWebView?.InvalidateMeasure();
+            ((IView?)PreviewWebView)?.InvalidateMeasure();
         }
 
         private void OnWikiEditorTextChanged(object? sender, TextChangedEventArgs e)

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using FoxNotes.Services;
-using FoxNotes.ViewModels;
-using FoxNotes.ViewModels.Settings;
 using Gtk;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;

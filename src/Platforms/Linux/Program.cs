@@ -29,3 +29,10 @@ public static class MauiProgram
             .Build();
     }
 }
+
+public sealed class Program : Microsoft.Maui.Platforms.Linux.Gtk4.Platform.GtkMauiApplication
+{
+    protected override MauiApp CreateMauiApp() => MauiProgram.CreateMauiApp();
+
+    public static void Main(string[] args) => new Program().Run(args);
+}

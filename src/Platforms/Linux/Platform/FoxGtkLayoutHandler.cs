@@ -241,7 +241,7 @@ public sealed class FoxGtkLayoutHandler : LayoutHandler
         {
             TrySetBoolProperty(platformView, LayoutDirtyProperty, false);
             if (VirtualView is VisualElement visual)
-                visual.InvalidateMeasure();
+                ((IView)visual).InvalidateMeasure();
 
             platformView.CrossPlatformMeasure(width, height);
             platformView.CrossPlatformArrange(new Rect(0, 0, width, height));
