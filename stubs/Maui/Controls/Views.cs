@@ -271,7 +271,8 @@ namespace Microsoft.Maui.Controls
 
         internal void SendNavigating(WebNavigatingEventArgs args) => Navigating?.Invoke(this, args);
 
-        // There is no JavaScript engine: a script runs nowhere and gives nothing back.
-        public Task<string> EvaluateJavaScriptAsync(string script) => Task.FromResult<string>(null!);
+        // The script runs in the native web view, which has no JavaScript engine: it gives nothing back.
+        public async Task<string> EvaluateJavaScriptAsync(string script) =>
+            Handler?.PlatformView is WebKit.WebView native ? (await native.EvaluateJavascriptAsync(script))! : null!;
     }
 }

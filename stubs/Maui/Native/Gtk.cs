@@ -1,7 +1,8 @@
 // Stand-in for the GTK4, GDK, GIO and WebKitGTK bindings (GirCore's Gtk, Gdk, Gio, WebKit): plain widget
 // objects with a parent/child tree, an allocation given by the MAUI arrange, CSS classes, controllers
 // and tick callbacks on the GLib loop stand-in. Nothing is drawn. File dialogs take their answer from
-// UserAnswers; WebKit keeps the loaded HTML and raises decide-policy when a URI is loaded.
+// UserAnswers; WebKit keeps the loaded HTML and the scripts run in it, and raises decide-policy when a
+// URI is loaded.
 using Microsoft.Maui.Platforms.Linux.Gtk4.Platform;
 
 namespace Gdk
@@ -432,9 +433,19 @@ namespace WebKit
             public PolicyDecisionType DecisionType { get; init; }
         }
 
+        private readonly List<string> _scripts = new();
         private string? _uri;
 
         public event DecidePolicySignal? OnDecidePolicy;
+
+        // The scripts run in the page, in order. There is no JavaScript engine: each one gives nothing back.
+        public IReadOnlyList<string> Scripts => _scripts;
+
+        public Task<string?> EvaluateJavascriptAsync(string script)
+        {
+            _scripts.Add(script);
+            return Task.FromResult<string?>(null);
+        }
 
         // The last document given to LoadHtml, and its base URI.
         public string? Html { get; private set; }
