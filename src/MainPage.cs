@@ -661,9 +661,9 @@ public partial class MainPage : ContentPage
         Preferences.Default.Remove(GetWorkspaceSyncKeyForHome("LastResult"));
 
         SyncActionsPanel.Children.Clear();
+        UpdateSyncVisualState();
         LblSyncSummary.Text = lang.SyncDisconnected;
         Console.WriteLine("[SYNC] disconnected provider=" + provider);
-        UpdateSyncVisualState();
     }
 
     private async void OnDownloadRemoteVaultClicked(object? sender, EventArgs e)

@@ -934,6 +934,7 @@ public partial class MainPage : ContentPage
         SyncManualProgressOverlay.Opacity = 0;
         SyncManualProgressOverlay.InputTransparent = true;
         _isBusy = false;
+        ActualizarVisibilidadBotones();
 
         Console.WriteLine("[SYNC PROGRESS UI] hidden");
     }
