@@ -60,6 +60,63 @@ internal sealed class AppHarness : IDisposable
         PumpUntil(() => DateTime.UtcNow >= until, seconds + 1);
     }
 
+    // Whether a person sees the element and can reach it: it and every parent visible, opaque, not input-transparent.
+    public bool Shown(string name) => Shown(Find<Element>(name));
+
+    public static bool Shown(Element? element)
+    {
+        for (; element is not null; element = element.Parent)
+            if (element is VisualElement { IsVisible: false } or VisualElement { Opacity: <= 0 } or VisualElement { InputTransparent: true })
+                return false;
+        return true;
+    }
+
+    // The note list as shown: the title line of each row.
+    public IReadOnlyList<string> ListedNotes => Find<CollectionView>("NotesListView").ItemViews
+        .Select(row => ((Label)((Layout)row).Children[0]).Text ?? string.Empty).ToList();
+
+    // Picks a note in the list by the name its row shows.
+    public void Pick(string noteName) => Find<CollectionView>("NotesListView").SelectedItem =
+        Find<CollectionView>("NotesListView").ItemViews.Single(row => ((Label)((Layout)row).Children[0]).Text!.EndsWith(" " + noteName)).BindingContext;
+
+    // Answers the page's own overlays once they show (a choice by its button's text, a prompt, a password)
+    // and waits until the overlay has taken the answer.
+    public void Choose(string text)
+    {
+        Button? button = null;
+        PumpUntil(() => Shown("ChoiceModal") &&
+            (button = Find<Layout>("ChoiceButtonsHost").Children.OfType<Button>().FirstOrDefault(b => b.Text == text)) is not null);
+        button!.SendClicked();
+        PumpUntil(() => !Shown("ChoiceModal"));
+    }
+
+    public void Prompt(string text)
+    {
+        PumpUntil(() => Shown("PromptModal"));
+        Type("PromptEntry", text);
+        Find<Entry>("PromptEntry").SendCompleted();
+        PumpUntil(() => !Shown("PromptModal"));
+    }
+
+    public void Password(string password, string? confirmation = null)
+    {
+        PumpUntil(() => Shown("PasswordModal") && (confirmation is null || Shown("PasswordConfirmEntry")));
+        Type("PasswordEntry", password);
+        if (confirmation is not null) Type("PasswordConfirmEntry", confirmation);
+        var message = Find<Label>("LblPasswordMessage").Text;
+        Click("BtnPasswordOk");
+        PumpUntil(() => !Shown("PasswordModal") || Find<Label>("LblPasswordMessage").Text != message);
+    }
+
+    // A click on a link that the reader shows.
+    public void FollowLink(string href)
+    {
+        Assert.Contains(href, ReaderHtml);
+        Reader.LoadUri(href);
+    }
+
+    public static IReadOnlyList<string> Alerts => UserAnswers.Messages;
+
     public void Dispose()
     {
         if (App.Windows.Count > 0) App.CloseWindow(Window);
