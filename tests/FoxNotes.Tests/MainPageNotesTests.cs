@@ -28,7 +28,7 @@ public class MainPageNotesTests
     internal static void WaitForReader(AppHarness app, string text)
     {
         app.PumpUntil(() => app.ReaderHtml.Contains(text));
-        app.Pump(0.2);
+        app.Pump(0.3);
     }
 
     private static FileDisplayItem? Selected(AppHarness app) => app.Find<CollectionView>("NotesListView").SelectedItem as FileDisplayItem;
@@ -113,6 +113,8 @@ public class MainPageNotesTests
     public void OpensPlainAndEncryptedNotesInTheReader()
     {
         var folder = NewFolder("Plano");
+        File.AppendAllText(Path.Combine(folder, "Plano.txt"), "[[Archivo:foto.png]]\n");
+        File.WriteAllBytes(Path.Combine(folder, "foto.png"), new byte[] { 0x89, 0x50, 0x4E, 0x47 });
         WriteEncrypted(folder, "Cifrada", "correcta");
         Preferences.Default.Set("LastFolderPath", folder);
         using var app = AppHarness.Start();
@@ -123,12 +125,14 @@ public class MainPageNotesTests
         WaitForReader(app, "Texto de Plano.");
         Assert.Equal("Plano", app.Find<Label>("CurrentNoteTitle").Text);
         Assert.False(app.Find<Button>("ChangePasswordButton").IsVisible);
+        var image = System.Text.RegularExpressions.Regex.Match(app.ReaderHtml, "<img src=\"(file:///[^\"]+)\"").Groups[1].Value;
+        Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, File.ReadAllBytes(new Uri(image).LocalPath));
 
         app.Pick("Cifrada");
         app.Password("mala");
         app.PumpUntil(() => AppHarness.Alerts.Contains($"{lang.MsgError}: {lang.InvalidPassword}"));
         Assert.Contains("Texto de Plano.", app.ReaderHtml);
-        app.Pump(0.2);
+        app.Pump(0.3);
 
         app.Pick("Plano");
         app.Pick("Cifrada");

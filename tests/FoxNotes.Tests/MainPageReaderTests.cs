@@ -49,7 +49,7 @@ public class MainPageReaderTests
         app.Answer(lang.No);
         app.FollowLink("wiki:///Falta");
         app.PumpUntil(() => AppHarness.Alerts.Contains($"{lang.MsgNoteNotFoundTitle}: {string.Format(lang.MsgNoteNotFoundBody, "Falta")}"));
-        app.Pump(0.2);
+        app.Pump(0.3);
         Assert.False(File.Exists(Path.Combine(folder, "Falta.txt")));
         app.Answer(lang.Yes);
         app.FollowLink("wiki:///Falta");
