@@ -1,4 +1,4 @@
-// Stand-in for MAUI's controls: Label, Button, Entry, Editor, CollectionView (with its DataTemplate),
+// Stand-in for MAUI's controls: Label, Button, Entry, Editor, Image, CollectionView (with its DataTemplate),
 // WebView, ActivityIndicator, GraphicsView. Property holders raising PropertyChanged and the control
 // events; SendClicked/SendCompleted are MAUI's own ways of raising a click or a completion.
 using System.Collections;
@@ -143,6 +143,13 @@ namespace Microsoft.Maui.Controls
     public sealed class FileImageSource : ImageSource
     {
         public string File { get; init; } = string.Empty;
+    }
+
+    public class Image : View
+    {
+        public static readonly BindableProperty SourceProperty = BindableProperty.Create<Image, ImageSource?>(nameof(Source));
+
+        public ImageSource? Source { get => (ImageSource?)GetValue(SourceProperty); set => SetValue(SourceProperty, value); }
     }
 
     public static class ToolTipProperties

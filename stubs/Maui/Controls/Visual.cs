@@ -1,6 +1,6 @@
 // Stand-in for MAUI's visual elements and layouts (VisualElement, View, Layout, Grid, stack layouts,
-// FlexLayout, ScrollView, Border, BoxView, brushes, RoundRectangle). Property holders: no drawing and no
-// real measuring; arranging gives every child its requested size or its parent's size.
+// FlexLayout, BindableLayout, ScrollView, Border, BoxView, brushes, RoundRectangle). Property holders: no
+// drawing and no real measuring; arranging gives every child its requested size or its parent's size.
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Platforms.Linux.Gtk4.Platform;
@@ -277,9 +277,28 @@ namespace Microsoft.Maui.Controls
         public FlexAlignContent AlignContent { get; set; }
     }
 
+    // One child per item of ItemsSource, made by ItemTemplate (without one, a label with the item's text),
+    // with the item as its BindingContext; rebuilt when either changes.
     public static class BindableLayout
     {
-        public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create<Layout, System.Collections.IEnumerable?>("ItemsSource");
+        public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create<Layout, System.Collections.IEnumerable?>("ItemsSource", null,
+            (bindable, _, _) => CreateChildren((Layout)bindable));
+        public static readonly BindableProperty ItemTemplateProperty = BindableProperty.Create<Layout, DataTemplate?>("ItemTemplate", null,
+            (bindable, _, _) => CreateChildren((Layout)bindable));
+
+        public static void SetItemTemplate(BindableObject bindable, DataTemplate? itemTemplate) => bindable.SetValue(ItemTemplateProperty, itemTemplate);
+
+        private static void CreateChildren(Layout layout)
+        {
+            layout.Children.Clear();
+            var template = (DataTemplate?)layout.GetValue(ItemTemplateProperty);
+            foreach (var item in (System.Collections.IEnumerable?)layout.GetValue(ItemsSourceProperty) ?? Array.Empty<object>())
+            {
+                var view = template?.CreateContent() as View ?? new Label { Text = item?.ToString() };
+                view.BindingContext = item;
+                layout.Children.Add(view);
+            }
+        }
     }
 
     // A view with one content child (Border, ScrollView).

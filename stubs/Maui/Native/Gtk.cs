@@ -365,6 +365,8 @@ namespace Gtk
 
         public void SetInitialName(string? name) => InitialName = name;
 
+        public Task<Gio.File?> OpenAsync(Window? parent) => Answer();
+
         public Task<Gio.File?> SelectFolderAsync(Window? parent) => Answer();
 
         public Task<Gio.File?> SaveAsync(Window? parent) => Answer();
