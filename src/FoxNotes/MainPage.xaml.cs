@@ -413,6 +413,15 @@ public partial class MainPage : ContentPage
         if (!IsWorkingFolderAvailable() || string.IsNullOrWhiteSpace(noteName))
             return;
 
+        try
+        {
+            await _manifestService.RegistrarNotaGuardadaAsync(_vaultPath, noteName);
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("[EDITOR REFRESH] manifest not updated: " + ex.Message);
+        }
+
         // Reabrimos la nota sólo si todavía se ve en la vista actual.
         bool visibleInCurrentList = _allNoteDisplayItems.Any(x =>
             string.Equals(x.FileName, noteName, StringComparison.OrdinalIgnoreCase));

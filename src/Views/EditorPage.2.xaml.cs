@@ -539,7 +539,7 @@ public partial class EditorPage : ContentPage
         catch (Exception ex)
         {
             System.Diagnostics.Debug.WriteLine($"[EditorPage] save error: {ex}");
-            await DisplayAlertAsync("Save Error", ex.Message, "OK");
+            await DisplayAlertAsync(Lang.MsgError, string.Format(Lang.EditorSaveFailed, ex.Message), Lang.OkBtn);
             return false;
         }
         finally

@@ -188,6 +188,12 @@ public partial class EditorPage : ContentPage
 
         if (BtnCloseImagePicker != null)
             BtnCloseImagePicker.Text = lang.CancelBtn;
+
+        if (NotePickerTitleLabel != null)
+            NotePickerTitleLabel.Text = lang.EditorNoteLinkSheetTitle;
+
+        if (BtnCloseNotePicker != null)
+            BtnCloseNotePicker.Text = lang.CancelBtn;
     }
 
     private string GetEditorTitleText()

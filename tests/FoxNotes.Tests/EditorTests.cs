@@ -1,0 +1,219 @@
+using System.Reflection;
+using System.Text;
+using FoxNotes.Controls;
+using FoxNotes.Helpers;
+using FoxNotes.Services;
+using FoxNotes.Services.Crypto;
+using FoxNotes.Views;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Platforms.Linux.Gtk4.Platform;
+using Microsoft.Maui.Storage;
+
+namespace FoxNotes.Tests;
+
+public class EditorTests
+{
+    [Fact]
+    public void EditsAPlainNoteWithToolbarPickersAndPreviewThenSavesAndCancels()
+    {
+        var folder = TestEnvironment.NewTempFolder("Editor");
+        File.WriteAllText(Path.Combine(folder, "Diario.txt"), "Hola mundo");
+        File.WriteAllText(Path.Combine(folder, "Recetas.txt"), "== Pan ==");
+        for (int i = 1; i <= 13; i++) File.WriteAllBytes(Path.Combine(folder, $"foto{i:00}.png"), [1, 2, 3]);
+        var outside = Path.Combine(TestEnvironment.NewTempFolder("Descargas"), "gato.png");
+        File.WriteAllBytes(outside, [137, 80, 78, 71]);
+        Preferences.Default.Set("LastFolderPath", folder);
+
+        using var app = AppHarness.Start();
+        app.OpenNote("Diario");
+        var editor = app.OpenEditor("Hola mundo");
+        var text = editor.Control<WikiRichEditor>("WikiEditor");
+        app.PumpUntil(() => editor.PreviewHtml().Contains("Hola mundo"));
+
+        // Bold on a selection, shown by the preview and, with the caret inside, on the toolbar; undo and redo.
+        text.CursorPosition = 5;
+        text.SelectionLength = 5;
+        editor.Click("BtnBold");
+        Assert.Equal("Hola '''mundo'''", text.Text);
+        app.PumpUntil(() => editor.PreviewHtml().Contains("<b>mundo</b>"));
+        Assert.Equal(1, editor.Control<Button>("BtnBold").BorderWidth);
+        text.CursorPosition = 10;
+        Assert.Equal(3, editor.Control<Button>("BtnBold").BorderWidth);
+        editor.Click("BtnUndo");
+        Assert.Equal("Hola mundo", text.Text);
+        editor.Click("BtnRedo");
+        Assert.Equal("Hola '''mundo'''", text.Text);
+
+        // A link to another note of the folder (the note itself is not offered).
+        text.CursorPosition = text.Text!.Length;
+        editor.Click("BtnNoteLink");
+        var notes = editor.Control<VerticalStackLayout>("NotePickerList").Children.Cast<Button>().ToList();
+        Assert.True(editor.Control<Grid>("NotePickerOverlay").IsVisible);
+        Assert.Equal(["📝 Recetas"], notes.Select(b => b.Text));
+        notes[0].SendClicked();
+        Assert.False(editor.Control<Grid>("NotePickerOverlay").IsVisible);
+        Assert.EndsWith("[[Recetas]]", text.Text);
+
+        // An existing image: 13 in the folder make two pages; the search finds one; its card inserts it.
+        editor.Click("BtnExistingImage");
+        var cards = editor.Control<FlexLayout>("ImagePickerFlex");
+        Assert.Equal("1 / 2", editor.Control<Label>("ImagePickerPageLabel").Text);
+        Assert.Equal(12, cards.Children.Count);
+        editor.Click("BtnImagePickerNext");
+        Assert.Equal("2 / 2", editor.Control<Label>("ImagePickerPageLabel").Text);
+        editor.Control<Entry>("ImagePickerSearchEntry").Text = "FOTO07";
+        Assert.Equal("1 / 1", editor.Control<Label>("ImagePickerPageLabel").Text);
+        var card = Assert.Single(cards.Children.Cast<VerticalStackLayout>());
+        Assert.Equal(Path.Combine(folder, "foto07.png"), ((FileImageSource)((Image)card.Children[0]).Source!).File);
+        ((Button)card.Children[1]).SendClicked();
+        Assert.False(editor.Control<Grid>("ImagePickerOverlay").IsVisible);
+        Assert.EndsWith("[[Archivo:foto07.png | centro | 200px]]\n", text.Text);
+
+        // An imported image is copied into the folder and inserted; the preview shows both.
+        app.Answer(outside);
+        editor.Click("BtnImportImage");
+        app.PumpUntil(() => text.Text.EndsWith("[[Archivo:gato.png | centro | 200px]]\n"));
+        Assert.Equal(File.ReadAllBytes(outside), File.ReadAllBytes(Path.Combine(folder, "gato.png")));
+        app.PumpUntil(() => editor.PreviewHtml().Contains("foto07.png\"") && editor.PreviewHtml().Contains("src=\"data:image/png;base64,iVBORw==\""));
+
+        // Save: the file and the reader have the new text, the manifest records a save.
+        var edited = text.Text;
+        editor.Click("BtnSaveEditor");
+        app.PumpUntil(() => app.TopPage is MainPage && app.ReaderHtml.Contains("<b>mundo</b>"));
+        Assert.Equal(edited, File.ReadAllText(Path.Combine(folder, "Diario.txt")));
+        app.PumpUntil(() => File.ReadAllText(Path.Combine(folder, ".foxnotes", "manifest.json")).Contains("\"Save\""));
+
+        // Cancel: the file stays as saved.
+        editor = app.OpenEditor(edited);
+        editor.Control<WikiRichEditor>("WikiEditor").Text = "borrador";
+        editor.Click("BtnCancelEditor");
+        app.PumpUntil(() => app.TopPage is MainPage);
+        app.Pump(0.5);
+        Assert.Equal(edited, File.ReadAllText(Path.Combine(folder, "Diario.txt")));
+    }
+
+    [Fact]
+    public void EditsAnEncryptedNoteWithItsImagesAndSavesItEncrypted()
+    {
+        var folder = TestEnvironment.NewTempFolder("Cifradas");
+        var password = Encoding.UTF8.GetBytes("zorro");
+        var files = new FoxFileOrchestratorService(new CryptoService());
+        files.SetFolderPath(folder);
+        File.WriteAllBytes(Path.Combine(folder, "llave.png"), [137, 80, 1]);
+        files.SaveNoteAsync("Secreto", new FoxNotePackage { Content = "clave 42\n[[Archivo:llave.png]]", IsEncrypted = true }, password, 120_000)
+            .GetAwaiter().GetResult();
+        File.Delete(Path.Combine(folder, "llave.png"));
+        var outside = Path.Combine(TestEnvironment.NewTempFolder("Descargas"), "gato.png");
+        File.WriteAllBytes(outside, [137, 80, 2]);
+        Preferences.Default.Set("LastFolderPath", folder);
+
+        using var app = AppHarness.Start();
+        app.OpenNote("Secreto", "zorro");
+        app.PumpUntil(() => app.ReaderHtml.Contains("clave 42"));
+        var editor = app.OpenEditor("clave 42\n[[Archivo:llave.png]]");
+        var text = editor.Control<WikiRichEditor>("WikiEditor");
+        // The image lives only inside the encrypted note: the preview shows it from the package.
+        app.PumpUntil(() => editor.PreviewHtml().Contains("src=\"data:image/png;base64,iVAB\""));
+
+        text.CursorPosition = 6;
+        text.SelectionLength = 2;
+        editor.Click("BtnItalic");
+        Assert.StartsWith("clave ''42''\n", text.Text);
+
+        // An imported image is stored encrypted in the folder and shown by the preview.
+        text.CursorPosition = text.Text!.Length;
+        app.Answer(outside);
+        editor.Click("BtnImportImage");
+        app.PumpUntil(() => text.Text.EndsWith("[[Archivo:gato.png | centro | 200px]]\n"));
+        Assert.StartsWith("FoxNotesCYPIMG", File.ReadAllText(Path.Combine(folder, "gato.png")));
+        app.PumpUntil(() => editor.PreviewHtml().Contains("src=\"data:image/png;base64,iVAC\""));
+
+        var edited = text.Text;
+        editor.Click("BtnSaveEditor");
+        app.PumpUntil(() => app.TopPage is MainPage && app.ReaderHtml.Contains("<i>42</i>"), 30);
+        Assert.False(File.Exists(Path.Combine(folder, "Secreto.txt")));
+        Assert.StartsWith("FoxNotesCON", File.ReadAllText(Path.Combine(folder, "Secreto.fox")));
+        var saved = Task.Run(() => files.ReadNoteAsync("Secreto", password)).Result;
+        Assert.Equal(edited, saved.Content);
+        Assert.Equal(new byte[] { 137, 80, 2 }, saved.Images["gato.png"]);
+        Assert.Equal(new byte[] { 137, 80, 1 }, saved.Images["llave.png"]);
+        Assert.Equal(120_000, files.GetActiveContext()!.Iterations);
+    }
+
+    [Fact]
+    public void SaysWhenPickersHaveNothingAndKeepsTheTextWhenSavingFails()
+    {
+        var folder = TestEnvironment.NewTempFolder("Sola");
+        File.WriteAllText(Path.Combine(folder, "Unica.txt"), "texto");
+        Preferences.Default.Set("LastFolderPath", folder);
+        var lang = LocalizationManager.Current;
+
+        using var app = AppHarness.Start();
+        app.OpenNote("Unica");
+        var editor = app.OpenEditor("texto");
+        var status = editor.Control<Label>("ToolbarStatusLabel");
+
+        // Alone in a folder without images: the pickers say so and stay closed.
+        editor.Click("BtnNoteLink");
+        app.PumpUntil(() => status.Text == lang.EditorNoNotesAvailable);
+        Assert.False(editor.Control<Grid>("NotePickerOverlay").IsVisible);
+        editor.Click("BtnExistingImage");
+        app.PumpUntil(() => status.Text == lang.EditorNoImagesAvailable);
+        Assert.False(editor.Control<Grid>("ImagePickerOverlay").IsVisible);
+
+        // The folder is gone: saving fails and the editor stays open with the text.
+        editor.Control<WikiRichEditor>("WikiEditor").Text = "texto nuevo";
+        Directory.Delete(folder, true);
+        editor.Click("BtnSaveEditor");
+        app.PumpUntil(() => UserAnswers.Messages.Any(message => message.Contains(string.Format(lang.EditorSaveFailed, ""))));
+        app.Pump(0.5);
+        Assert.Same(editor, app.TopPage);
+        Assert.Equal("texto nuevo", editor.Control<WikiRichEditor>("WikiEditor").Text);
+    }
+
+    [Fact]
+    public void FormattingStateFollowsTheMarkupAroundTheCaret()
+    {
+        const string text = "== Título ==\n=== Sub ===\n'''a ''b'' c'''\n```\n`x`\n```\n`y` z";
+        FormattingState At(string marker) => FormattingStateTracker.Analyze(text, text.IndexOf(marker, StringComparison.Ordinal));
+
+        Assert.Equal(new FormattingState(false, false, false, false, false, 1), At("Título"));
+        Assert.Equal(new FormattingState(false, false, false, false, false, 2), At("Sub"));
+        Assert.Equal(new FormattingState(true, true, false, false, false, 0), At("b'' c"));
+        Assert.Equal(new FormattingState(true, false, false, false, false, 0), At(" c'''"));
+        Assert.Equal(new FormattingState(false, false, false, false, true, 0), At("x"));
+        Assert.Equal(new FormattingState(false, false, false, true, false, 0), At("y"));
+        Assert.Equal(new FormattingState(false, false, false, false, false, 0), At("z"));
+    }
+}
+
+// Drives the editor as MainPage opens it: its controls are the page's own fields.
+internal static class EditorDriver
+{
+    public static void OpenNote(this AppHarness app, string name, string? password = null)
+    {
+        var list = app.Find<CollectionView>("NotesListView");
+        app.PumpUntil(() => list.ItemViews.Any(view => (view.BindingContext as FileDisplayItem)?.FileName == name));
+        list.SelectedItem = list.ItemViews.Select(view => view.BindingContext).OfType<FileDisplayItem>().First(item => item.FileName == name);
+        if (password is null) return;
+        app.PumpUntil(() => app.Find<Grid>("PasswordModal").Opacity == 1);
+        app.Type("PasswordEntry", password);
+        app.Click("BtnPasswordOk");
+    }
+
+    public static EditorPage OpenEditor(this AppHarness app, string text)
+    {
+        app.PumpUntil(() => app.Find<Button>("EditSaveButton").IsVisible);
+        app.Click("EditSaveButton");
+        app.PumpUntil(() => app.TopPage is EditorPage page && page.Control<WikiRichEditor>("WikiEditor").Text == text);
+        return (EditorPage)app.TopPage;
+    }
+
+    public static T Control<T>(this EditorPage page, string field) =>
+        (T)typeof(EditorPage).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!;
+
+    public static void Click(this EditorPage page, string button) => page.Control<Button>(button).SendClicked();
+
+    public static string PreviewHtml(this EditorPage page) =>
+        (page.Control<WebView>("PreviewWebView").Handler?.PlatformView as WebKit.WebView)?.Html ?? string.Empty;
+}
