@@ -184,6 +184,7 @@ button.foxnotes-sidebar-tool:disabled {
             PasswordConfirmEntry.Placeholder = t.PasswordConfirmPlaceholder;
 
             ActualizarTituloPrincipal();
+            UpdateSyncVisualState();
         }
 
         private void SetButtonText(string name, string text)

@@ -72,12 +72,8 @@ public partial class SettingsView : ContentPage
         Console.WriteLine($"[ANSI PICKER] canvas click={hexColor} xy={touch.X:0.0},{touch.Y:0.0} index={i}");
         int generation = _settingsUiGeneration;
 
-        Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(10), () =>
-        {
-            if (generation != _settingsUiGeneration) return;
-            target.Text = hexColor;
-            Console.WriteLine($"[ANSI PICKER] set value={target.Text}");
-        });
+        var commit = new NativeColorCommit { View = this, generation = generation, hexColor = hexColor, target = target };
+        Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(10), commit.Commit);
     }
 
     private void OnCloseColorPickerClicked(object sender, EventArgs e)

@@ -283,6 +283,7 @@ public partial class SettingsView : ContentPage
     {
         var l = LocalizationManager.Current;
 
+        if (LblSettingsGlobalTitle != null) LblSettingsGlobalTitle.Text = l.SettingsGlobalTitle;
         if (LblAboutWeb != null) LblAboutWeb.Text = l.AboutWeb;
         if (LblAboutKofi != null) LblAboutKofi.Text = l.AboutKofi;
 
@@ -372,9 +373,7 @@ public partial class SettingsView : ContentPage
             }
 
             ShowPresetHintStable(
-                isDark
-                    ? "Tema oscuro cargado; pulse Guardar para aplicar."
-                    : "Tema claro cargado; pulse Guardar para aplicar.",
+                LocalizationManager.Current.ThemePresetApplied,
                 settingsGeneration);
 
             Console.WriteLine($"[THEME PRESET] complete dark={isDark}");

@@ -40,6 +40,28 @@ internal sealed class AppHarness : IDisposable
         foreach (var answer in answers) UserAnswers.Enqueue(answer);
     }
 
+    // A control of the page on top by its field (pages built in code keep their controls in fields).
+    public T OnTop<T>(string fieldName) =>
+        (T)TopPage.GetType().GetField(fieldName, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(TopPage)!;
+
+    // The views under an element, depth first (page content, layout children, scroll and border content).
+    public static IEnumerable<Element> Descendants(Element root)
+    {
+        IEnumerable<Element?> children = root switch
+        {
+            ContentPage page => new Element?[] { page.Content },
+            Layout layout => layout.Children.OfType<Element>(),
+            ScrollView scroll => new Element?[] { scroll.Content },
+            Border border => new Element?[] { border.Content },
+            _ => Array.Empty<Element?>()
+        };
+        foreach (var child in children.OfType<Element>())
+        {
+            yield return child;
+            foreach (var descendant in Descendants(child)) yield return descendant;
+        }
+    }
+
     public WebKit.WebView Reader => (WebKit.WebView)Find<WebView>("WikiWebView").Handler!.PlatformView!;
 
     public string ReaderHtml => Reader.Html ?? string.Empty;
