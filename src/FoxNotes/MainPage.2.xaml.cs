@@ -179,6 +179,11 @@ button.foxnotes-sidebar-tool:disabled {
             SetButtonText("DeleteButton", t.DeleteBtn);
             SetButtonText("CloseButton", t.CloseBtn);
             SetButtonText("ChangePasswordButton", t.ChangePasswordButton);
+            SetButtonText("BtnConfigureSync", t.SyncConfigureBtn);
+            SetButtonText("BtnForceSync", t.SyncNowBtn);
+            SetButtonText("BtnDisconnectSync", t.SyncDisconnectBtn);
+            SetButtonText("BtnCloseSyncModal", t.SyncCloseBtn);
+            LblSyncTitle.Text = t.SyncHubTitle;
 
             PasswordEntry.Placeholder = t.PasswordPlaceholder;
             PasswordConfirmEntry.Placeholder = t.PasswordConfirmPlaceholder;

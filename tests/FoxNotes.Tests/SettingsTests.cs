@@ -132,6 +132,7 @@ public class SettingsTests : IDisposable
             app.PumpUntil(() => app.TopPage is MainPage && app.ReaderHtml.Contains(english.HomeTipText));
             Assert.Equal(english.NewNote, app.Find<Button>("BtnNewNote").Text);
             Assert.Equal(english.SyncStatusNoSync, app.Find<Button>("BtnSync").Text);
+            Assert.Equal(english.SyncNowBtn, app.Find<Button>("BtnForceSync").Text);
 
             OpenSettings(app);
             Assert.Equal(english.SettingsGlobalTitle, app.OnTop<Label>("LblSettingsGlobalTitle").Text);
