@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text;
 using FoxNotes.Controls;
 using FoxNotes.Helpers;
@@ -26,67 +25,67 @@ public class EditorTests
 
         using var app = AppHarness.Start();
         app.OpenNote("Diario");
-        var editor = app.OpenEditor("Hola mundo");
-        var text = editor.Control<WikiRichEditor>("WikiEditor");
-        app.PumpUntil(() => editor.PreviewHtml().Contains("Hola mundo"));
+        app.OpenEditor("Hola mundo");
+        var text = app.OnTop<WikiRichEditor>("WikiEditor");
+        app.PumpUntil(() => app.PreviewHtml().Contains("Hola mundo"));
 
         // Bold on a selection, shown by the preview and, with the caret inside, on the toolbar; undo and redo.
         text.CursorPosition = 5;
         text.SelectionLength = 5;
-        editor.Click("BtnBold");
+        app.ClickOnTop("BtnBold");
         Assert.Equal("Hola '''mundo'''", text.Text);
-        app.PumpUntil(() => editor.PreviewHtml().Contains("<b>mundo</b>"));
-        Assert.Equal(1, editor.Control<Button>("BtnBold").BorderWidth);
+        app.PumpUntil(() => app.PreviewHtml().Contains("<b>mundo</b>"));
+        Assert.Equal(1, app.OnTop<Button>("BtnBold").BorderWidth);
         text.CursorPosition = 10;
-        Assert.Equal(3, editor.Control<Button>("BtnBold").BorderWidth);
-        editor.Click("BtnUndo");
+        Assert.Equal(3, app.OnTop<Button>("BtnBold").BorderWidth);
+        app.ClickOnTop("BtnUndo");
         Assert.Equal("Hola mundo", text.Text);
-        editor.Click("BtnRedo");
+        app.ClickOnTop("BtnRedo");
         Assert.Equal("Hola '''mundo'''", text.Text);
 
         // A link to another note of the folder (the note itself is not offered).
         text.CursorPosition = text.Text!.Length;
-        editor.Click("BtnNoteLink");
-        var notes = editor.Control<VerticalStackLayout>("NotePickerList").Children.Cast<Button>().ToList();
-        Assert.True(editor.Control<Grid>("NotePickerOverlay").IsVisible);
+        app.ClickOnTop("BtnNoteLink");
+        var notes = app.OnTop<VerticalStackLayout>("NotePickerList").Children.Cast<Button>().ToList();
+        Assert.True(app.OnTop<Grid>("NotePickerOverlay").IsVisible);
         Assert.Equal(["📝 Recetas"], notes.Select(b => b.Text));
         notes[0].SendClicked();
-        Assert.False(editor.Control<Grid>("NotePickerOverlay").IsVisible);
+        Assert.False(app.OnTop<Grid>("NotePickerOverlay").IsVisible);
         Assert.EndsWith("[[Recetas]]", text.Text);
 
         // An existing image: 13 in the folder make two pages; the search finds one; its card inserts it.
-        editor.Click("BtnExistingImage");
-        var cards = editor.Control<FlexLayout>("ImagePickerFlex");
-        Assert.Equal("1 / 2", editor.Control<Label>("ImagePickerPageLabel").Text);
+        app.ClickOnTop("BtnExistingImage");
+        var cards = app.OnTop<FlexLayout>("ImagePickerFlex");
+        Assert.Equal("1 / 2", app.OnTop<Label>("ImagePickerPageLabel").Text);
         Assert.Equal(12, cards.Children.Count);
-        editor.Click("BtnImagePickerNext");
-        Assert.Equal("2 / 2", editor.Control<Label>("ImagePickerPageLabel").Text);
-        editor.Control<Entry>("ImagePickerSearchEntry").Text = "FOTO07";
-        Assert.Equal("1 / 1", editor.Control<Label>("ImagePickerPageLabel").Text);
+        app.ClickOnTop("BtnImagePickerNext");
+        Assert.Equal("2 / 2", app.OnTop<Label>("ImagePickerPageLabel").Text);
+        app.OnTop<Entry>("ImagePickerSearchEntry").Text = "FOTO07";
+        Assert.Equal("1 / 1", app.OnTop<Label>("ImagePickerPageLabel").Text);
         var card = Assert.Single(cards.Children.Cast<VerticalStackLayout>());
         Assert.Equal(Path.Combine(folder, "foto07.png"), ((FileImageSource)((Image)card.Children[0]).Source!).File);
         ((Button)card.Children[1]).SendClicked();
-        Assert.False(editor.Control<Grid>("ImagePickerOverlay").IsVisible);
+        Assert.False(app.OnTop<Grid>("ImagePickerOverlay").IsVisible);
         Assert.EndsWith("[[Archivo:foto07.png | centro | 200px]]\n", text.Text);
 
         // An imported image is copied into the folder and inserted; the preview shows both.
         app.Answer(outside);
-        editor.Click("BtnImportImage");
+        app.ClickOnTop("BtnImportImage");
         app.PumpUntil(() => text.Text.EndsWith("[[Archivo:gato.png | centro | 200px]]\n"));
         Assert.Equal(File.ReadAllBytes(outside), File.ReadAllBytes(Path.Combine(folder, "gato.png")));
-        app.PumpUntil(() => editor.PreviewHtml().Contains("foto07.png\"") && editor.PreviewHtml().Contains("src=\"data:image/png;base64,iVBORw==\""));
+        app.PumpUntil(() => app.PreviewHtml().Contains("foto07.png\"") && app.PreviewHtml().Contains("src=\"data:image/png;base64,iVBORw==\""));
 
         // Save: the file and the reader have the new text, the manifest records a save.
         var edited = text.Text;
-        editor.Click("BtnSaveEditor");
+        app.ClickOnTop("BtnSaveEditor");
         app.PumpUntil(() => app.TopPage is MainPage && app.ReaderHtml.Contains("<b>mundo</b>"));
         Assert.Equal(edited, File.ReadAllText(Path.Combine(folder, "Diario.txt")));
         app.PumpUntil(() => File.ReadAllText(Path.Combine(folder, ".foxnotes", "manifest.json")).Contains("\"Save\""));
 
         // Cancel: the file stays as saved.
-        editor = app.OpenEditor(edited);
-        editor.Control<WikiRichEditor>("WikiEditor").Text = "borrador";
-        editor.Click("BtnCancelEditor");
+        app.OpenEditor(edited);
+        app.OnTop<WikiRichEditor>("WikiEditor").Text = "borrador";
+        app.ClickOnTop("BtnCancelEditor");
         app.PumpUntil(() => app.TopPage is MainPage);
         app.Pump(0.5);
         Assert.Equal(edited, File.ReadAllText(Path.Combine(folder, "Diario.txt")));
@@ -110,26 +109,26 @@ public class EditorTests
         using var app = AppHarness.Start();
         app.OpenNote("Secreto", "zorro");
         app.PumpUntil(() => app.ReaderHtml.Contains("clave 42"));
-        var editor = app.OpenEditor("clave 42\n[[Archivo:llave.png]]");
-        var text = editor.Control<WikiRichEditor>("WikiEditor");
+        app.OpenEditor("clave 42\n[[Archivo:llave.png]]");
+        var text = app.OnTop<WikiRichEditor>("WikiEditor");
         // The image lives only inside the encrypted note: the preview shows it from the package.
-        app.PumpUntil(() => editor.PreviewHtml().Contains("src=\"data:image/png;base64,iVAB\""));
+        app.PumpUntil(() => app.PreviewHtml().Contains("src=\"data:image/png;base64,iVAB\""));
 
         text.CursorPosition = 6;
         text.SelectionLength = 2;
-        editor.Click("BtnItalic");
+        app.ClickOnTop("BtnItalic");
         Assert.StartsWith("clave ''42''\n", text.Text);
 
         // An imported image is stored encrypted in the folder and shown by the preview.
         text.CursorPosition = text.Text!.Length;
         app.Answer(outside);
-        editor.Click("BtnImportImage");
+        app.ClickOnTop("BtnImportImage");
         app.PumpUntil(() => text.Text.EndsWith("[[Archivo:gato.png | centro | 200px]]\n"));
         Assert.StartsWith("FoxNotesCYPIMG", File.ReadAllText(Path.Combine(folder, "gato.png")));
-        app.PumpUntil(() => editor.PreviewHtml().Contains("src=\"data:image/png;base64,iVAC\""));
+        app.PumpUntil(() => app.PreviewHtml().Contains("src=\"data:image/png;base64,iVAC\""));
 
         var edited = text.Text;
-        editor.Click("BtnSaveEditor");
+        app.ClickOnTop("BtnSaveEditor");
         app.PumpUntil(() => app.TopPage is MainPage && app.ReaderHtml.Contains("<i>42</i>"), 30);
         Assert.False(File.Exists(Path.Combine(folder, "Secreto.txt")));
         Assert.StartsWith("FoxNotesCON", File.ReadAllText(Path.Combine(folder, "Secreto.fox")));
@@ -151,24 +150,24 @@ public class EditorTests
         using var app = AppHarness.Start();
         app.OpenNote("Unica");
         var editor = app.OpenEditor("texto");
-        var status = editor.Control<Label>("ToolbarStatusLabel");
+        var status = app.OnTop<Label>("ToolbarStatusLabel");
 
         // Alone in a folder without images: the pickers say so and stay closed.
-        editor.Click("BtnNoteLink");
+        app.ClickOnTop("BtnNoteLink");
         app.PumpUntil(() => status.Text == lang.EditorNoNotesAvailable);
-        Assert.False(editor.Control<Grid>("NotePickerOverlay").IsVisible);
-        editor.Click("BtnExistingImage");
+        Assert.False(app.OnTop<Grid>("NotePickerOverlay").IsVisible);
+        app.ClickOnTop("BtnExistingImage");
         app.PumpUntil(() => status.Text == lang.EditorNoImagesAvailable);
-        Assert.False(editor.Control<Grid>("ImagePickerOverlay").IsVisible);
+        Assert.False(app.OnTop<Grid>("ImagePickerOverlay").IsVisible);
 
         // The folder is gone: saving fails and the editor stays open with the text.
-        editor.Control<WikiRichEditor>("WikiEditor").Text = "texto nuevo";
+        app.OnTop<WikiRichEditor>("WikiEditor").Text = "texto nuevo";
         Directory.Delete(folder, true);
-        editor.Click("BtnSaveEditor");
+        app.ClickOnTop("BtnSaveEditor");
         app.PumpUntil(() => UserAnswers.Messages.Any(message => message.Contains(string.Format(lang.EditorSaveFailed, ""))));
         app.Pump(0.5);
         Assert.Same(editor, app.TopPage);
-        Assert.Equal("texto nuevo", editor.Control<WikiRichEditor>("WikiEditor").Text);
+        Assert.Equal("texto nuevo", app.OnTop<WikiRichEditor>("WikiEditor").Text);
     }
 
     [Fact]
@@ -187,7 +186,7 @@ public class EditorTests
     }
 }
 
-// Drives the editor as MainPage opens it: its controls are the page's own fields.
+// Drives the editor as MainPage opens it.
 internal static class EditorDriver
 {
     public static void OpenNote(this AppHarness app, string name, string? password = null)
@@ -205,15 +204,12 @@ internal static class EditorDriver
     {
         app.PumpUntil(() => app.Find<Button>("EditSaveButton").IsVisible);
         app.Click("EditSaveButton");
-        app.PumpUntil(() => app.TopPage is EditorPage page && page.Control<WikiRichEditor>("WikiEditor").Text == text);
+        app.PumpUntil(() => app.TopPage is EditorPage && app.OnTop<WikiRichEditor>("WikiEditor").Text == text);
         return (EditorPage)app.TopPage;
     }
 
-    public static T Control<T>(this EditorPage page, string field) =>
-        (T)typeof(EditorPage).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!;
+    public static void ClickOnTop(this AppHarness app, string button) => app.OnTop<Button>(button).SendClicked();
 
-    public static void Click(this EditorPage page, string button) => page.Control<Button>(button).SendClicked();
-
-    public static string PreviewHtml(this EditorPage page) =>
-        (page.Control<WebView>("PreviewWebView").Handler?.PlatformView as WebKit.WebView)?.Html ?? string.Empty;
+    public static string PreviewHtml(this AppHarness app) =>
+        (app.OnTop<WebView>("PreviewWebView").Handler?.PlatformView as WebKit.WebView)?.Html ?? string.Empty;
 }
