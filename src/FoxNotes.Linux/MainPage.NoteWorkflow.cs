@@ -114,7 +114,7 @@ public partial class MainPage
         if (item is null)
         {
             bool encrypted = _fileOrchestrator.IsEncryptedFile(noteName);
-            string plainPath = Path.Combine(_vaultPath, noteName + ".txt");
+            string plainPath = Path.Combine(_vaultPath, FoxFileOrchestratorService.NormalizePageName(noteName) + ".txt");
 
             if (!encrypted && !File.Exists(plainPath))
             {

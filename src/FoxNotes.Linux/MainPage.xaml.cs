@@ -170,7 +170,7 @@ public partial class MainPage : ContentPage
         }
 
         var encryptedExists = _fileOrchestrator.IsEncryptedFile(pageName);
-        var plainExists = File.Exists(Path.Combine(_vaultPath, pageName + ".txt"));
+        var plainExists = File.Exists(Path.Combine(_vaultPath, FoxFileOrchestratorService.NormalizePageName(pageName) + ".txt"));
 
         if (!encryptedExists && !plainExists)
         {

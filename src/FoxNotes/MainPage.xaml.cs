@@ -470,6 +470,7 @@ public partial class MainPage : ContentPage
         Services.LocalizationManager.Initialize();
         AplicarTemaGlobal();
         AplicarTraducciones();
+        await RefreshNoteListAsync();
 
         // Dejamos que GTK y MAUI terminen el layout del tema antes de repetir
         // el reemplazo del header.

@@ -97,9 +97,18 @@ internal sealed class AppHarness : IDisposable
     public IReadOnlyList<string> ListedNotes => Find<CollectionView>("NotesListView").ItemViews
         .Select(row => ((Label)((Layout)row).Children[0]).Text ?? string.Empty).ToList();
 
-    // Picks a note in the list by the name its row shows.
-    public void Pick(string noteName) => Find<CollectionView>("NotesListView").SelectedItem =
-        Find<CollectionView>("NotesListView").ItemViews.Single(row => ((Label)((Layout)row).Children[0]).Text!.EndsWith(" " + noteName)).BindingContext;
+    // Picks a note in the list by the name its row shows, once the row is there.
+    public void Pick(string noteName)
+    {
+        View? row = null;
+        PumpUntil(() => (row = Find<CollectionView>("NotesListView").ItemViews
+            .SingleOrDefault(view => ((Label)((Layout)view).Children[0]).Text!.EndsWith(" " + noteName))) is not null);
+        Find<CollectionView>("NotesListView").SelectedItem = row!.BindingContext;
+    }
+
+    // OpenNoteAsync ignores a second open for a moment after a note opens.
+    public bool NoteOpenLatchReleased =>
+        (int)typeof(MainPage).GetField("_noteOpenInProgress", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(Page)! == 0;
 
     // Answers the page's own overlays once they show (a choice by its button's text, a prompt, a password)
     // and waits until the overlay has taken the answer.

@@ -15,6 +15,7 @@ public class AppStartTests
         Preferences.Default.Set("LastFolderPath", folder);
         Preferences.Default.Remove("LinuxMainWindowWidth");
         Preferences.Default.Remove("LinuxMainWindowHeight");
+        Preferences.Default.Set("LinuxMainWindowMaximized", false);
 
         using var app = AppHarness.Start();
 
@@ -31,11 +32,11 @@ public class AppStartTests
         Preferences.Default.Set("LinuxMainWindowWidth", 1100);
         Preferences.Default.Set("LinuxMainWindowHeight", 850);
         Preferences.Default.Set("LinuxMainWindowMaximized", false);
+        Preferences.Default.Remove("LastFolderPath");
 
         using var app = AppHarness.Start();
         app.PumpUntil(() => app.NativeWindow.GetWidth() == 1100 && app.NativeWindow.GetHeight() == 850);
 
-        app.Pump(0.6);
         app.NativeWindow.SetDefaultSize(1300, 900);
         app.PumpUntil(() => Preferences.Default.Get("LinuxMainWindowWidth", -1) == 1300);
         Assert.Equal(900, Preferences.Default.Get("LinuxMainWindowHeight", -1));

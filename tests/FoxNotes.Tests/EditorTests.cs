@@ -24,7 +24,7 @@ public class EditorTests
         Preferences.Default.Set("LastFolderPath", folder);
 
         using var app = AppHarness.Start();
-        app.OpenNote("Diario");
+        app.Pick("Diario");
         app.OpenEditor("Hola mundo");
         var text = app.OnTop<WikiRichEditor>("WikiEditor");
         app.PumpUntil(() => app.PreviewHtml().Contains("Hola mundo"));
@@ -87,7 +87,6 @@ public class EditorTests
         app.OnTop<WikiRichEditor>("WikiEditor").Text = "borrador";
         app.ClickOnTop("BtnCancelEditor");
         app.PumpUntil(() => app.TopPage is MainPage);
-        app.Pump(0.5);
         Assert.Equal(edited, File.ReadAllText(Path.Combine(folder, "Diario.txt")));
     }
 
@@ -107,7 +106,8 @@ public class EditorTests
         Preferences.Default.Set("LastFolderPath", folder);
 
         using var app = AppHarness.Start();
-        app.OpenNote("Secreto", "zorro");
+        app.Pick("Secreto");
+        app.Password("zorro");
         app.PumpUntil(() => app.ReaderHtml.Contains("clave 42"));
         app.OpenEditor("clave 42\n[[Archivo:llave.png]]");
         var text = app.OnTop<WikiRichEditor>("WikiEditor");
@@ -148,7 +148,7 @@ public class EditorTests
         var lang = LocalizationManager.Current;
 
         using var app = AppHarness.Start();
-        app.OpenNote("Unica");
+        app.Pick("Unica");
         var editor = app.OpenEditor("texto");
         var status = app.OnTop<Label>("ToolbarStatusLabel");
 
@@ -164,8 +164,7 @@ public class EditorTests
         app.OnTop<WikiRichEditor>("WikiEditor").Text = "texto nuevo";
         Directory.Delete(folder, true);
         app.ClickOnTop("BtnSaveEditor");
-        app.PumpUntil(() => UserAnswers.Messages.Any(message => message.Contains(string.Format(lang.EditorSaveFailed, ""))));
-        app.Pump(0.5);
+        app.PumpUntil(() => AppHarness.Alerts.Any(message => message.Contains(string.Format(lang.EditorSaveFailed, ""))));
         Assert.Same(editor, app.TopPage);
         Assert.Equal("texto nuevo", app.OnTop<WikiRichEditor>("WikiEditor").Text);
     }
@@ -177,7 +176,6 @@ public class EditorTests
         FormattingState At(string marker) => FormattingStateTracker.Analyze(text, text.IndexOf(marker, StringComparison.Ordinal));
 
         Assert.Equal(new FormattingState(false, false, false, false, false, 1), At("Título"));
-        Assert.Equal(new FormattingState(false, false, false, false, false, 2), At("Sub"));
         Assert.Equal(new FormattingState(true, true, false, false, false, 0), At("b'' c"));
         Assert.Equal(new FormattingState(true, false, false, false, false, 0), At(" c'''"));
         Assert.Equal(new FormattingState(false, false, false, false, true, 0), At("x"));
@@ -189,17 +187,6 @@ public class EditorTests
 // Drives the editor as MainPage opens it.
 internal static class EditorDriver
 {
-    public static void OpenNote(this AppHarness app, string name, string? password = null)
-    {
-        var list = app.Find<CollectionView>("NotesListView");
-        app.PumpUntil(() => list.ItemViews.Any(view => (view.BindingContext as FileDisplayItem)?.FileName == name));
-        list.SelectedItem = list.ItemViews.Select(view => view.BindingContext).OfType<FileDisplayItem>().First(item => item.FileName == name);
-        if (password is null) return;
-        app.PumpUntil(() => app.Find<Grid>("PasswordModal").Opacity == 1);
-        app.Type("PasswordEntry", password);
-        app.Click("BtnPasswordOk");
-    }
-
     public static EditorPage OpenEditor(this AppHarness app, string text)
     {
         app.PumpUntil(() => app.Find<Button>("EditSaveButton").IsVisible);

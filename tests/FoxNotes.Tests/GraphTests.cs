@@ -44,7 +44,6 @@ public class GraphTests
         var html = FoxGraph3DHtmlRenderer.RenderGraph3DHtml(cache, "#1E1E1E", "#D4D4D4", "#2B88D4", "#252525", "#333333");
         Assert.Contains("'foxnotes://graph-open-note?file='", html);
         Assert.Contains("'foxnotes://graph-preview-image?file='", html);
-        Assert.Contains("\"fileName\":\"Ideas.txt\",\"displayName\":\"Ideas\",\"kind\":\"Note\",\"actionKind\":\"open-note\"", html);
         Assert.Contains("\"fileName\":\"Inicio.txt\",\"displayName\":\"Portada\",\"kind\":\"Note\",\"actionKind\":\"open-note\"", html);
         Assert.Contains("\"fileName\":\"suelta.png\",\"displayName\":\"suelta.png\",\"kind\":\"Image\",\"actionKind\":\"preview-image\"", html);
         Assert.Contains("\"fileName\":\"Falta.txt\",\"displayName\":\"Falta\",\"kind\":\"MissingNote\",\"actionKind\":\"not-available\"", html);

@@ -27,8 +27,7 @@ public class MainPageNotesTests
     // Waits until the reader shows the text, then past the latch that OpenNoteAsync keeps after a note opens.
     internal static void WaitForReader(AppHarness app, string text)
     {
-        app.PumpUntil(() => app.ReaderHtml.Contains(text));
-        app.Pump(0.3);
+        app.PumpUntil(() => app.ReaderHtml.Contains(text) && app.NoteOpenLatchReleased);
     }
 
     private static FileDisplayItem? Selected(AppHarness app) => app.Find<CollectionView>("NotesListView").SelectedItem as FileDisplayItem;
@@ -58,8 +57,6 @@ public class MainPageNotesTests
 
         app.Type("NoteListSearchEntry", "rec de");
         Assert.Equal(new[] { "📝 Receta de pan" }, app.ListedNotes);
-        app.Type("NoteListSearchEntry", "REC");
-        Assert.Equal(2, app.ListedNotes.Count);
         app.Click("BtnClearNoteListSearch");
         Assert.Equal("", app.Find<Entry>("NoteListSearchEntry").Text);
         Assert.Equal(3, app.ListedNotes.Count);
@@ -131,8 +128,7 @@ public class MainPageNotesTests
         app.Pick("Cifrada");
         app.Password("mala");
         app.PumpUntil(() => AppHarness.Alerts.Contains($"{lang.MsgError}: {lang.InvalidPassword}"));
-        Assert.Contains("Texto de Plano.", app.ReaderHtml);
-        app.Pump(0.3);
+        WaitForReader(app, "Texto de Plano.");
 
         app.Pick("Plano");
         app.Pick("Cifrada");

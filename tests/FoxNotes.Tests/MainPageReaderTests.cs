@@ -27,7 +27,8 @@ public class MainPageReaderTests
         var folder = TestEnvironment.NewTempFolder("Enlaces");
         File.WriteAllText(Path.Combine(folder, "Inicio.txt"),
             "== Inicio ==\n\n[[Otra]] [[Otra#Parte dos]] [[@self:Abajo]] [[Falta]]\n\n== Abajo ==\nfin de inicio\n");
-        File.WriteAllText(Path.Combine(folder, "Otra.txt"), "== Otra ==\n\n== Parte dos ==\ntexto de otra\n");
+        File.WriteAllText(Path.Combine(folder, "Otra.txt"), "== Otra ==\n\n[[Nota: dos]]\n== Parte dos ==\ntexto de otra\n");
+        File.WriteAllText(Path.Combine(folder, "Nota_ dos.txt"), "texto guardado como Nota_ dos");
         using var app = StartIn(folder);
         var lang = LocalizationManager.Current;
 
@@ -35,6 +36,11 @@ public class MainPageReaderTests
         app.FollowLink("wiki:///Otra");
         MainPageNotesTests.WaitForReader(app, "texto de otra");
         Assert.Equal("Otra", app.Find<Label>("CurrentNoteTitle").Text);
+
+        // A name the orchestrator stores with '_' for ':' is found, not created again over the existing file.
+        app.FollowLink("wiki:///Nota%3A%20dos");
+        MainPageNotesTests.WaitForReader(app, "texto guardado como Nota_ dos");
+        Assert.Equal("texto guardado como Nota_ dos", File.ReadAllText(Path.Combine(folder, "Nota_ dos.txt")));
 
         Open(app, "Inicio", "fin de inicio");
         app.FollowLink("wiki:///Otra%23Parte%20dos");
@@ -126,9 +132,6 @@ public class MainPageReaderTests
         app.PumpUntil(() => app.ReaderHtml.Contains("window.foxNotesShowImagePreview"), 30);
         Assert.Contains("\"fileName\":\"Ideas.txt\",\"displayName\":\"Ideas\",\"kind\":\"Note\",\"actionKind\":\"open-note\"", app.ReaderHtml);
         Assert.Contains("\"fileName\":\"foto.png\",\"displayName\":\"foto.png\",\"kind\":\"Image\",\"actionKind\":\"preview-image\"", app.ReaderHtml);
-
-        Assert.Contains("'foxnotes://graph-preview-image?file='", app.ReaderHtml);
-        Assert.Contains("'foxnotes://graph-open-note?file='", app.ReaderHtml);
         app.Reader.LoadUri("foxnotes://graph-preview-image?file=foto.png");
         app.PumpUntil(() => app.Reader.Scripts.Any(script =>
             script == $"window.foxNotesShowImagePreview(\"data:image/png;base64,{Convert.ToBase64String(png)}\", \"foto.png\");"));

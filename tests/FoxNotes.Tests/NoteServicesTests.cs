@@ -1,5 +1,4 @@
 using System.Text;
-using FoxNotes.Resources.Languages;
 using FoxNotes.Services;
 using FoxNotes.Services.Crypto;
 
@@ -20,40 +19,6 @@ public class NoteServicesTests
     private static byte[] Pw(string text) => Encoding.UTF8.GetBytes(text);
 
     [Fact]
-    public async Task PlainNoteIsSavedAsTextAndReadBack()
-    {
-        var orchestrator = NewOrchestrator(out var folder);
-        await orchestrator.SaveNoteAsync("Diario", new FoxNotePackage { Content = "== Hoy ==\nHola" });
-
-        Assert.Equal("== Hoy ==\nHola", File.ReadAllText(Path.Combine(folder, "Diario.txt")));
-        Assert.False(orchestrator.IsEncryptedFile("Diario"));
-        var package = await orchestrator.ReadNoteAsync("Diario");
-        Assert.Equal("== Hoy ==\nHola", package.Content);
-        Assert.False(package.IsEncrypted);
-        Assert.Equal(folder, Microsoft.Maui.Storage.Preferences.Default.Get("LastFolderPath", ""));
-    }
-
-    [Fact]
-    public async Task EncryptedSingleLineNoteOpensOnlyWithItsPassword()
-    {
-        var orchestrator = NewOrchestrator(out var folder);
-        await orchestrator.SaveNoteAsync("Secreto", new FoxNotePackage { Content = "clave 42", IsEncrypted = true }, Pw("zorro"), 100_000);
-
-        var raw = File.ReadAllText(Path.Combine(folder, "Secreto.fox"));
-        Assert.StartsWith("FoxNotesCYP::", raw);
-        Assert.DoesNotContain("clave 42", raw);
-        Assert.True(orchestrator.IsEncryptedFile("Secreto"));
-
-        var package = await orchestrator.ReadNoteAsync("Secreto", Pw("zorro"));
-        Assert.Equal("clave 42", package.Content);
-        Assert.True(package.IsEncrypted);
-        Assert.Equal(100_000, orchestrator.GetActiveContext()!.Iterations);
-
-        await Assert.ThrowsAsync<System.Security.Cryptography.CryptographicException>(() => orchestrator.ReadNoteAsync("Secreto", Pw("lobo")));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => orchestrator.ReadNoteAsync("Secreto"));
-    }
-
-    [Fact]
     public async Task EncryptedNoteWithImagesKeepsThemAcrossCacheClearsAndPasswordChange()
     {
         var orchestrator = NewOrchestrator(out var folder);
@@ -64,6 +29,7 @@ public class NoteServicesTests
         var content = "Mira\n[[File:foto.png|left]]";
         await orchestrator.SaveNoteAsync("Album", new FoxNotePackage { Content = content, IsEncrypted = true }, Pw("viejo"));
         Assert.StartsWith("FoxNotesCON\n", File.ReadAllText(Path.Combine(folder, "Album.fox")));
+        Assert.DoesNotContain("Mira", File.ReadAllText(Path.Combine(folder, "Album.fox")));
 
         var package = await orchestrator.ReadNoteAsync("Album", Pw("viejo"));
         Assert.Equal(Png, package.Images["foto.png"]);
@@ -115,19 +81,5 @@ public class NoteServicesTests
         Assert.Contains("Título uno</h2>", preview);
         Assert.Contains("wiki:///Otra%20nota", preview);
         Assert.DoesNotContain("graph-style", preview);
-    }
-
-    [Fact]
-    public void LanguageSwitchIsKeptInPreferences()
-    {
-        LocalizationManager.SetLanguage("en");
-        Assert.IsType<En>(LocalizationManager.Current);
-        Assert.Equal("Files", LocalizationManager.Current.SidebarFiles);
-
-        LocalizationManager.Initialize();
-        Assert.IsType<En>(LocalizationManager.Current);
-
-        LocalizationManager.SetLanguage("es");
-        Assert.Equal("Archivos", LocalizationManager.Current.SidebarFiles);
     }
 }

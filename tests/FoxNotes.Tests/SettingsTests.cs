@@ -110,9 +110,7 @@ public class SettingsTests : IDisposable
         app.OnTop<Button>("BtnCancelConfig").SendClicked();
         app.PumpUntil(() => app.TopPage is MainPage);
 
-        var notes = app.Find<CollectionView>("NotesListView");
-        app.PumpUntil(() => notes.ItemViews.Count == 1);
-        notes.SelectedItem = notes.ItemsSource!.Cast<object>().First();
+        app.Pick("Nota");
         app.PumpUntil(() => app.ReaderHtml.Contains("texto"));
         app.Click("EditSaveButton");
         app.PumpUntil(() => app.TopPage is EditorPage);
@@ -133,6 +131,7 @@ public class SettingsTests : IDisposable
             Assert.Equal(english.NewNote, app.Find<Button>("BtnNewNote").Text);
             Assert.Equal(english.SyncStatusNoSync, app.Find<Button>("BtnSync").Text);
             Assert.Equal(english.SyncNowBtn, app.Find<Button>("BtnForceSync").Text);
+            Assert.Equal(english.RegularFile, ((Label)((Layout)app.Find<CollectionView>("NotesListView").ItemViews[0]).Children[1]).Text);
 
             OpenSettings(app);
             Assert.Equal(english.SettingsGlobalTitle, app.OnTop<Label>("LblSettingsGlobalTitle").Text);
@@ -140,8 +139,7 @@ public class SettingsTests : IDisposable
             app.OnTop<Button>("BtnCancelConfig").SendClicked();
             app.PumpUntil(() => app.TopPage is MainPage);
 
-            var notes = app.Find<CollectionView>("NotesListView");
-            notes.SelectedItem = notes.ItemsSource!.Cast<object>().First();
+            app.Pick("Nota");
             app.PumpUntil(() => app.ReaderHtml.Contains("texto"));
             app.Click("EditSaveButton");
             app.PumpUntil(() => app.TopPage is EditorPage);

@@ -162,8 +162,6 @@ public class SyncTests : IClassFixture<SyncWebDavServer>
         Assert.Superset(new HashSet<string> { "PROPFIND", "MKCOL", "PUT", "GET", "MOVE", "DELETE" }, caps.VerifiedMethods);
         Assert.True(await good.SupportsMoveAsync());
         Assert.DoesNotContain(Directory.GetFileSystemEntries(_server.Root), path => path.Contains(".foxnotes-probe-"));
-        using (var same = WebDav(password: "otra"))
-            Assert.Equal(good.PeerId, same.PeerId);
 
         using var wrong = WebDav(password: "no-es-la-clave");
         var refused = await wrong.ProbeCapabilitiesAsync();

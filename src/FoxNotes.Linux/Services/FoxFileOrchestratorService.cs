@@ -541,7 +541,7 @@ namespace FoxNotes.Services
             return string.Empty;
         }
 
-        private static string NormalizePageName(string name)
+        internal static string NormalizePageName(string name)
         {
             if (string.IsNullOrWhiteSpace(name)) return "nota";
             return Regex.Replace(name.Trim(), @"[\\/:*?""<>|]", "_");

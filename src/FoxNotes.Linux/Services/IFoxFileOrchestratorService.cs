@@ -7,7 +7,6 @@ public interface IFoxFileOrchestratorService : IDisposable
     void SetFolderPath(string path);
     string GetCurrentFolderPath();
     ActiveNoteContext? GetActiveContext();
-    IReadOnlyDictionary<string, MemoryStream> GetDecryptedImageCache();
     void ClearPasswordCache();
     Task<List<(string Name, bool IsEncrypted, string Route)>> GetFilesWithStatusAsync();
     bool IsEncryptedFile(string fileName);

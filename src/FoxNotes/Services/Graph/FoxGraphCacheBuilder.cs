@@ -16,7 +16,6 @@ using FoxNotes.Services.Sync;
 /// </summary>
 public sealed class FoxGraphCacheBuilder
 {
-    private const string CypImageHeader = "FoxNotesCYPIMG";
     private static readonly string[] ImageExtensions = [".png", ".jpg", ".jpeg", ".gif", ".webp", ".bmp", ".svg"];
 
     private readonly IFoxManifestService _manifestService;
@@ -80,7 +79,7 @@ public sealed class FoxGraphCacheBuilder
             var fileName = Path.GetFileName(path);
             var extension = Path.GetExtension(fileName).ToLowerInvariant();
             if (extension is not (".txt" or ".fox") && !ImageExtensions.Contains(extension)) continue;
-            if (fileName.Contains(".conflict.", StringComparison.OrdinalIgnoreCase)) continue;
+            if (FoxManifestService.IsConflictShadowFile(fileName)) continue;
             if (!seenNames.Add(fileName))
             {
                 index.Warnings.Add($"Nombre de archivo repetido (mayúsculas/minúsculas), omitido: '{fileName}'.");
@@ -91,6 +90,7 @@ public sealed class FoxGraphCacheBuilder
             entriesByName.TryGetValue(fileName, out var entry);
             var tracked = entry != null && entry.Status != ManifestFileStatus.Deleted && entry.Status != ManifestFileStatus.Missing;
             var info = new FileInfo(path);
+            var kind = tracked ? entry!.FileKind : await FoxManifestService.ClassifyFileKindAsync(path);
 
             index.Files.Add(new FoxGraphFileEntry
             {
@@ -98,7 +98,7 @@ public sealed class FoxGraphCacheBuilder
                 FileName = fileName,
                 Extension = extension,
                 AbsolutePath = path,
-                FileKind = tracked ? entry!.FileKind.ToString() : await ClassifyFileKindAsync(path, extension),
+                FileKind = (kind == ManifestFileKind.UnknownSupportedFile ? ManifestFileKind.PlainImage : kind).ToString(),
                 Status = tracked ? entry!.Status.ToString() : nameof(ManifestFileStatus.Alien),
                 CurrentHash = tracked ? entry!.CurrentHash ?? "" : "",
                 CurrentRevision = tracked ? entry!.CurrentRevision : 0,
@@ -108,18 +108,5 @@ public sealed class FoxGraphCacheBuilder
         }
 
         return index;
-    }
-
-    private static async Task<string> ClassifyFileKindAsync(string path, string extension)
-    {
-        if (extension == ".txt") return nameof(ManifestFileKind.PlainTextNote);
-        if (extension == ".fox") return nameof(ManifestFileKind.EncryptedNote);
-
-        var header = new byte[CypImageHeader.Length];
-        await using var stream = File.OpenRead(path);
-        var read = await stream.ReadAsync(header);
-        return Encoding.ASCII.GetString(header, 0, read) == CypImageHeader
-            ? nameof(ManifestFileKind.EncryptedImage)
-            : nameof(ManifestFileKind.PlainImage);
     }
 }

@@ -55,8 +55,6 @@ public class FoxSyncService : IFoxSyncService
 {
     private const string RemoteManifestDir = ".foxnotes";
     private const string RemoteManifestPath = ".foxnotes/manifest.json";
-    private static readonly string[] NoteExtensions = [".txt", ".fox"];
-    private static readonly string[] ImageExtensions = [".png", ".jpg", ".jpeg", ".gif"];
 
     private readonly IFoxManifestService _manifestService;
 
@@ -175,7 +173,7 @@ public class FoxSyncService : IFoxSyncService
         foreach (var item in listing)
         {
             var name = item.RelativePath;
-            if (item.IsDirectory || name.Contains('/') || IsConflictCopy(name) || !IsSyncableName(name))
+            if (item.IsDirectory || name.Contains('/') || FoxManifestService.IsConflictShadowFile(name) || !FoxManifestService.IsSupportedExtension(Path.GetExtension(name)))
                 continue;
 
             if (!entriesByName.TryGetValue(name, out var entry) || run.Remote.ContainsKey(entry.ItemId))
@@ -184,7 +182,7 @@ public class FoxSyncService : IFoxSyncService
                 // sincronización; si no, una nota nueva (las imágenes sueltas no se adoptan).
                 var known = run.Local.Files.FirstOrDefault(f =>
                     run.BaseOf(f) is { } state && state.FileName.Equals(name, StringComparison.OrdinalIgnoreCase));
-                if (known == null && IsImage(name))
+                if (known == null && FoxManifestService.IsImageExtension(Path.GetExtension(name)))
                     continue;
 
                 entry = new FoxFileManifestEntry
@@ -719,15 +717,6 @@ public class FoxSyncService : IFoxSyncService
 
     private static bool IsPresent(FoxFileManifestEntry entry) =>
         entry.Status is not (ManifestFileStatus.Deleted or ManifestFileStatus.Missing);
-
-    private static bool IsConflictCopy(string name) =>
-        name.Contains(".conflict.", StringComparison.OrdinalIgnoreCase);
-
-    private static bool IsImage(string name) =>
-        ImageExtensions.Contains(Path.GetExtension(name).ToLowerInvariant());
-
-    private static bool IsSyncableName(string name) =>
-        IsImage(name) || NoteExtensions.Contains(Path.GetExtension(name).ToLowerInvariant());
 
     private static ManifestFileKind KindFromExtension(string name) => Path.GetExtension(name).ToLowerInvariant() switch
     {

@@ -34,7 +34,7 @@ public class FoxManifestService : IFoxManifestService
     };
 
     private static readonly Regex ImageRefRegex = new Regex(
-        @"\[\[\s*Archivo:\s*([^|\]]+?)(?:\s*\|\s*(?:izquierda|derecha|centro))?(?:\s*\|\s*\d+(?:%|px)?)?\s*\]\]",
+        @"\[\[\s*(?:Archivo|File):\s*([^|\]]+?)(?:\s*\|\s*(?:izquierda|left|derecha|right|centro|center))?(?:\s*\|\s*\d+(?:%|px)?)?\s*\]\]",
         RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
 
     private static readonly string[] SupportedExtensions = [".fox", ".txt", ".png", ".jpg", ".jpeg", ".gif"];
@@ -157,7 +157,7 @@ public class FoxManifestService : IFoxManifestService
     /// Determina si un nombre de archivo corresponde a una extensión soportada
     /// por el manifiesto. Comparación case-insensitive.
     /// </summary>
-    private static bool IsSupportedExtension(string ext) =>
+    internal static bool IsSupportedExtension(string ext) =>
         SupportedExtensions.Contains(ext?.ToLowerInvariant() ?? "");
 
     private static string ResolveNewNoteFileName(string folderPath, string noteName, bool isEncrypted)
@@ -940,11 +940,11 @@ public class FoxManifestService : IFoxManifestService
         ext.Equals(".txt", StringComparison.OrdinalIgnoreCase) ||
         ext.Equals(".fox", StringComparison.OrdinalIgnoreCase);
 
-    private static bool IsConflictShadowFile(string? fileName) =>
+    internal static bool IsConflictShadowFile(string? fileName) =>
         !string.IsNullOrWhiteSpace(fileName) &&
         fileName.Contains(".conflict.", StringComparison.OrdinalIgnoreCase);
 
-    private static bool IsImageExtension(string ext) =>
+    internal static bool IsImageExtension(string ext) =>
         ext.Equals(".png", StringComparison.OrdinalIgnoreCase) ||
         ext.Equals(".jpg", StringComparison.OrdinalIgnoreCase) ||
         ext.Equals(".jpeg", StringComparison.OrdinalIgnoreCase) ||

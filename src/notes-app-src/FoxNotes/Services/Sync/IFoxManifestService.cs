@@ -5,7 +5,6 @@ namespace FoxNotes.Services.Sync;
 /// </summary>
 public interface IFoxManifestService
 {
-    string GetOrCreateDeviceId();
     string GetDeviceAlias();
     void SetDeviceAlias(string? alias);
     FoxDeviceIdentity GetDeviceIdentity();
