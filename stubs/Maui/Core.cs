@@ -7,7 +7,6 @@ namespace Microsoft.Maui
     public interface IElement
     {
         IElementHandler? Handler { get; set; }
-        IElement? Parent { get; }
     }
 
     public interface IView : IElement
@@ -55,31 +54,26 @@ namespace Microsoft.Maui
         public CornerRadius(double uniformRadius) : this(uniformRadius, uniformRadius, uniformRadius, uniformRadius) { }
     }
 
-    public enum LineBreakMode { NoWrap, WordWrap, CharacterWrap, HeadTruncation, TailTruncation, MiddleTruncation }
-    public enum TextAlignment { Start, Center, End, Justify }
-    public enum ScrollOrientation { Vertical, Horizontal, Both, Neither }
+    public enum LineBreakMode { WordWrap, TailTruncation }
+    public enum TextAlignment { Start, Center }
+    public enum ScrollOrientation { Vertical, Horizontal }
     public enum ScrollBarVisibility { Default, Always, Never }
-    public enum ReturnType { Default, Done, Go, Next, Search, Send }
+    public enum ReturnType { Default, Search }
     public enum ClearButtonVisibility { Never, WhileEditing }
 
     public class TouchEventArgs : EventArgs
     {
-        public TouchEventArgs(PointF[] touches, bool isInsideBounds)
-        {
-            Touches = touches;
-            IsInsideBounds = isInsideBounds;
-        }
+        public TouchEventArgs(PointF[] touches) => Touches = touches;
 
         public PointF[] Touches { get; }
-        public bool IsInsideBounds { get; }
     }
 }
 
 namespace Microsoft.Maui.Layouts
 {
-    public enum FlexDirection { Row, RowReverse, Column, ColumnReverse }
-    public enum FlexWrap { NoWrap, Wrap, Reverse }
-    public enum FlexJustify { Start, Center, End, SpaceBetween, SpaceAround, SpaceEvenly }
-    public enum FlexAlignItems { Stretch, Center, Start, End }
-    public enum FlexAlignContent { Stretch, Center, Start, End, SpaceBetween, SpaceAround, SpaceEvenly }
+    public enum FlexDirection { Row, Column }
+    public enum FlexWrap { NoWrap, Wrap }
+    public enum FlexJustify { Start }
+    public enum FlexAlignItems { Stretch, Center, Start }
+    public enum FlexAlignContent { Stretch, Center }
 }

@@ -3,14 +3,8 @@ namespace Microsoft.Maui.Dispatching;
 
 public interface IDispatcher
 {
-    bool IsDispatchRequired { get; }
     bool Dispatch(Action action);
     bool DispatchDelayed(TimeSpan delay, Action action);
-}
-
-public static class Dispatcher
-{
-    public static IDispatcher? GetForCurrentThread() => GLib.MainContext.Default.Dispatcher;
 }
 
 public static class DispatcherExtensions
@@ -30,8 +24,6 @@ internal sealed class LoopDispatcher : IDispatcher
     private readonly GLib.MainContext _context;
 
     public LoopDispatcher(GLib.MainContext context) => _context = context;
-
-    public bool IsDispatchRequired => Environment.CurrentManagedThreadId != _context.OwnerThreadId;
 
     public bool Dispatch(Action action)
     {

@@ -17,13 +17,11 @@ namespace Microsoft.Maui.Controls
         {
             PropertyName = propertyName;
             ReturnType = returnType;
-            DeclaringType = declaringType;
             DefaultValue = defaultValue;
         }
 
         public string PropertyName { get; }
         public Type ReturnType { get; }
-        public Type DeclaringType { get; }
         public object? DefaultValue { get; }
         internal Action<BindableObject, object?, object?>? Changed { get; private init; }
 
@@ -32,26 +30,16 @@ namespace Microsoft.Maui.Controls
             new(name, typeof(TValue), typeof(TOwner), defaultValue) { Changed = changed };
     }
 
-    public enum BindingMode { Default, TwoWay, OneWay, OneWayToSource, OneTime }
-
-    public abstract class BindingBase
+    public sealed class Binding
     {
-        public BindingMode Mode { get; set; }
-    }
-
-    public sealed class Binding : BindingBase
-    {
-        public Binding() { }
-
-        public Binding(string path, BindingMode mode = BindingMode.Default, object? source = null)
+        public Binding(string path, object? source = null)
         {
             Path = path;
-            Mode = mode;
             Source = source;
         }
 
-        public string Path { get; set; } = ".";
-        public object? Source { get; set; }
+        public string Path { get; }
+        public object? Source { get; }
 
         internal object? Resolve(object? source)
         {
@@ -93,8 +81,6 @@ namespace Microsoft.Maui.Controls
             SetValueCore(property, value);
         }
 
-        public bool IsSet(BindableProperty property) => _values.ContainsKey(property);
-
         internal virtual void OnLocalValueSet(BindableProperty property) { }
 
         internal void SetValueCore(BindableProperty property, object? value)
@@ -112,18 +98,16 @@ namespace Microsoft.Maui.Controls
         {
             if (value is null || type.IsInstanceOfType(value)) return value;
             if (value is Color color && type.IsAssignableFrom(typeof(SolidColorBrush))) return new SolidColorBrush(color);
-            var target = Nullable.GetUnderlyingType(type) ?? type;
-            if (value is IConvertible && target.IsPrimitive) return Convert.ChangeType(value, target, System.Globalization.CultureInfo.InvariantCulture);
             return value;
         }
 
         protected virtual void OnPropertyChanged([CallerMemberName] string? propertyName = null) =>
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
-        public void SetBinding(BindableProperty targetProperty, BindingBase binding)
+        public void SetBinding(BindableProperty targetProperty, Binding binding)
         {
             RemoveBinding(targetProperty);
-            _bindings[targetProperty] = ((Binding)binding, null);
+            _bindings[targetProperty] = (binding, null);
             ApplyBinding(targetProperty);
         }
 
@@ -204,8 +188,6 @@ namespace Microsoft.Maui.Controls
             }
         }
 
-        IElement? IElement.Parent => Parent;
-
         public IElementHandler? Handler
         {
             get => _handler;
@@ -214,12 +196,9 @@ namespace Microsoft.Maui.Controls
                 if (ReferenceEquals(_handler, value)) return;
                 if (value is not null && !ReferenceEquals(value.VirtualView, this)) value.SetVirtualView(this);
                 _handler = value;
-                OnHandlerChanged();
                 HandlerChanged?.Invoke(this, EventArgs.Empty);
             }
         }
-
-        protected virtual void OnHandlerChanged() { }
 
         internal virtual IEnumerable<Element> LogicalChildren => Array.Empty<Element>();
 
@@ -306,9 +285,6 @@ namespace Microsoft.Maui.Controls
         internal static event Action<string>? ValueChanged;
 
         public ICollection<ResourceDictionary> MergedDictionaries { get; } = new List<ResourceDictionary>();
-        public Uri? Source { get; internal set; }
-        public int Count => _values.Count;
-        public ICollection<string> Keys => _values.Keys;
 
         public object this[string key]
         {
@@ -326,8 +302,6 @@ namespace Microsoft.Maui.Controls
             _values.Add(key, value);
             ValueChanged?.Invoke(key);
         }
-
-        public bool ContainsKey(string key) => TryGetValue(key, out _);
 
         public bool TryGetValue(string key, out object? value)
         {
@@ -366,11 +340,6 @@ namespace Microsoft.Maui.Controls
                 else element.SetValue(setter.Property!, setter.Value);
             }
         }
-    }
-
-    public interface IQueryAttributable
-    {
-        void ApplyQueryAttributes(IDictionary<string, object> query);
     }
 }
 

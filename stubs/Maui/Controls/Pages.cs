@@ -72,9 +72,11 @@ namespace Microsoft.Maui.Controls
         private readonly List<Page> _modalStack = new();
         private Page? _page;
 
-        public Window() => Navigation = new WindowNavigation(this);
-
-        public Window(Page page) : this() => Page = page;
+        public Window(Page page)
+        {
+            Navigation = new WindowNavigation(this);
+            Page = page;
+        }
 
         public string? Title { get; set; }
         public INavigation Navigation { get; }

@@ -10,9 +10,9 @@ namespace Microsoft.Maui.Controls
     [Flags]
     public enum FontAttributes { None = 0, Bold = 1, Italic = 2 }
 
-    public enum EditorAutoSizeOption { Disabled, TextChanges }
+    public enum EditorAutoSizeOption { Disabled }
 
-    public enum SelectionMode { None, Single, Multiple }
+    public enum SelectionMode { None, Single }
 
     public class TextChangedEventArgs : EventArgs
     {
@@ -129,10 +129,8 @@ namespace Microsoft.Maui.Controls
 
         public event EventHandler<TouchEventArgs>? EndInteraction;
 
-        public void Invalidate() { }
-
         // What releasing a click or touch at these points inside the view does.
-        public void SendEndInteraction(PointF[] touches) => EndInteraction?.Invoke(this, new TouchEventArgs(touches, true));
+        public void SendEndInteraction(PointF[] touches) => EndInteraction?.Invoke(this, new TouchEventArgs(touches));
     }
 
     public abstract class ImageSource
@@ -172,11 +170,9 @@ namespace Microsoft.Maui.Controls
     {
         public SelectionChangedEventArgs(object? previousSelection, object? currentSelection)
         {
-            PreviousSelection = previousSelection is null ? Array.Empty<object>() : new[] { previousSelection };
             CurrentSelection = currentSelection is null ? Array.Empty<object>() : new[] { currentSelection };
         }
 
-        public IReadOnlyList<object> PreviousSelection { get; }
         public IReadOnlyList<object> CurrentSelection { get; }
     }
 
@@ -238,42 +234,16 @@ namespace Microsoft.Maui.Controls
         }
     }
 
-    public enum WebNavigationEvent { Back, Forward, NewPage, Refresh }
-
-    public abstract class WebViewSource { }
-
-    public sealed class HtmlWebViewSource : WebViewSource
-    {
-        public string? Html { get; set; }
-        public string? BaseUrl { get; set; }
-    }
-
-    public sealed class UrlWebViewSource : WebViewSource
-    {
-        public string? Url { get; set; }
-    }
-
     public class WebNavigatingEventArgs : EventArgs
     {
-        public WebNavigatingEventArgs(WebNavigationEvent navigationEvent, WebViewSource source, string url)
-        {
-            NavigationEvent = navigationEvent;
-            Source = source;
-            Url = url;
-        }
+        public WebNavigatingEventArgs(string url) => Url = url;
 
-        public WebNavigationEvent NavigationEvent { get; }
-        public WebViewSource Source { get; }
         public string Url { get; }
         public bool Cancel { get; set; }
     }
 
     public class WebView : View
     {
-        public static readonly BindableProperty SourceProperty = BindableProperty.Create<WebView, WebViewSource?>(nameof(Source));
-
-        public WebViewSource? Source { get => (WebViewSource?)GetValue(SourceProperty); set => SetValue(SourceProperty, value); }
-
         public event EventHandler<WebNavigatingEventArgs>? Navigating;
 
         internal void SendNavigating(WebNavigatingEventArgs args) => Navigating?.Invoke(this, args);

@@ -7,18 +7,6 @@ using Microsoft.Maui.Platforms.Linux.Gtk4.Platform;
 
 namespace Microsoft.Maui.Controls
 {
-    public class FocusEventArgs : EventArgs
-    {
-        public FocusEventArgs(VisualElement visualElement, bool isFocused)
-        {
-            VisualElement = visualElement;
-            IsFocused = isFocused;
-        }
-
-        public VisualElement VisualElement { get; }
-        public bool IsFocused { get; }
-    }
-
     public class VisualElement : Element, IView
     {
         private static void OnLayoutChanged(BindableObject bindable, object? oldValue, object? newValue) => ((VisualElement)bindable).InvalidateMeasure();
@@ -73,15 +61,13 @@ namespace Microsoft.Maui.Controls
         }
 
         public event EventHandler? SizeChanged;
-        public event EventHandler<FocusEventArgs>? Focused;
-        public event EventHandler<FocusEventArgs>? Unfocused;
+        public event EventHandler? Unfocused;
 
         public bool Focus()
         {
             if (!IsFocused)
             {
                 SetValueCore(IsFocusedProperty, true);
-                Focused?.Invoke(this, new FocusEventArgs(this, true));
             }
             return true;
         }
@@ -90,7 +76,7 @@ namespace Microsoft.Maui.Controls
         {
             if (!IsFocused) return;
             SetValueCore(IsFocusedProperty, false);
-            Unfocused?.Invoke(this, new FocusEventArgs(this, false));
+            Unfocused?.Invoke(this, EventArgs.Empty);
         }
 
         // Asks the page root's panel for a new layout pass (its LayoutDirty flag).
@@ -120,7 +106,6 @@ namespace Microsoft.Maui.Controls
 
     public readonly record struct LayoutOptions(LayoutAlignment Alignment, bool Expands)
     {
-        public static readonly LayoutOptions Start = new(LayoutAlignment.Start, false);
         public static readonly LayoutOptions Center = new(LayoutAlignment.Center, false);
         public static readonly LayoutOptions End = new(LayoutAlignment.End, false);
         public static readonly LayoutOptions Fill = new(LayoutAlignment.Fill, false);
@@ -155,12 +140,6 @@ namespace Microsoft.Maui.Controls
             base.RemoveItem(index);
             _owner.ReleaseChild(item as Element);
             (_owner as VisualElement)?.Relayout();
-        }
-
-        protected override void SetItem(int index, IView item)
-        {
-            RemoveItem(index);
-            InsertItem(index, item);
         }
 
         protected override void ClearItems()
@@ -243,8 +222,6 @@ namespace Microsoft.Maui.Controls
         public static void SetColumn(BindableObject bindable, int value) => bindable.SetValue(ColumnProperty, value);
         public static void SetRowSpan(BindableObject bindable, int value) => bindable.SetValue(RowSpanProperty, value);
         public static void SetColumnSpan(BindableObject bindable, int value) => bindable.SetValue(ColumnSpanProperty, value);
-        public static int GetRow(BindableObject bindable) => (int)bindable.GetValue(RowProperty)!;
-        public static int GetColumn(BindableObject bindable) => (int)bindable.GetValue(ColumnProperty)!;
 
         public void Add(IView view, int column = 0, int row = 0)
         {
@@ -294,7 +271,7 @@ namespace Microsoft.Maui.Controls
             var template = (DataTemplate?)layout.GetValue(ItemTemplateProperty);
             foreach (var item in (System.Collections.IEnumerable?)layout.GetValue(ItemsSourceProperty) ?? Array.Empty<object>())
             {
-                var view = template?.CreateContent() as View ?? new Label { Text = item?.ToString() };
+                var view = (View)template!.CreateContent();
                 view.BindingContext = item;
                 layout.Children.Add(view);
             }

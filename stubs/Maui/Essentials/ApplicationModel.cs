@@ -11,18 +11,15 @@ namespace Microsoft.Maui.Devices
     public interface IDeviceInfo
     {
         DevicePlatform Platform { get; }
-        string Name { get; }
     }
 
     public static class DeviceInfo
     {
         public static IDeviceInfo Current { get; } = new LinuxDeviceInfo();
-        public static DevicePlatform Platform => Current.Platform;
 
         private sealed class LinuxDeviceInfo : IDeviceInfo
         {
             public DevicePlatform Platform => DevicePlatform.Linux;
-            public string Name => Environment.MachineName;
         }
     }
 }
@@ -31,7 +28,6 @@ namespace Microsoft.Maui.ApplicationModel
 {
     public enum AppTheme
     {
-        Unspecified,
         Light,
         Dark
     }

@@ -9,7 +9,6 @@ public interface IPreferences
 {
     bool ContainsKey(string key, string? sharedName = null);
     void Remove(string key, string? sharedName = null);
-    void Clear(string? sharedName = null);
     void Set<T>(string key, T value, string? sharedName = null);
     T Get<T>(string key, T defaultValue, string? sharedName = null);
 }
@@ -24,7 +23,6 @@ public interface ISecureStorage
     Task<string?> GetAsync(string key);
     Task SetAsync(string key, string value);
     bool Remove(string key);
-    void RemoveAll();
 }
 
 public static class SecureStorage
@@ -50,8 +48,6 @@ internal sealed class JsonSecureStorage : ISecureStorage
         _store.Remove(key);
         return existed;
     }
-
-    public void RemoveAll() => _store.Clear();
 }
 
 internal sealed class JsonPreferences : IPreferences
@@ -107,11 +103,6 @@ internal sealed class JsonPreferences : IPreferences
             var values = Load();
             if (values.Remove(key)) Save(values);
         }
-    }
-
-    public void Clear(string? sharedName = null)
-    {
-        lock (_gate) Save(new Dictionary<string, string>());
     }
 
     public void Set<T>(string key, T value, string? sharedName = null)

@@ -51,13 +51,7 @@ namespace Microsoft.Maui.Platforms.Linux.Gtk4.Handlers
 {
     public class LayoutHandler : ViewHandler<ILayout, GtkLayoutPanel>
     {
-        private uint _backendLayout;
-
         protected override GtkLayoutPanel CreatePlatformView() => new(VirtualView!);
-
-        protected override void ConnectHandler(GtkLayoutPanel platformView) => _backendLayout = platformView.StartBackendLayout();
-
-        protected override void DisconnectHandler(GtkLayoutPanel platformView) => platformView.RemoveTickCallback(_backendLayout);
     }
 
     internal sealed class GtkViewHandler<TNative> : ViewHandler<IView, TNative> where TNative : Gtk.Widget, new()
@@ -69,36 +63,6 @@ namespace Microsoft.Maui.Platforms.Linux.Gtk4.Handlers
     {
         protected override Gtk.Window CreatePlatformView() => new();
 
-        protected override void ConnectHandler(Gtk.Window platformView)
-        {
-            platformView.SetTitle(VirtualView?.Title);
-            platformView.OnCloseRequest += OnCloseRequest;
-        }
-
-        protected override void DisconnectHandler(Gtk.Window platformView) => platformView.OnCloseRequest -= OnCloseRequest;
-
-        private void OnCloseRequest(Gtk.Window window)
-        {
-            if (VirtualView is { Parent: Application application } view) application.CloseWindow(view);
-        }
-    }
-
-    internal sealed class LabelHandler : ViewHandler<Label, Gtk.Label>
-    {
-        protected override Gtk.Label CreatePlatformView() => new();
-
-        protected override void ConnectHandler(Gtk.Label platformView)
-        {
-            platformView.SetText(VirtualView?.Text ?? string.Empty);
-            VirtualView!.PropertyChanged += OnPropertyChanged;
-        }
-
-        protected override void DisconnectHandler(Gtk.Label platformView) => VirtualView!.PropertyChanged -= OnPropertyChanged;
-
-        private void OnPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
-        {
-            if (e.PropertyName == Label.TextProperty.PropertyName) PlatformView?.SetText(VirtualView?.Text ?? string.Empty);
-        }
     }
 
     internal sealed class EntryHandler : ViewHandler<Entry, Gtk.Entry>
@@ -213,43 +177,19 @@ namespace Microsoft.Maui.Platforms.Linux.Gtk4.Handlers
         protected override void ConnectHandler(WebKit.WebView platformView)
         {
             platformView.OnDecidePolicy += OnDecidePolicy;
-            VirtualView!.PropertyChanged += OnPropertyChanged;
-            LoadSource();
         }
 
-        protected override void DisconnectHandler(WebKit.WebView platformView)
-        {
-            platformView.OnDecidePolicy -= OnDecidePolicy;
-            VirtualView!.PropertyChanged -= OnPropertyChanged;
-        }
+        protected override void DisconnectHandler(WebKit.WebView platformView) => platformView.OnDecidePolicy -= OnDecidePolicy;
 
         private bool OnDecidePolicy(WebKit.WebView sender, WebKit.WebView.DecidePolicySignalArgs args)
         {
             if (VirtualView is null || args.Decision is not WebKit.NavigationPolicyDecision decision) return false;
             var url = decision.GetNavigationAction().GetRequest().GetUri();
-            var navigating = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = url }, url);
+            var navigating = new WebNavigatingEventArgs(url);
             VirtualView.SendNavigating(navigating);
             if (!navigating.Cancel) return false;
             args.Decision.Ignore();
             return true;
-        }
-
-        private void OnPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
-        {
-            if (e.PropertyName == WebView.SourceProperty.PropertyName) LoadSource();
-        }
-
-        private void LoadSource()
-        {
-            switch (VirtualView?.Source)
-            {
-                case HtmlWebViewSource html:
-                    PlatformView?.LoadHtml(html.Html ?? string.Empty, html.BaseUrl);
-                    break;
-                case UrlWebViewSource { Url: { } url }:
-                    PlatformView?.LoadUri(url);
-                    break;
-            }
         }
     }
 

@@ -27,8 +27,6 @@ namespace Microsoft.Maui.Hosting
         internal Dictionary<Type, Type> Handlers { get; } = new();
         internal List<(string File, string? Alias)> Fonts { get; } = new();
 
-        public IServiceCollection Services { get; } = new ServiceCollection();
-
         public MauiApp Build() => new(this);
 
         IMauiHandlersCollection IMauiHandlersCollection.AddHandler<TType, TTypeRender>()
@@ -112,7 +110,6 @@ namespace Microsoft.Maui.Platforms.Linux.Gtk4.Platform
             Application = (Application)Activator.CreateInstance(mauiApp.ApplicationType)!;
             var window = Application.OpenFirstWindow();
             GtkHost.Realize(window, null);
-            (window.Handler?.PlatformView as Gtk.Window)?.Present();
             Console.WriteLine($"[GTK4] window '{window.Title}' open; fonts: {string.Join(", ", mauiApp.Fonts.Select(f => f.Alias ?? f.File))}");
         }
 
@@ -133,8 +130,6 @@ namespace Microsoft.Maui.Platforms.Linux.Gtk4.Platform
         private static readonly List<string> s_messages = new();
 
         public static void Enqueue(string? answer) => s_answers.Enqueue(answer);
-
-        public static int Count => s_answers.Count;
 
         public static void Clear()
         {
@@ -178,24 +173,6 @@ namespace Microsoft.Maui.Platforms.Linux.Gtk4.Platform
             _layout.CrossPlatformMeasure(widthConstraint, heightConstraint);
 
         public Size CrossPlatformArrange(Rect bounds) => _layout.CrossPlatformArrange(bounds);
-
-        // The backend's own pass for a page root: arrange at the window's size when it changed or is dirty.
-        internal uint StartBackendLayout()
-        {
-            var (lastWidth, lastHeight) = (-1, -1);
-            return AddTickCallback((_, _) =>
-            {
-                if (IsExternallyManaged || _layout is not VisualElement { Parent: Page }) return true;
-                Gtk.Widget? window = this;
-                while (window is not null and not Gtk.Window) window = window.GetParent();
-                if (window is null) return true;
-                var (width, height) = (window.GetAllocatedWidth(), window.GetAllocatedHeight());
-                if (!LayoutDirty && width == lastWidth && height == lastHeight) return true;
-                (lastWidth, lastHeight, LayoutDirty) = (width, height, false);
-                CrossPlatformArrange(new Rect(0, 0, width, height));
-                return true;
-            });
-        }
     }
 
     internal interface INativeContainer
@@ -254,14 +231,13 @@ namespace Microsoft.Maui.Platforms.Linux.Gtk4.Platform
 
         private static IElementHandler CreateHandler(Element element)
         {
-            var candidates = Registered.Keys.Where(type => type.IsInstanceOfType(element)).ToList();
-            var registered = candidates.FirstOrDefault(type => !candidates.Any(other => other != type && type.IsAssignableFrom(other)));
+            var registered = Registered.Keys.FirstOrDefault(type => type.IsInstanceOfType(element));
             if (registered is not null) return (IElementHandler)Activator.CreateInstance(Registered[registered])!;
             return element switch
             {
                 Window => new WindowHandler(),
                 Layout => new LayoutHandler(),
-                Label => new LabelHandler(),
+                Label => new GtkViewHandler<Gtk.Label>(),
                 Entry => new EntryHandler(),
                 Editor => new EditorHandler(),
                 WebView => new WebViewHandler(),

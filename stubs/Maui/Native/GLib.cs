@@ -162,20 +162,6 @@ namespace GLib
             public LoopSynchronizationContext(MainContext context) => _context = context;
 
             public override void Post(SendOrPostCallback d, object? state) => _context.Invoke(() => d(state));
-
-            public override void Send(SendOrPostCallback d, object? state)
-            {
-                if (Environment.CurrentManagedThreadId == _context.OwnerThreadId)
-                {
-                    d(state);
-                    return;
-                }
-                using var done = new ManualResetEventSlim();
-                _context.Invoke(() => { try { d(state); } finally { done.Set(); } });
-                done.Wait();
-            }
-
-            public override SynchronizationContext CreateCopy() => this;
         }
     }
 
@@ -183,11 +169,7 @@ namespace GLib
     {
         private volatile bool _running;
 
-        public MainLoop(MainContext? context = null) => Context = context ?? MainContext.Default;
-
-        public MainContext Context { get; }
-
-        public bool IsRunning() => _running;
+        public MainContext Context { get; } = MainContext.Default;
 
         public void Run()
         {

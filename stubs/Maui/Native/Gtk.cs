@@ -8,12 +8,11 @@ using Microsoft.Maui.Platforms.Linux.Gtk4.Platform;
 namespace Gdk
 {
     [Flags]
-    public enum ModifierType : uint { NoModifierMask = 0, ShiftMask = 1, LockMask = 2, ControlMask = 4, AltMask = 8 }
+    public enum ModifierType : uint { ControlMask = 4 }
 
     public sealed class Display
     {
         private static readonly Display s_default = new();
-        internal readonly List<(Gtk.StyleProvider Provider, uint Priority)> Providers = new();
 
         public static Display GetDefault() => s_default;
     }
@@ -21,8 +20,6 @@ namespace Gdk
     public sealed class FrameClock
     {
         internal static readonly FrameClock Instance = new();
-
-        public long GetFrameTime() => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1_000_000);
     }
 }
 
@@ -44,16 +41,15 @@ namespace Gtk
 {
     public delegate bool TickCallback(Widget widget, Gdk.FrameClock frameClock);
 
-    public enum PropagationPhase { None, Capture, Bubble, Target }
+    public enum PropagationPhase { Capture }
 
-    public enum PolicyType { Always, Automatic, Never, External }
+    public enum PolicyType { Always, Never }
 
     public interface StyleProvider { }
 
     public class Widget
     {
         private readonly List<Widget> _children = new();
-        private readonly HashSet<string> _cssClasses = new();
         private readonly List<EventController> _controllers = new();
         private Widget? _parent;
         private int _allocatedWidth;
@@ -79,9 +75,7 @@ namespace Gtk
             parent?._children.Add(this);
         }
 
-        public void AddCssClass(string cssClass) => _cssClasses.Add(cssClass);
-
-        public bool HasCssClass(string cssClass) => _cssClasses.Contains(cssClass);
+        public void AddCssClass(string cssClass) { }
 
         public Gdk.Display GetDisplay() => Gdk.Display.GetDefault();
 
@@ -126,12 +120,6 @@ namespace Gtk
         private int _defaultHeight = 768;
         private bool _maximized;
 
-        public event Action<Window>? OnCloseRequest;
-
-        public string? Title { get; private set; }
-
-        public void SetTitle(string? title) => Title = title;
-
         public void SetDefaultSize(int width, int height)
         {
             _defaultWidth = width;
@@ -152,8 +140,6 @@ namespace Gtk
 
         public void Maximize() => _maximized = true;
 
-        public void Unmaximize() => _maximized = false;
-
         public void SetDecorated(bool setting) { }
 
         public void SetDeletable(bool setting) { }
@@ -162,10 +148,6 @@ namespace Gtk
 
         public Widget? GetChild() => GetFirstChild();
 
-        public void Present() { }
-
-        // What the window manager's close button does.
-        public void Close() => OnCloseRequest?.Invoke(this);
     }
 
     public class Box : Widget { }
@@ -180,14 +162,7 @@ namespace Gtk
 
     public class Label : Widget
     {
-        public string Text { get; private set; } = string.Empty;
         public string? Markup { get; private set; }
-
-        public void SetText(string text)
-        {
-            Text = text;
-            Markup = null;
-        }
 
         public void SetMarkup(string markup) => Markup = markup;
     }
@@ -197,8 +172,6 @@ namespace Gtk
         private string _text = string.Empty;
 
         internal event Action<string>? Changed;
-
-        public string GetText() => _text;
 
         public void SetText(string text)
         {
@@ -312,24 +285,19 @@ namespace Gtk
 
     public sealed class CssProvider : StyleProvider
     {
-        public string Css { get; private set; } = string.Empty;
-
         public static CssProvider New() => new();
 
-        public void LoadFromString(string @string) => Css = @string;
+        public void LoadFromString(string @string) { }
     }
 
     public static class StyleContext
     {
-        public static void AddProviderForDisplay(Gdk.Display display, StyleProvider provider, uint priority) =>
-            display.Providers.Add((provider, priority));
+        public static void AddProviderForDisplay(Gdk.Display display, StyleProvider provider, uint priority) { }
     }
 
     public abstract class EventController
     {
-        public PropagationPhase PropagationPhase { get; private set; } = PropagationPhase.Bubble;
-
-        public void SetPropagationPhase(PropagationPhase phase) => PropagationPhase = phase;
+        public void SetPropagationPhase(PropagationPhase phase) { }
     }
 
     public sealed class EventControllerKey : EventController
@@ -339,7 +307,6 @@ namespace Gtk
         public sealed class KeyPressedSignalArgs : EventArgs
         {
             public uint Keyval { get; init; }
-            public uint Keycode { get; init; }
             public Gdk.ModifierType State { get; init; }
         }
 
@@ -356,7 +323,6 @@ namespace Gtk
     public sealed class FileDialog
     {
         public string? Title { get; private set; }
-        public string? InitialName { get; private set; }
 
         public static FileDialog New() => new();
 
@@ -364,7 +330,7 @@ namespace Gtk
 
         public void SetModal(bool modal) { }
 
-        public void SetInitialName(string? name) => InitialName = name;
+        public void SetInitialName(string? name) { }
 
         public Task<Gio.File?> OpenAsync(Window? parent) => Answer();
 
@@ -382,15 +348,13 @@ namespace Gtk
 
 namespace WebKit
 {
-    public enum PolicyDecisionType { NavigationAction, NewWindowAction, Response }
+    public enum PolicyDecisionType { NavigationAction }
 
     public class PolicyDecision
     {
         internal bool Ignored { get; private set; }
 
         public void Ignore() => Ignored = true;
-
-        public void Use() => Ignored = false;
     }
 
     public sealed class URIRequest
@@ -436,7 +400,6 @@ namespace WebKit
         }
 
         private readonly List<string> _scripts = new();
-        private string? _uri;
 
         public event DecidePolicySignal? OnDecidePolicy;
 
@@ -451,13 +414,10 @@ namespace WebKit
 
         // The last document given to LoadHtml, and its base URI.
         public string? Html { get; private set; }
-        public string? BaseUri { get; private set; }
 
         public void LoadHtml(string content, string? baseUri)
         {
             Html = content;
-            BaseUri = baseUri;
-            _uri = baseUri;
         }
 
         // Like a click on a link: decide-policy runs its handlers until one takes the decision;
@@ -467,12 +427,8 @@ namespace WebKit
             var args = new DecidePolicySignalArgs { Decision = new NavigationPolicyDecision(uri), DecisionType = PolicyDecisionType.NavigationAction };
             OnDecidePolicy?.GetInvocationList().Cast<DecidePolicySignal>().Any(handler => handler(this, args));
             if (args.Decision.Ignored) return;
-            _uri = uri;
             Html = null;
-            BaseUri = null;
         }
-
-        public string? GetUri() => _uri;
 
         public void StopLoading() { }
     }

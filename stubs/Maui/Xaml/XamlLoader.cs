@@ -76,16 +76,9 @@ namespace Microsoft.Maui.Controls.Xaml
             if (element.Name.LocalName == nameof(DataTemplate))
             {
                 var content = element.Elements().Single();
-                return new DataTemplate(() =>
-                {
-                    var templateScope = new NameScope();
-                    var view = Create(content, templateScope);
-                    NameScope.SetNameScope((BindableObject)view, templateScope);
-                    return view;
-                });
+                return new DataTemplate(() => Create(content, new NameScope()));
             }
             var type = typeof(Element).Assembly.GetType($"{typeof(Element).Namespace}.{element.Name.LocalName}")
-                ?? typeof(Shape).Assembly.GetType($"{typeof(Shape).Namespace}.{element.Name.LocalName}")
                 ?? throw new InvalidOperationException($"Unknown XAML element {element.Name.LocalName}.");
             var instance = Activator.CreateInstance(type)!;
             Fill(instance, element, scope);
@@ -114,7 +107,7 @@ namespace Microsoft.Maui.Controls.Xaml
                         .First(m => m.Name == attribute.Value && m.GetParameters().Length == 2);
                     eventInfo.AddEventHandler(target, Delegate.CreateDelegate(eventInfo.EventHandlerType!, _root, handler));
                 }
-                else if (target is ResourceDictionary dictionary && name == nameof(ResourceDictionary.Source))
+                else if (target is ResourceDictionary dictionary && name == "Source")
                 {
                     LoadSource(dictionary, attribute.Value);
                 }
@@ -126,12 +119,6 @@ namespace Microsoft.Maui.Controls.Xaml
 
             foreach (var child in element.Elements())
             {
-                var key = (string?)child.Attribute(X + "Key");
-                if (key is not null && target is ResourceDictionary keyed)
-                {
-                    keyed.Add(key, Create(child, scope));
-                    continue;
-                }
                 var isPropertyElement = child.Name.LocalName.Contains('.');
                 var propertyName = isPropertyElement
                     ? child.Name.LocalName[(child.Name.LocalName.IndexOf('.') + 1)..]
@@ -168,7 +155,7 @@ namespace Microsoft.Maui.Controls.Xaml
                         ((Element)bindable).SetDynamicResource(bindableProperty, argument);
                         return;
                     case "Binding":
-                        bindable.SetBinding(bindableProperty, new Binding(argument.Length == 0 ? "." : argument.Replace("Path=", string.Empty)));
+                        bindable.SetBinding(bindableProperty, new Binding(argument.Length == 0 ? "." : argument));
                         return;
                 }
                 throw new InvalidOperationException($"Unsupported markup extension {value}.");
@@ -180,10 +167,9 @@ namespace Microsoft.Maui.Controls.Xaml
         private void LoadSource(ResourceDictionary dictionary, string source)
         {
             var folder = _path.Contains('/') ? _path[.._path.LastIndexOf('/')] + "/" : string.Empty;
-            var path = source.StartsWith('/') ? source.TrimStart('/') : folder + source;
+            var path = folder + source;
             var id = _assembly.GetCustomAttributes<XamlResourceIdAttribute>().FirstOrDefault(a => a.Path == path)
                 ?? throw new InvalidOperationException($"No XAML resource at {path}.");
-            dictionary.Source = new Uri(source, UriKind.Relative);
             Load(dictionary, _assembly, id);
         }
 
@@ -199,7 +185,6 @@ namespace Microsoft.Maui.Controls.Xaml
                 _ when type == typeof(int) => int.Parse(value, CultureInfo.InvariantCulture),
                 _ when type == typeof(double) => double.Parse(value, CultureInfo.InvariantCulture),
                 _ when type == typeof(Color) => Color.Parse(value),
-                _ when type == typeof(Brush) => new SolidColorBrush(Color.Parse(value)),
                 _ when type == typeof(LayoutOptions) => typeof(LayoutOptions).GetField(value)!.GetValue(null),
                 _ when type == typeof(Thickness) => numbers() switch
                 {
