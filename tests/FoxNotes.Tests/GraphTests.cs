@@ -62,4 +62,18 @@ public class GraphTests
             "Inicio.txt -MissingNoteReference-> Falta.txt", "Inicio.txt -WikiLink-> Ideas.txt",
             "Inicio.txt -WikiLink-> Secreto.fox"), Graph(rebuilt));
     }
+
+    [Fact]
+    public async Task ASectionLinkIsALinkToItsNoteAndASelfLinkIsNoLink()
+    {
+        var folder = TestEnvironment.NewTempFolder("graph-secciones");
+        File.WriteAllText(Path.Combine(folder, "Viajes.txt"), "=== Verano ===\nVer [[@self:Verano]].");
+        File.WriteAllText(Path.Combine(folder, "Recetas.txt"), "Ver [[Viajes#Verano|el verano]] y [[Falta#Algo]].");
+
+        var cache = await new FoxGraphCacheBuilder(new FoxManifestService()).GetOrBuildGraphCacheAsync(folder);
+
+        Assert.Equal(string.Join("\n",
+            "MissingNote Falta.txt", "Note Recetas.txt", "Note Viajes.txt",
+            "Recetas.txt -MissingNoteReference-> Falta.txt", "Recetas.txt -WikiLink-> Viajes.txt"), Graph(cache));
+    }
 }

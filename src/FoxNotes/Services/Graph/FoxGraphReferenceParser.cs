@@ -42,8 +42,9 @@ public static class FoxGraphReferenceParser
 
         foreach (Match match in WikiLinkRegex.Matches(content))
         {
-            var target = match.Groups[1].Value.Trim();
+            var target = match.Groups[1].Value.Split('#')[0].Trim();
             if (!string.IsNullOrEmpty(target) && 
+                !target.StartsWith("@self:", StringComparison.OrdinalIgnoreCase) &&
                 !target.Equals("graph-style", StringComparison.OrdinalIgnoreCase) &&
                 !target.StartsWith("Archivo:", StringComparison.OrdinalIgnoreCase) &&
                 !target.StartsWith("File:", StringComparison.OrdinalIgnoreCase))
