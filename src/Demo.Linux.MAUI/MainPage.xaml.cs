@@ -80,6 +80,7 @@ public partial class MainPage : ContentPage
             .ToList();
 
         if (safeChoices.Count == 0) return null;
+        _choiceTcs = new TaskCompletionSource<string?>();
 
         // Reset the reusable local modal before building the new choice list.
         // The parent modal/view may have kept a focused Button alive from the prior use.
@@ -124,7 +125,6 @@ public partial class MainPage : ContentPage
 
         // Let GTK finish creating/removing GtkButton instances before making the group visible.
         await WaitForGtkUiSettledAsync(45);
-        _choiceTcs = new TaskCompletionSource<string?>();
         _choiceCompletionPending = false;
         ChoiceModal.InputTransparent = false;
         ChoiceModal.Opacity = 1;

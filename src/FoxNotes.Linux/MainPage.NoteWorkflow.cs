@@ -494,7 +494,14 @@ img, video {
                         continue;
 
                     string tempPath = BuildTempImagePath(directory, fileName);
-                    File.Copy(sourcePath, tempPath, overwrite: true);
+                    try
+                    {
+                        File.Copy(sourcePath, tempPath, overwrite: true);
+                    }
+                    catch
+                    {
+                        continue;
+                    }
                     TryRestrictFileToCurrentUser(tempPath);
                     vaultCopies++;
                     cache[fileName] = new Uri(tempPath).AbsoluteUri;

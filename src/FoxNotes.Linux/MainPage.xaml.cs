@@ -65,9 +65,16 @@ public partial class MainPage : ContentPage
 
         args.Decision.Ignore();
 
-        Dispatcher.Dispatch(() =>
+        Dispatcher.Dispatch(async () =>
         {
-            HandleWebUriAsync(uri);
+            try
+            {
+                await HandleWebUriAsync(uri);
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert(LocalizationManager.Current.MsgError, ex.Message, LocalizationManager.Current.OkBtn);
+            }
         });
 
         return true;
@@ -555,9 +562,16 @@ public partial class MainPage : ContentPage
 
         e.Cancel = true;
 
-        Dispatcher.Dispatch(() =>
+        Dispatcher.Dispatch(async () =>
         {
-            HandleWebUriAsync(e.Url);
+            try
+            {
+                await HandleWebUriAsync(e.Url);
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert(LocalizationManager.Current.MsgError, ex.Message, LocalizationManager.Current.OkBtn);
+            }
         });
     }
     

@@ -380,7 +380,7 @@ public partial class EditorPage : ContentPage
 
         ImagePickerFlex = new FlexLayout
         {
-            Direction = FlexDirection.Column,
+            Direction = FlexDirection.Row,
             Wrap = FlexWrap.Wrap,
             AlignItems = FlexAlignItems.Start,
             JustifyContent = FlexJustify.Start,

@@ -137,6 +137,13 @@ public class EditorTests
         Assert.Equal(new byte[] { 137, 80, 2 }, saved.Images["gato.png"]);
         Assert.Equal(new byte[] { 137, 80, 1 }, saved.Images["llave.png"]);
         Assert.Equal(120_000, files.GetActiveContext()!.Iterations);
+
+        // Saved elsewhere under another password: the editor says it cannot load the note, and closes.
+        Task.Run(() => files.SaveNoteAsync("Secreto", new FoxNotePackage { Content = "otra", IsEncrypted = true }, Encoding.UTF8.GetBytes("otra clave"))).Wait();
+        app.PumpUntil(() => app.Find<Button>("EditSaveButton").IsVisible);
+        app.Click("EditSaveButton");
+        app.PumpUntil(() => AppHarness.Alerts.Any(message => message.Contains(string.Format(LocalizationManager.Current.EditorLoadFailed, ""))));
+        app.PumpUntil(() => app.TopPage is MainPage);
     }
 
     [Fact]

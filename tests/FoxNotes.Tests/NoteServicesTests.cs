@@ -24,6 +24,10 @@ public class NoteServicesTests
         var orchestrator = NewOrchestrator(out var folder);
         await orchestrator.SaveImageAsync("foto.png", Png, isEncrypted: true, Pw("viejo"));
         Assert.StartsWith("FoxNotesCYPIMG::", File.ReadAllText(Path.Combine(folder, "foto.png")));
+        // An image that cannot be encrypted (empty) leaves the stored one as it was.
+        var stored = File.ReadAllBytes(Path.Combine(folder, "foto.png"));
+        await Assert.ThrowsAsync<ArgumentException>(() => orchestrator.SaveImageAsync("foto.png", Array.Empty<byte>(), isEncrypted: true, Pw("viejo")));
+        Assert.Equal(stored, File.ReadAllBytes(Path.Combine(folder, "foto.png")));
 
         // File: and an alignment are image references too, so the image goes into the container.
         var content = "Mira\n[[File:foto.png|left]]";
@@ -61,6 +65,20 @@ public class NoteServicesTests
             "|-",
             "| uno || dos",
             "|}",
+            // A row may put each cell on its own line; a line that starts no cell continues the last one.
+            "{|",
+            "! Nombre !! Edad !! Ciudad",
+            "|-",
+            "| Ana",
+            "| 30",
+            "| Lima",
+            "|-",
+            "| Eva",
+            "* primera",
+            "== aparte ==",
+            "",
+            "| Quito",
+            "|}",
             "```csharp",
             "var x = 1 < 2;",
             "```");
@@ -81,5 +99,13 @@ public class NoteServicesTests
         Assert.Contains("Título uno</h2>", preview);
         Assert.Contains("wiki:///Otra%20nota", preview);
         Assert.DoesNotContain("graph-style", preview);
+
+        // Both renderers: the first table's two cells, then two rows of three, the second padded once.
+        foreach (var rendered in new[] { html, preview })
+        {
+            Assert.Equal(2 + 6, System.Text.RegularExpressions.Regex.Matches(rendered, "<td").Count);
+            Assert.Contains(">Eva * primera == aparte ==<", rendered);
+            Assert.DoesNotContain("<li", rendered);
+        }
     }
 }

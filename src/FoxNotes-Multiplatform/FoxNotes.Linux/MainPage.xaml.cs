@@ -75,6 +75,7 @@ public partial class MainPage : ContentPage
             {
                 errorTitle = lang.MsgPdfErrorTitle;
                 errorBody = "No se pudo obtener la ruta seleccionada para el PDF.";
+                await DisplayAlert(errorTitle, errorBody, lang.OkBtn);
                 return;
             }
 

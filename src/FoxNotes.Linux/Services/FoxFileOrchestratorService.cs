@@ -164,7 +164,7 @@ namespace FoxNotes.Services
                         {
                             return await ReadContainerAsync(json, passwordBytes);
                         }
-                        catch
+                        catch (Exception ex) when (ex is not CryptographicException)
                         {
                             throw new InvalidDataException("Unknown encrypted file format.");
                         }
@@ -509,9 +509,9 @@ namespace FoxNotes.Services
                 if (passwordBytes == null || passwordBytes.Length == 0)
                     throw new InvalidOperationException("Password required to encrypt image.");
 
+                byte[] encryptedBytes = await _cryptoService.EncryptImageAsync(imageBytes, fileName, passwordBytes);
                 try
                 {
-                    byte[] encryptedBytes = await _cryptoService.EncryptImageAsync(imageBytes, fileName, passwordBytes);
                     await File.WriteAllBytesAsync(targetPath, encryptedBytes);
                 }
                 catch

@@ -97,12 +97,14 @@ public class WikiParserService : IWikiParserService
             string tableBorder = Microsoft.Maui.Storage.Preferences.Default.Get("TableBorderColor", "#333333");
 
             // Incluimos los colores personalizados en la clave de la caché para que refresque si los cambias
-            string cacheKey = $"[{fontSize}_{fontColor}_{bgColor}_{linkColor}_{tableHeaderBg}_{tableHeaderText}_{codeBlockBg}_{codeBlockText}_{tableBorder}]_Hash_{GetStableHash(rawContent + currentPageName + baseFolderPath)}";
+            string cacheKey = $"[{fontSize}_{fontColor}_{bgColor}_{linkColor}_{tableHeaderBg}_{tableHeaderText}_{codeBlockBg}_{codeBlockText}_{tableBorder}]_Hash_{GetStableHash(rawContent + currentPageName + baseFolderPath + (imageBase64Cache == null ? "" : string.Join("|", imageBase64Cache)))}";
             if (_renderCache.TryGetValue(cacheKey, out var cached))
                 return cached;
 
             string cleanContent = rawContent.Replace("<", "&lt;").Replace(">", "&gt;");
             var lines = cleanContent.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+            var rawLines = rawContent.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+            int lineNumber = 0;
             var html = new System.Text.StringBuilder();
             var tocSb = new System.Text.StringBuilder();
             var usedSlugs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -115,6 +117,7 @@ public class WikiParserService : IWikiParserService
             foreach (var line in lines)
             {
                 var trimmed = line.Trim();
+                var rawLine = rawLines[lineNumber++];
 
                 // GLOBAL CODE BLOCK EVALUATION (Skips all other formatting inside the block)
                 if (isInsideCodeBlock)
@@ -125,11 +128,11 @@ public class WikiParserService : IWikiParserService
                         isInsideCodeBlock = false;
                     }
                     else
-                        html.AppendLine(line);
+                        html.AppendLine(rawLine.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;"));
                     continue;
                 }
 
-                int asteriskLevel = trimmed.TakeWhile(c => c == '*').Count();
+                int asteriskLevel = isInsideTable ? 0 : trimmed.TakeWhile(c => c == '*').Count();
 
                 if (currentListLevel > 0 && asteriskLevel == 0)
                 {
@@ -145,8 +148,8 @@ public class WikiParserService : IWikiParserService
                 }
                 else if (FoxNotes.Services.Graph.FoxGraphDirectiveStripper.IsGraphStyleDirectiveLine(trimmed))
                     continue;
-                else if (string.IsNullOrEmpty(trimmed)) html.AppendLine("<br/>");
-                else if (trimmed.StartsWith("=="))
+                else if (string.IsNullOrEmpty(trimmed) && !isInsideTable) html.AppendLine("<br/>");
+                else if (trimmed.StartsWith("==") && !isInsideTable)
                 {
                     int level = Math.Min(6, trimmed.TakeWhile(c => c == '=').Count());
                     string innerText = trimmed.Trim('=').Trim();
@@ -275,14 +278,16 @@ public class WikiParserService : IWikiParserService
     private void RenderTableTwoPass(List<string> rows, System.Text.StringBuilder output, string? baseFolderPath, IReadOnlyDictionary<string, string>? imageBase64Cache, string codeBlockBg, string codeBlockText, string tableBorder, string tableHeaderBg, string tableHeaderText)
     {
         if (rows.Count == 0) return;
-        int maxCols = 0;
-        foreach (var r in rows) { if (!r.StartsWith("|-")) { int c = CountTableCells(r); if (c > maxCols) maxCols = c; } }
+        int maxCols = 0, rowCols = 0;
+        foreach (var r in rows) { if (!r.StartsWith("|-")) { rowCols += CountTableCells(r); if (rowCols > maxCols) maxCols = rowCols; } else rowCols = 0; }
         if (maxCols == 0) return;
 
         bool rowOpened = false;
+        int count = 0;
+        string emptyCell = string.Empty;
         foreach (var row in rows)
         {
-            if (row.StartsWith("|-")) { if (rowOpened) output.AppendLine("</tr>"); output.AppendLine("<tr>"); rowOpened = true; continue; }
+            if (row.StartsWith("|-")) { for (; count > 0 && count < maxCols; count++) output.Append(emptyCell); count = 0; if (rowOpened) output.AppendLine("</tr>"); output.AppendLine("<tr>"); rowOpened = true; continue; }
             bool isHeader = row.StartsWith("!");
             string separator = isHeader ? "!!" : "||";
             string cellTag = isHeader ? "th" : "td";
@@ -290,7 +295,6 @@ public class WikiParserService : IWikiParserService
             string content = row.Substring(1);
             if (content.EndsWith(separator)) content = content.Substring(0, content.Length - separator.Length);
             string[] cells = content.Split(new[] { separator }, StringSplitOptions.None);
-            int count = 0;
             // After trimming, strip a single leading `|` or `!` left over
             // on a cell from single-leader separators.
             foreach (var cell in cells)
@@ -303,9 +307,9 @@ public class WikiParserService : IWikiParserService
             }
             // Pad each row out to the widest row's column count so the
             // table never collapses columns on short rows.
-            for (; count < maxCols; count++)
-                output.Append($"<{cellTag} style='{cellStyle}'></{cellTag}>");
+            emptyCell = $"<{cellTag} style='{cellStyle}'></{cellTag}>";
         }
+        for (; count > 0 && count < maxCols; count++) output.Append(emptyCell);
         if (rowOpened) output.AppendLine("</tr>");
     }
 

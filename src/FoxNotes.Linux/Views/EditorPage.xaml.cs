@@ -347,7 +347,7 @@ namespace FoxNotes.Views
             }
             catch (Exception ex)
             {
-                await ShowEditorMessageAsync(Lang.MsgError, string.Format(Lang.EditorLoadFailed, ex.Message), Lang.OkBtn);
+                await DisplayAlertAsync(Lang.MsgError, string.Format(Lang.EditorLoadFailed, ex.Message), Lang.OkBtn);
                 await CloseEditorAsync(false);
             }
             finally

@@ -710,8 +710,8 @@ function shouldShowLabel(n, alpha) {{
         return false;
     }}
     
-    if (n.p.scale > 0.85) return true;
     if (n.kind === 'MissingNote' || n.kind === 'MissingImage') return n.p.scale > 1.2;
+    if (n.p.scale > 0.85) return true;
     return false;
 }}
 
@@ -758,11 +758,11 @@ function setSearchStatus(text, kind) {{
 function centerNodeOnScreen(n) {{
     if (!n) return;
 
-    const p = n.p || project(n.x, n.y, n.z);
+    if (zoom < 1.15) zoom = 1.15;
+
+    const p = project(n.x, n.y, n.z);
     panX += centerX - p.sx;
     panY += centerY - p.sy;
-
-    if (zoom < 1.15) zoom = 1.15;
 }}
 
 function selectSearchMatch(index) {{

@@ -71,11 +71,11 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
         var targetFullPath = Path.TrimEndingDirectorySeparator(combinedPath);
         var rootFullPath = Path.TrimEndingDirectorySeparator(_rootPath);
 
-        var isExactRoot = string.Equals(targetFullPath, rootFullPath, StringComparison.OrdinalIgnoreCase);
+        var isExactRoot = string.Equals(targetFullPath, rootFullPath, StringComparison.Ordinal);
         var rootPrefix = rootFullPath.EndsWith(Path.DirectorySeparatorChar)
             ? rootFullPath
             : rootFullPath + Path.DirectorySeparatorChar;
-        var isUnderRoot = targetFullPath.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase);
+        var isUnderRoot = targetFullPath.StartsWith(rootPrefix, StringComparison.Ordinal);
 
         if (!isExactRoot && !isUnderRoot)
             throw new UnauthorizedAccessException("Path traversal detected. Access denied.");
@@ -188,9 +188,11 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
                 continue;
 
             FileInfo info;
+            long sizeBytes;
             try
             {
                 info = new FileInfo(filePath);
+                sizeBytes = info.Length;
             }
             catch
             {
@@ -204,7 +206,7 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
                 RelativePath = foxRelative,
                 Name = Path.GetFileName(filePath),
                 IsDirectory = false,
-                SizeBytes = info.Length,
+                SizeBytes = sizeBytes,
                 ETag = info.LastWriteTimeUtc.ToString("o")
             });
         }
@@ -280,8 +282,7 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
                 }
                 catch
                 {
-                    File.Delete(fullPath);
-                    File.Move(tempPath, fullPath);
+                    File.Move(tempPath, fullPath, overwrite: true);
                 }
             }
             else

@@ -103,6 +103,8 @@ namespace FoxNotes.Services
 
                 string safeContent = rawContent.Replace("<", "&lt;").Replace(">", "&gt;");
                 string[] lines = safeContent.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+                string[] rawLines = rawContent.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+                int lineNumber = 0;
                 var htmlBuilder = new StringBuilder();
 
                 bool isTable = false;
@@ -113,6 +115,7 @@ namespace FoxNotes.Services
                 foreach (string line in lines)
                 {
                     string trimmed = line.Trim();
+                    string rawLine = rawLines[lineNumber++];
 
                     // ─── Bloque de código por fence markdown (```lang), escapado para no
                     // interpretarse como HTML ni ejecutar scripts/SVG del contenido ───
@@ -125,13 +128,13 @@ namespace FoxNotes.Services
                         }
                         else
                         {
-                            htmlBuilder.AppendLine(line);
+                            htmlBuilder.AppendLine(rawLine.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;"));
                         }
                         continue;
                     }
 
                     // ✅ Cerrar listas si la línea no es de lista
-                    int currentListDepth = trimmed.TakeWhile(c => c == '*').Count();
+                    int currentListDepth = isTable ? 0 : trimmed.TakeWhile(c => c == '*').Count();
                     if (listLevel > 0 && currentListDepth == 0)
                     {
                         while (listLevel-- > 0) htmlBuilder.AppendLine("</ul>");
@@ -154,14 +157,14 @@ namespace FoxNotes.Services
                         continue;
 
                     // ─── Línea vacía ───────────────────────────────────────────────────────────
-                    if (string.IsNullOrEmpty(trimmed))
+                    if (string.IsNullOrEmpty(trimmed) && !isTable)
                     {
                         htmlBuilder.AppendLine("<br/>");
                         continue;
                     }
 
                     // ─── Encabezados (== ... ==) ───────────────────────────────────────────────
-                    if (trimmed.StartsWith("=="))
+                    if (trimmed.StartsWith("==") && !isTable)
                     {
                         int level = Math.Min(6, trimmed.TakeWhile(c => c == '=').Count());
                         string htmlText = trimmed.Trim('=').Trim();
@@ -364,14 +367,19 @@ namespace FoxNotes.Services
         {
             if (rows.Count == 0) return;
 
-            // PASADA 1: Calcular número máximo de columnas que NO sean separadores
+            // PASADA 1: Calcular número máximo de columnas por fila (una fila puede repartir sus celdas en varias líneas)
             int maxCols = 0;
+            int rowCols = 0;
             foreach (var row in rows)
             {
                 if (!row.StartsWith("|-"))
                 {
-                    int cols = CountTableCells(row);
-                    if (cols > maxCols) maxCols = cols;
+                    rowCols += CountTableCells(row);
+                    if (rowCols > maxCols) maxCols = rowCols;
+                }
+                else
+                {
+                    rowCols = 0;
                 }
             }
 
@@ -379,10 +387,15 @@ namespace FoxNotes.Services
 
             // PASADA 2: Renderizar con filas rellenadas
             bool isFirstRow = false;
+            int actualCols = 0;
+            string emptyCell = string.Empty;
             foreach (var row in rows)
             {
                 if (row.StartsWith("|-"))
                 {
+                    // Rellenar con celdas vacías si la fila tiene menos columnas que maxCols
+                    for (int i = actualCols; actualCols > 0 && i < maxCols; i++) output.Append(emptyCell);
+                    actualCols = 0;
                     if (isFirstRow) output.AppendLine("</tr>");
                     output.AppendLine("<tr>");
                     isFirstRow = true;
@@ -403,7 +416,6 @@ namespace FoxNotes.Services
 
                     string[] cells = cellContent.Split(new[] { delimiter }, StringSplitOptions.None);
 
-                    int actualCols = 0;
                     foreach (var cell in cells)
                     {
                         string cellText = cell.Trim();
@@ -421,14 +433,11 @@ namespace FoxNotes.Services
                         actualCols++;
                     }
 
-                    // Rellenar con celdas vacías si la fila tiene menos columnas que maxCols
-                    for (int i = actualCols; i < maxCols; i++)
-                    {
-                        output.Append($"<{cellTag} style='{cellStyle}'></{cellTag}>");
-                    }
+                    emptyCell = $"<{cellTag} style='{cellStyle}'></{cellTag}>";
                 }
             }
 
+            for (int i = actualCols; actualCols > 0 && i < maxCols; i++) output.Append(emptyCell);
             if (isFirstRow) output.AppendLine("</tr>");
         }
 

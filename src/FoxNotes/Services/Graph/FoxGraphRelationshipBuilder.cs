@@ -128,7 +128,7 @@ public class FoxGraphRelationshipBuilder : IFoxGraphRelationshipBuilder
             {
                 content = await File.ReadAllTextAsync(absPath, Encoding.UTF8, cancellationToken);
             } 
-            catch (Exception ex) 
+            catch (Exception ex) when (ex is not OperationCanceledException)
             { 
                 diag.Warnings.Add($"No se pudo leer '{file.FileName}': {ex.Message}"); 
                 continue; 
@@ -167,7 +167,7 @@ public class FoxGraphRelationshipBuilder : IFoxGraphRelationshipBuilder
                 }
                 else
                 {
-                    var targetFileNameNormalized = candidates[1]; // Usa la versión .txt
+                    var targetFileNameNormalized = link.TargetFileName.EndsWith(".txt", StringComparison.OrdinalIgnoreCase) ? candidates[0] : candidates[1]; // Usa la versión .txt
                     var missingNodeId = $"missing-note:{targetFileNameNormalized}";
                     if (!nodesByNodeId.ContainsKey(missingNodeId))
                     {

@@ -173,7 +173,7 @@ public class FoxSyncService : IFoxSyncService
         foreach (var item in listing)
         {
             var name = item.RelativePath;
-            if (item.IsDirectory || name.Contains('/') || FoxManifestService.IsConflictShadowFile(name) || !FoxManifestService.IsSupportedExtension(Path.GetExtension(name)))
+            if (item.IsDirectory || Path.GetFileName(name.Replace('\\', '/')) != name || FoxManifestService.IsConflictShadowFile(name) || !FoxManifestService.IsSupportedExtension(Path.GetExtension(name)))
                 continue;
 
             if (!entriesByName.TryGetValue(name, out var entry) || run.Remote.ContainsKey(entry.ItemId))

@@ -243,7 +243,7 @@ namespace FoxNotes.Services.Crypto
 
         public async Task<string> EncryptTextAsync(string plainText, byte[] passwordBytes, int iterationsSha512)
         {
-            if (string.IsNullOrEmpty(plainText)) throw new ArgumentException("Plain text cannot be empty.");
+            if (plainText == null) throw new ArgumentException("Plain text cannot be null.");
             if (passwordBytes == null || passwordBytes.Length == 0) throw new ArgumentException("Password cannot be empty.");
             if (iterationsSha512 < MIN_ITERATIONS) throw new ArgumentException($"Iterations must be at least {MIN_ITERATIONS}");
 

@@ -767,6 +767,8 @@ public class FoxManifestService : IFoxManifestService
                 existing.LastSeenUtc = DateTime.UtcNow;
                 existing.LastEditorDeviceId = currentDeviceId;
                 existing.ReferencedImages = refs;
+                existing.DeletedUtc = null;
+                existing.DeletedByDeviceId = null;
             }
             else
             {
@@ -778,6 +780,8 @@ public class FoxManifestService : IFoxManifestService
                 existing.LastSeenUtc = DateTime.UtcNow;
                 existing.LastEditorDeviceId = currentDeviceId;
                 existing.ReferencedImages = refs;
+                existing.DeletedUtc = null;
+                existing.DeletedByDeviceId = null;
                 existing.CurrentRevision++;
 
                 AddRevision(existing, manifest.HistoryLimitPerFile, new FoxRevisionEntry
@@ -846,7 +850,7 @@ public class FoxManifestService : IFoxManifestService
                     return existing;
                 }
             }
-            catch
+            catch (JsonException)
             {
                 // Manifiesto corrupto: renombrar e iniciar uno nuevo
                 var corruptName = $"manifest.corrupt-{DateTime.UtcNow:yyyyMMdd-HHmmss}.json";
