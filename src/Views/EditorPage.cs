@@ -6,9 +6,6 @@ using Gtk;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Storage;
-using Fld = Microsoft.Maui.Controls.FlexLayout;
-using MColor = Microsoft.Maui.Graphics.Color;
-using Path = System.IO.Path;
 
 namespace FoxNotes.Views
 {

@@ -4,10 +4,7 @@ using Gtk;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using AppColor = Microsoft.Maui.Graphics.Color;
-using AppPoint = Microsoft.Maui.Graphics.Point;
-using SysEnv = System.Environment;
 using SysMath = System.Math;
-using SysRandom = System.Random;
 
 namespace FoxNotes.Views
 {

@@ -153,12 +153,6 @@ namespace Gtk
     public class Box : Widget { }
     public class Button : Widget { }
     public class ListView : Widget { }
-    public class LinkButton : Widget { }
-    public class Overlay : Widget { }
-    public class Revealer : Widget { }
-    public class Spinner : Widget { }
-    public class Paned : Widget { }
-    public sealed class IconTheme { }
 
     public class Label : Widget
     {

@@ -8,7 +8,6 @@ using Microsoft.Maui.Platforms.Linux.Gtk4.Handlers;
 using Microsoft.Maui.Platforms.Linux.Gtk4.Platform;
 using System.Reflection;
 using Microsoft.Maui.Storage;
-using Thickness = Microsoft.Maui.Thickness;
 using Environment = System.Environment;
 
 namespace FoxNotes.Linux;
