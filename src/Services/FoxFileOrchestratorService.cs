@@ -251,9 +251,8 @@ namespace FoxNotes.Services
                     }
                     else
                     {
-                        byte[] rawImg = await File.ReadAllBytesAsync(imgPath);
-                        plainImageBytes = rawImg;
-                        byte[] encBytesFromService = await _cryptoService.EncryptImageAsync(rawImg, imgFile, passwordBytes);
+                        plainImageBytes = await File.ReadAllBytesAsync(imgPath);
+                        byte[] encBytesFromService = await _cryptoService.EncryptImageAsync(plainImageBytes, imgFile, passwordBytes);
                         encryptedImageLine = Encoding.UTF8.GetString(encBytesFromService);
                     }
                 }
@@ -310,7 +309,7 @@ namespace FoxNotes.Services
             };
 
             string finalJson = JsonSerializer.Serialize(finalContainer, new JsonSerializerOptions { WriteIndented = true, Encoder = s_jsonEncoder });
-            return $"FoxNotesCON\n{finalJson}";
+            return $"{CONTAINER_MAGIC}\n{finalJson}";
         }
 
         private async Task<FoxNotePackage> ReadContainerAsync(string json, byte[]? passwordBytes)

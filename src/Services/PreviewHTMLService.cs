@@ -94,7 +94,7 @@ namespace FoxNotes.Services
                 string bgColor = Preferences.Default.Get("BgColor", "#1E1E1E");
                 string linkColor = Preferences.Default.Get("LinkColor", "#2B88D4");
 
-                // ✅ NUEVO: Colores para elementos estructurales
+                // ✅ Colores para elementos estructurales
                 string tableHeaderBg = Preferences.Default.Get("TableHeaderBgColor", "#252525");
                 string tableHeaderText = Preferences.Default.Get("TableHeaderTextColor", "#D4D4D4");
                 string codeBlockBg = Preferences.Default.Get("CodeBlockBgColor", "#1E1E1E");
@@ -169,7 +169,7 @@ namespace FoxNotes.Services
                         int level = Math.Min(6, trimmed.TakeWhile(c => c == '=').Count());
                         string htmlText = trimmed.Trim('=').Trim();
 
-                        // ✅ FUSIONADO: ID limpio (sin #) para navegación interna + estilo completo
+                        // ✅ ID limpio (sin #) para navegación interna + estilo completo
                         string anchorId = htmlText.Replace(" ", "_");
 
                         string headerInline = ProcessInlineFormatting(htmlText, baseFolderPath, imageBase64Cache, codeBlockBg, codeBlockText);
@@ -274,13 +274,12 @@ namespace FoxNotes.Services
 
                 string contentWithAnchors = $"<div id='top'></div> {htmlBuilder} <div id='imgModal'><img id='modalImg' src=''></div>";
                 string sanitizedBody = _sanitizer.Sanitize(contentWithAnchors, "", null);
-                // ✅ FOX_WRAP_V1: Anti-scroll horizontal global
+                // ✅ Anti-scroll horizontal global
                 // Fuerza a TODO el contenido a respetar el ancho de la ventana.
                 // - overflow-wrap:anywhere => rompe también palabras largas, URLs y código
                 // - max-width:100% en media/tablas => nunca se desborda
                 // - NO rompe el modal de imagen (position:fixed, 90%).
                 string cssRules = $@"
-                    /* FOX_WRAP_V1 */
                     html, body {{
                         width:100%;
                         max-width:100%;
@@ -386,7 +385,7 @@ namespace FoxNotes.Services
             if (maxCols == 0) return;
 
             // PASADA 2: Renderizar con filas rellenadas
-            bool isFirstRow = false;
+            bool rowOpened = false;
             int actualCols = 0;
             string emptyCell = string.Empty;
             foreach (var row in rows)
@@ -396,9 +395,9 @@ namespace FoxNotes.Services
                     // Rellenar con celdas vacías si la fila tiene menos columnas que maxCols
                     for (int i = actualCols; actualCols > 0 && i < maxCols; i++) output.Append(emptyCell);
                     actualCols = 0;
-                    if (isFirstRow) output.AppendLine("</tr>");
+                    if (rowOpened) output.AppendLine("</tr>");
                     output.AppendLine("<tr>");
-                    isFirstRow = true;
+                    rowOpened = true;
                 }
                 else
                 {
@@ -420,7 +419,7 @@ namespace FoxNotes.Services
                     {
                         string cellText = cell.Trim();
 
-                        // ✅ FIX: Eliminar el | o ! inicial que quedó huérfano
+                        // ✅ Eliminar el | o ! inicial que quedó huérfano
                         if (!string.IsNullOrEmpty(cellText))
                         {
                             if (cellText[0] == '|' || cellText[0] == '!')
@@ -438,7 +437,7 @@ namespace FoxNotes.Services
             }
 
             for (int i = actualCols; actualCols > 0 && i < maxCols; i++) output.Append(emptyCell);
-            if (isFirstRow) output.AppendLine("</tr>");
+            if (rowOpened) output.AppendLine("</tr>");
         }
 
         private int CountTableCells(string row)
@@ -540,8 +539,6 @@ namespace FoxNotes.Services
 
                 // Variables declaradas FUERA de los switches para evitar conflictos de CS0136 y CS0103
                 string resolvedSrc;
-                string imgSrcs;
-                string finalStyle;
                 string styleContent;
                 string sizeStr;
                 double zoom;
@@ -597,9 +594,7 @@ namespace FoxNotes.Services
                         break;
                 }
 
-                imgSrcs = resolvedSrc;
-                finalStyle = styleContent;
-                return $"<div style='{finalStyle}'><img src='{imgSrcs}' data-modal='true' style='{style}' /><br/><i style='font-size:0.7em; color:#888;'>{fullPath}</i></div>";
+                return $"<div style='{styleContent}'><img src='{resolvedSrc}' data-modal='true' style='{style}' /><br/><i style='font-size:0.7em; color:#888;'>{fullPath}</i></div>";
             });
 
             // 2. ✅ Formato INTERNO Wiki limpio (Orden Crítico)

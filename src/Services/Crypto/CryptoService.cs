@@ -250,7 +250,7 @@ namespace FoxNotes.Services.Crypto
             return await Task.Run(() =>
             {
                 byte[]? pbkdf2Hash = null, argon2Hash = null, combinedHash = null;
-                byte[]? key1 = null, key2 = null, plainBytes = null, step1 = null, step2 = null, authenticatedData = null;
+                byte[]? key1 = null, key2 = null, plainBytes = null, chacha = null, encrypted = null, authenticatedData = null;
 
                 try
                 {
@@ -267,14 +267,14 @@ namespace FoxNotes.Services.Crypto
                     key2 = combinedHash.Skip(KEY_SIZE).Take(KEY_SIZE).ToArray();
 
                     plainBytes = Encoding.UTF8.GetBytes(plainText);
-                    step1 = ChaCha20Encrypt(plainBytes, key1, nonce);
+                    chacha = ChaCha20Encrypt(plainBytes, key1, nonce);
 
                     string saltB64 = Convert.ToBase64String(salt);
                     string nonceB64 = Convert.ToBase64String(nonce);
                     authenticatedData = Encoding.UTF8.GetBytes($"{TEXT_MAGIC}::{saltB64}::{nonceB64}::{iterationsSha512}");
 
-                    step2 = AesGcmEncrypt(step1, key2, nonce, authenticatedData);
-                    string tagB64 = Convert.ToBase64String(step2);
+                    encrypted = AesGcmEncrypt(chacha, key2, nonce, authenticatedData);
+                    string tagB64 = Convert.ToBase64String(encrypted);
 
                     return $"{TEXT_MAGIC}::{saltB64}::{nonceB64}::{iterationsSha512}::{tagB64}";
                 }
@@ -286,8 +286,8 @@ namespace FoxNotes.Services.Crypto
                     Wipe(key1);
                     Wipe(key2);
                     Wipe(plainBytes);
-                    Wipe(step1);
-                    Wipe(step2);
+                    Wipe(chacha);
+                    Wipe(encrypted);
                     Wipe(authenticatedData);
                 }
             });
@@ -378,8 +378,8 @@ namespace FoxNotes.Services.Crypto
                     derivedKey = PBKDF2_SHA256(passwordBytes, salt, PBKDF2_IMG_ITERATIONS, KEY_SIZE);
                     encrypted = AesGcmEncrypt(imageBytes, derivedKey, nonce, null);
 
-                    string plainData = $"{IMG_MAGIC}::{fileName}::{Convert.ToBase64String(salt)}::{Convert.ToBase64String(nonce)}::{Convert.ToBase64String(encrypted)}";
-                    return Encoding.UTF8.GetBytes(plainData);
+                    string encryptedLine = $"{IMG_MAGIC}::{fileName}::{Convert.ToBase64String(salt)}::{Convert.ToBase64String(nonce)}::{Convert.ToBase64String(encrypted)}";
+                    return Encoding.UTF8.GetBytes(encryptedLine);
                 }
                 finally
                 {

@@ -1080,7 +1080,6 @@ function render() {{
 if (shouldShowLabel(n, alpha)) {{
             let textAlpha = Math.min(1.0, alpha + 0.2);
             ctx.fillStyle = hexToRgba(TEXT_COLOR, textAlpha);
-            // FOX_GRAPH_LABEL_INTEGER_SIZE_V1
             // Linux/WebKitGTK: conservar el escalado por profundidad,
             // pero limitar el font-size del Canvas a píxeles enteros.
             const labelFontSize = Math.max(10, Math.round(13 * n.p.scale));
@@ -1127,7 +1126,7 @@ if (shouldShowLabel(n, alpha)) {{
     requestAnimationFrame(render);
 }}
 
-// ========== EVENTOS DE PUNTERO (CORREGIDOS) ==========
+// ========== EVENTOS DE PUNTERO ==========
 function getEventPoint(e) {{
     if (e.touches && e.touches.length > 0) {{
         return {{ x: e.touches[0].clientX, y: e.touches[0].clientY }};

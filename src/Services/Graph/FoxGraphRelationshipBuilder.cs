@@ -266,12 +266,12 @@ public class FoxGraphRelationshipBuilder : IFoxGraphRelationshipBuilder
             }
         }
 
-        var referencedImageFileNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var referencedImageNodeIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var edge in result.Edges)
         {
             if (edge.Kind == "ImageReference" || edge.Kind == "MissingImageReference")
             {
-                referencedImageFileNames.Add(edge.TargetNodeId);
+                referencedImageNodeIds.Add(edge.TargetNodeId);
             }
         }
 
@@ -279,7 +279,7 @@ public class FoxGraphRelationshipBuilder : IFoxGraphRelationshipBuilder
         {
             if (node.Kind == "Image" || node.Kind == "EncryptedImage")
             {
-                if (!referencedImageFileNames.Contains(node.NodeId))
+                if (!referencedImageNodeIds.Contains(node.NodeId))
                 {
                     diag.OrphanImages++;
                 }

@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 namespace FoxNotes.Services.Sync;
 
 /// <summary>
-/// Represents the FoxLocalFolderStorageProvider class in the Linux implementation.
+/// Remote storage on a local backup folder: every path stays inside its root.
 /// </summary>
 public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
 
@@ -31,7 +31,7 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
     public string DisplayName { get; }
 
     /// <summary>
-    /// Normalizes the specified input.
+    /// Full path of the root, without a trailing separator.
     /// </summary>
     private static string NormalizeRootPath(string path)
     {
@@ -39,7 +39,7 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
     }
 
     /// <summary>
-    /// Executes the EnsureRootAvailable operation.
+    /// Throws when the backup folder is not configured or not there.
     /// </summary>
     private void EnsureRootAvailable()
     {
@@ -51,7 +51,7 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
     }
 
     /// <summary>
-    /// Resolves the SafePath using the Linux FoxLocalFolderStorageProvider.
+    /// Full path of a relative path, refused when it leaves the root.
     /// </summary>
     private string ResolveSafePath(string relativePath)
     {
@@ -84,7 +84,7 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
     }
 
     /// <summary>
-    /// Determines whether IsTemporarySyncFile.
+    /// Whether the path is a temporary file of an unfinished write.
     /// </summary>
     private static bool IsTemporarySyncFile(string path)
     {
@@ -92,7 +92,7 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
     }
 
     /// <summary>
-    /// Executes the CleanupStaleTemporaryFilesBestEffort operation.
+    /// Deletes temporary files older than six hours, ignoring failures.
     /// </summary>
     private void CleanupStaleTemporaryFilesBestEffort()
     {
@@ -122,7 +122,7 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
     }
 
     /// <summary>
-    /// Determines whether FileExistsAsync.
+    /// Whether a file exists at the relative path.
     /// </summary>
     public Task<bool> FileExistsAsync(string relativePath)
     {
@@ -134,7 +134,7 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
     }
 
     /// <summary>
-    /// Determines whether DirectoryExistsAsync.
+    /// Whether a folder exists at the relative path.
     /// </summary>
     public Task<bool> DirectoryExistsAsync(string relativePath)
     {
@@ -142,7 +142,7 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
     }
 
     /// <summary>
-    /// Retrieves the Item.
+    /// The file or folder at the relative path, or null.
     /// </summary>
     public Task<FoxRemoteItem?> GetItemAsync(string relativePath)
     {
@@ -171,7 +171,7 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
     }
 
     /// <summary>
-    /// Lists the Files.
+    /// The files of a folder (of its subfolders too when recursive), temporary files left out.
     /// </summary>
     public Task<IReadOnlyList<FoxRemoteItem>> ListFilesAsync(string relativeFolderPath, bool recursive = false)
     {
@@ -180,7 +180,7 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
             return Task.FromResult<IReadOnlyList<FoxRemoteItem>>(Array.Empty<FoxRemoteItem>());
 
         var searchOption = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
-        var out_ = new List<FoxRemoteItem>();
+        var items = new List<FoxRemoteItem>();
 
         foreach (var filePath in Directory.EnumerateFiles(fullPath, "*.*", searchOption))
         {
@@ -199,11 +199,11 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
                 continue;
             }
 
-            var foxRelative = Path.GetRelativePath(_rootPath, filePath).Replace('\\', '/');
+            var relativePath = Path.GetRelativePath(_rootPath, filePath).Replace('\\', '/');
 
-            out_.Add(new FoxRemoteItem
+            items.Add(new FoxRemoteItem
             {
-                RelativePath = foxRelative,
+                RelativePath = relativePath,
                 Name = Path.GetFileName(filePath),
                 IsDirectory = false,
                 SizeBytes = sizeBytes,
@@ -211,11 +211,11 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
             });
         }
 
-        return Task.FromResult<IReadOnlyList<FoxRemoteItem>>(out_);
+        return Task.FromResult<IReadOnlyList<FoxRemoteItem>>(items);
     }
 
     /// <summary>
-    /// Opens the Read.
+    /// Opens the file for reading.
     /// </summary>
     public Task<Stream> OpenReadAsync(string relativePath)
     {
@@ -235,7 +235,7 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
     }
 
     /// <summary>
-    /// Asynchronously writes the File.
+    /// Writes the file through a temporary file in the same folder, then replaces it.
     /// </summary>
     public async Task WriteFileAsync(string relativePath, Stream content, string? expectedRevisionToken = null)
     {
@@ -307,7 +307,7 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
     }
 
     /// <summary>
-    /// Asynchronously deletes the File.
+    /// Deletes the file.
     /// </summary>
     public Task DeleteFileAsync(string relativePath, string? expectedRevisionToken = null)
     {
@@ -322,7 +322,7 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
     }
 
     /// <summary>
-    /// Asynchronously creates the Directory.
+    /// Creates the folder.
     /// </summary>
     public Task CreateDirectoryAsync(string relativePath)
     {
@@ -331,7 +331,7 @@ public class FoxLocalFolderStorageProvider : IFoxRemoteStorageProvider
     }
 
     /// <summary>
-    /// Gets the FileHashAsync.
+    /// SHA-256 of the file, in lowercase hex, or null when there is none.
     /// </summary>
     public async Task<string?> ComputeFileHashAsync(string relativePath)
     {

@@ -40,7 +40,7 @@ public class FoxManifestService : IFoxManifestService
     private static readonly string[] SupportedExtensions = [".fox", ".txt", ".png", ".jpg", ".jpeg", ".gif"];
 
     // ========================================================================
-    // IDENTIDAD LOCAL DEL DISPOSITIVO (Sección 3.5)
+    // IDENTIDAD LOCAL DEL DISPOSITIVO
     // ========================================================================
 
     private static string GetPlatformName()
@@ -542,7 +542,7 @@ public class FoxManifestService : IFoxManifestService
             var fileInfo = new FileInfo(fullPath);
             var ext = Path.GetExtension(diskFileName).ToLowerInvariant();
 
-            var existing = manifestLookup.TryGetValue(diskFileName, out var dm) ? dm : null;
+            var existing = manifestLookup.GetValueOrDefault(diskFileName);
 
             var refs = await ExtractReferencedImagesForFileAsync(fullPath, diskFileName);
 
@@ -688,7 +688,7 @@ public class FoxManifestService : IFoxManifestService
 
         var diskNames = new HashSet<string>(diskFiles, StringComparer.OrdinalIgnoreCase);
 
-        // Paso 3.5: Marcar imágenes huérfanas como borradas (salvo las ya borradas o en conflicto)
+        // Marcar imágenes huérfanas como borradas (salvo las ya borradas o en conflicto)
         foreach (var entry in manifest.Files.Where(e => IsImageExtension(e.Extension) && !referencedImages.Contains(e.FileName) && e.Status != ManifestFileStatus.Deleted && e.Status != ManifestFileStatus.Conflict).ToList())
         {
             MarkEntryAsDeleted(entry, manifest.HistoryLimitPerFile, currentDeviceId);
