@@ -560,61 +560,61 @@ public partial class MainPage : ContentPage
     
     private string GetConfiguredSyncProvider()
     {
-        var key = GetWorkspaceSyncKeyForHome("Provider");
+        var key = GetWorkspaceSyncKey("Provider");
         return Preferences.Default.Get(key, SyncProviderNone);
     }
 
     private void SetConfiguredSyncProvider(string provider)
     {
-        var key = GetWorkspaceSyncKeyForHome("Provider");
+        var key = GetWorkspaceSyncKey("Provider");
         Preferences.Default.Set(key, provider);
     }
 
     private string GetConfiguredSyncDisplayName()
     {
-        var key = GetWorkspaceSyncKeyForHome("DisplayName");
+        var key = GetWorkspaceSyncKey("DisplayName");
         return Preferences.Default.Get(key, LocalizationManager.Current.SyncDefaultDisplayName);
     }
 
     private void SetConfiguredSyncDisplayName(string displayName)
     {
-        var key = GetWorkspaceSyncKeyForHome("DisplayName");
+        var key = GetWorkspaceSyncKey("DisplayName");
         Preferences.Default.Set(key, displayName);
     }
 
     private string GetConfiguredLocalBackupFolder()
     {
-        var key = GetWorkspaceSyncKeyForHome("LocalBackupFolder");
+        var key = GetWorkspaceSyncKey("LocalBackupFolder");
         return Preferences.Default.Get(key, string.Empty);
     }
 
     private void SetConfiguredLocalBackupFolder(string path)
     {
-        var key = GetWorkspaceSyncKeyForHome("LocalBackupFolder");
+        var key = GetWorkspaceSyncKey("LocalBackupFolder");
         Preferences.Default.Set(key, path);
     }
 
     private string GetConfiguredWebDavUrl()
     {
-        var key = GetWorkspaceSyncKeyForHome("WebDav.Url");
+        var key = GetWorkspaceSyncKey("WebDav.Url");
         return Preferences.Default.Get(key, string.Empty);
     }
 
     private void SetConfiguredWebDavUrl(string url)
     {
-        var key = GetWorkspaceSyncKeyForHome("WebDav.Url");
+        var key = GetWorkspaceSyncKey("WebDav.Url");
         Preferences.Default.Set(key, url);
     }
 
     private string GetConfiguredWebDavUserName()
     {
-        var key = GetWorkspaceSyncKeyForHome("WebDav.UserName");
+        var key = GetWorkspaceSyncKey("WebDav.UserName");
         return Preferences.Default.Get(key, string.Empty);
     }
 
     private void SetConfiguredWebDavUserName(string userName)
     {
-        var key = GetWorkspaceSyncKeyForHome("WebDav.UserName");
+        var key = GetWorkspaceSyncKey("WebDav.UserName");
         Preferences.Default.Set(key, userName ?? string.Empty);
     }
 
@@ -622,7 +622,7 @@ public partial class MainPage : ContentPage
     {
         try
         {
-            var key = GetWorkspaceSyncKeyForHome("WebDav.Password");
+            var key = GetWorkspaceSyncKey("WebDav.Password");
             return await SecureStorage.Default.GetAsync(key) ?? string.Empty;
         }
         catch
@@ -633,7 +633,7 @@ public partial class MainPage : ContentPage
 
     private async Task SetConfiguredWebDavPasswordAsync(string password)
     {
-        var key = GetWorkspaceSyncKeyForHome("WebDav.Password");
+        var key = GetWorkspaceSyncKey("WebDav.Password");
 
         if (string.IsNullOrEmpty(password))
         {
@@ -653,12 +653,12 @@ public partial class MainPage : ContentPage
 
     private void ClearConfiguredWebDavSettings()
     {
-        Preferences.Default.Remove(GetWorkspaceSyncKeyForHome("WebDav.Url"));
-        Preferences.Default.Remove(GetWorkspaceSyncKeyForHome("WebDav.UserName"));
+        Preferences.Default.Remove(GetWorkspaceSyncKey("WebDav.Url"));
+        Preferences.Default.Remove(GetWorkspaceSyncKey("WebDav.UserName"));
 
         try
         {
-            SecureStorage.Default.Remove(GetWorkspaceSyncKeyForHome("WebDav.Password"));
+            SecureStorage.Default.Remove(GetWorkspaceSyncKey("WebDav.Password"));
         }
         catch
         {
@@ -749,19 +749,19 @@ public partial class MainPage : ContentPage
 
     private string GetLastSyncResult()
     {
-        var key = GetWorkspaceSyncKeyForHome("LastResult");
+        var key = GetWorkspaceSyncKey("LastResult");
         return Preferences.Default.Get(key, LocalizationManager.Current.SyncNoRunsYet);
     }
 
     private void SetLastSyncResult(string text)
     {
-        var key = GetWorkspaceSyncKeyForHome("LastResult");
+        var key = GetWorkspaceSyncKey("LastResult");
         Preferences.Default.Set(key, text);
     }
 
     private void SetLastSyncUtc(DateTime utc)
     {
-        var key = GetWorkspaceSyncKeyForHome("LastSyncUtc");
+        var key = GetWorkspaceSyncKey("LastSyncUtc");
         Preferences.Default.Set(key, utc.ToString("O"));
     }
 
@@ -892,8 +892,6 @@ public partial class MainPage : ContentPage
             return;
         }
 
-        var captured = message;
-
         Dispatcher.Dispatch(() =>
         {
             if (!_manualSyncProgressActive)
@@ -901,10 +899,10 @@ public partial class MainPage : ContentPage
                 return;
             }
 
-            SyncManualProgressLabel.Text = captured;
+            SyncManualProgressLabel.Text = message;
 
             Console.WriteLine(
-                "[SYNC PROGRESS] " + captured.Replace("\n", " | "));
+                "[SYNC PROGRESS] " + message.Replace("\n", " | "));
         });
     }
 

@@ -19,16 +19,16 @@ using Microsoft.Maui.Storage;
 public partial class MainPage : ContentPage
 {
     // =========================================================================
-    // v0.3.17 WORKSPACE-SCOPED SYNC SETTINGS HELPERS
+    // WORKSPACE-SCOPED SYNC SETTINGS HELPERS
     // =========================================================================
-    private string GetWorkspaceSyncKeyForHome(string suffix)
+    private string GetWorkspaceSyncKey(string suffix)
     {
         var folder = _fileOrchestrator?.GetCurrentFolderPath() ?? string.Empty;
         if (string.IsNullOrWhiteSpace(folder)) return "Sync.Global." + suffix;
-        return "Sync." + ComputeShortHashForHome(folder) + "." + suffix;
+        return "Sync." + ComputeShortHash(folder) + "." + suffix;
     }
 
-    private static string ComputeShortHashForHome(string text)
+    private static string ComputeShortHash(string text)
     {
         using var sha = System.Security.Cryptography.SHA256.Create();
         var bytes = System.Text.Encoding.UTF8.GetBytes(text);
@@ -102,11 +102,11 @@ public partial class MainPage : ContentPage
         var appText = GetPreferenceColor("AppTextColor", "#FFFFFF");
         var safeSecondaryBg = CreateSubtlePanelColor(appBg);
 
-        foreach (var captured in safeChoices)
+        foreach (var choice in safeChoices)
         {
             var button = new Button
             {
-                Text = captured,
+                Text = choice,
                 BackgroundColor = safeSecondaryBg,
                 TextColor = appText,
                 FontFamily = "OpenSansSemibold",
@@ -118,7 +118,7 @@ public partial class MainPage : ContentPage
 
             button.Clicked += (_, _) =>
             {
-                ScheduleChoiceCompletion(captured, button);
+                ScheduleChoiceCompletion(choice, button);
             };
             ChoiceButtonsHost.Children.Add(button);
         }
@@ -274,14 +274,14 @@ public partial class MainPage : ContentPage
         if (forCreation)
         {
             var iterationOptions = new[] { 100000, 150000, 200000, 300000, 500000 };
-            var iter = await ShowLocalChoiceAsync(lang.IterationsLabel,
+            var iterationChoice = await ShowLocalChoiceAsync(lang.IterationsLabel,
                 iterationOptions.Select(x => x.ToString()));
-            if (string.IsNullOrWhiteSpace(iter))
+            if (string.IsNullOrWhiteSpace(iterationChoice))
             {
                 Console.WriteLine("[NEW NOTE] selección de iteraciones cancelada");
                 return (null, 0);
             }
-            if (int.TryParse(iter, out var k)) iterations = k;
+            if (int.TryParse(iterationChoice, out var parsedIterations)) iterations = parsedIterations;
             Console.WriteLine($"[NEW NOTE] iterations={iterations}");
             Preferences.Default.Set(lang.DefaultIterationsSetting, iterations);
         }
@@ -378,7 +378,7 @@ public partial class MainPage : ContentPage
     // =========================================================================
     // NEW NOTE: NO OVERLAY - EXTERNAL OPERATION WITH LOCAL LOGICAL BUSY GUARD
     // Optimistic local list mutation stays on the GTK4 UI thread, is delayed/spaced,
-    // and uses only VisibleObservableCollection Insert/Remove.
+    // and uses only Insert/Remove on the visible ObservableCollection.
     // =========================================================================
     private async void OnNewNoteClicked(object? sender, EventArgs e)
     {
@@ -586,7 +586,7 @@ public partial class MainPage : ContentPage
             {
             }
 
-            // v0.3.7: no Remove/Insert, no collection replacement, and no SelectedItem change.
+            // No Remove/Insert, no collection replacement, and no SelectedItem change.
             // The visible ListView item keeps the same object/selection; only this wrapper's name changes.
             var visibleItem = _allNoteDisplayItems.FirstOrDefault(x =>
                 string.Equals(x.FileName, oldName, StringComparison.OrdinalIgnoreCase));
@@ -637,11 +637,11 @@ public partial class MainPage : ContentPage
         var noteName = _currentlyOpenedNote;
 
         Console.WriteLine("[DELETE NOTE] click name=" + noteName);
-        var serverChoice = await ShowLocalChoiceAsync(
+        var confirmation = await ShowLocalChoiceAsync(
             $"{lang.MsgDeleteConfirmTitle}\n\n{string.Format(lang.MsgDeleteConfirmBody, noteName)}",
             new[] { lang.Yes, lang.No });
 
-        if (!string.Equals(serverChoice, lang.Yes, StringComparison.Ordinal))
+        if (!string.Equals(confirmation, lang.Yes, StringComparison.Ordinal))
         {
             Console.WriteLine("[DELETE NOTE] cancelado");
             return;

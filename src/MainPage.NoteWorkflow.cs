@@ -158,9 +158,9 @@ public partial class MainPage
                     {
                         HideBusy();
 
-                        (var input1, int _) = await ShowPasswordDialogAsync(item.FileName);
+                        (var enteredPassword, int _) = await ShowPasswordDialogAsync(item.FileName);
 
-                        if (input1 is null)
+                        if (enteredPassword is null)
                         {
                             if (!string.IsNullOrWhiteSpace(_currentlyOpenedNote))
                                 CurrentNoteTitle.Text = _currentlyOpenedNote;
@@ -168,7 +168,7 @@ public partial class MainPage
                             return;
                         }
 
-                        passwordString = input1;
+                        passwordString = enteredPassword;
                         passwordBytes = Encoding.UTF8.GetBytes(passwordString);
 
                         ShowBusy("Descifrando " + item.FileName + "...");
@@ -908,21 +908,21 @@ body {
     private string GetConfiguredSyncProviderForHome()
     {
         return Preferences.Default.Get(
-            GetWorkspaceSyncKeyForHome("Provider"),
+            GetWorkspaceSyncKey("Provider"),
             SyncProviderNone);
     }
 
     private string GetConfiguredSyncDisplayNameForHome()
     {
         return Preferences.Default.Get(
-            GetWorkspaceSyncKeyForHome("DisplayName"),
+            GetWorkspaceSyncKey("DisplayName"),
             LocalizationManager.Current.SyncDefaultDisplayName);
     }
 
     private string GetHomeLastSyncText()
     {
         string raw = Preferences.Default.Get(
-            GetWorkspaceSyncKeyForHome("LastSyncUtc"),
+            GetWorkspaceSyncKey("LastSyncUtc"),
             string.Empty);
 
         if (DateTime.TryParse(raw, out DateTime parsed))

@@ -59,7 +59,7 @@ public partial class MainPage : ContentPage
         string initialPath;
         try
         {
-            var parent = (Window as Element)?.Handler?.PlatformView as Gtk.Window;
+            var parent = Window?.Handler?.PlatformView as Gtk.Window;
             Console.WriteLine($"[SYNC LOCAL] picker begin parent={(parent is null ? "none" : "gtk-window")}");
             var file = await dialog.SelectFolderAsync(parent);
             if (file is null)
@@ -188,11 +188,10 @@ public partial class MainPage : ContentPage
 
         string userName = userNameInput.Trim();
 
-        string? passwordInput = await ShowWebDavPasswordPromptAsync();
-        if (passwordInput is null)
+        string? password = await ShowWebDavPasswordPromptAsync();
+        if (password is null)
             return;
 
-        string password = passwordInput;
         await WaitForGtkUiSettledAsync(55);
 
         string displayName = BuildWebDavDisplayName(url);
@@ -269,14 +268,14 @@ public partial class MainPage : ContentPage
         PasswordConfirmEntry.InputTransparent = true;
         PasswordConfirmEntry.IsEnabled = false;
 
-        _passwordTcs = new TaskCompletionSource<(string, bool)>();
+        _passwordTcs = new TaskCompletionSource<(string? Password, bool Cancelled)>();
         _passwordCompletionPending = false;
 
         PasswordModal.InputTransparent = false;
         PasswordModal.Opacity = 1;
         PasswordEntry.Focus();
 
-        var r = await _passwordTcs.Task;
+        var result = await _passwordTcs.Task;
 
         PasswordEntry.Unfocus();
         PasswordConfirmEntry.Unfocus();
@@ -294,10 +293,10 @@ public partial class MainPage : ContentPage
         _webDavPasswordPromptActive = false;
 
         _passwordTcs = null;
-        if (r.Item2)
+        if (result.Cancelled)
             return null;
 
-        return r.Item1 ?? string.Empty;
+        return result.Password ?? string.Empty;
     }
 
     private async Task<FoxWebDavRemoteStorageProvider> CreateConfiguredWebDavProviderAsync()
@@ -351,7 +350,7 @@ public partial class MainPage : ContentPage
         if (IsInvalidBackupFolderForWorkspace(_fileOrchestrator.GetCurrentFolderPath(), path))
             throw new InvalidOperationException("La carpeta de backup configurada ya no es segura para este workspace. No puede ser la misma carpeta de trabajo ni estar dentro de ella.");
 
-        string peerId = "local-folder-" + ComputeShortHashForHome(path);
+        string peerId = "local-folder-" + ComputeShortHash(path);
         string displayName = BuildLocalFolderSyncDisplayName(path);
         return new FoxLocalFolderStorageProvider(path, peerId, displayName, SyncProviderLocalFolder);
     }
@@ -650,15 +649,15 @@ public partial class MainPage : ContentPage
         if (!string.Equals(confirmation, lang.Yes, StringComparison.Ordinal))
             return;
 
-        Preferences.Default.Remove(GetWorkspaceSyncKeyForHome("Provider"));
-        Preferences.Default.Remove(GetWorkspaceSyncKeyForHome("DisplayName"));
-        Preferences.Default.Remove(GetWorkspaceSyncKeyForHome("LocalBackupFolder"));
+        Preferences.Default.Remove(GetWorkspaceSyncKey("Provider"));
+        Preferences.Default.Remove(GetWorkspaceSyncKey("DisplayName"));
+        Preferences.Default.Remove(GetWorkspaceSyncKey("LocalBackupFolder"));
         if (provider == SyncProviderWebDav)
         {
             ClearConfiguredWebDavSettings();
         }
-        Preferences.Default.Remove(GetWorkspaceSyncKeyForHome("LastSyncUtc"));
-        Preferences.Default.Remove(GetWorkspaceSyncKeyForHome("LastResult"));
+        Preferences.Default.Remove(GetWorkspaceSyncKey("LastSyncUtc"));
+        Preferences.Default.Remove(GetWorkspaceSyncKey("LastResult"));
 
         SyncActionsPanel.Children.Clear();
         UpdateSyncVisualState();
