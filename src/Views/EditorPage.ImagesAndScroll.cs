@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Microsoft.Maui.Controls;
 
@@ -21,7 +20,7 @@ namespace FoxNotes.Views
 			public ImageSource? Thumbnail { get; init; }
 		}
 
-		private static void AddImageEntryFromPath(string wikiName, [Optional, DefaultParameterValue(null)] string? physicalPath, ref ImagePickerState state)
+		private static void AddImageEntryFromPath(string wikiName, string? physicalPath, ref ImagePickerState state)
 		{
 			if (string.IsNullOrWhiteSpace(wikiName))
 				return;

@@ -41,7 +41,7 @@ public partial class EditorPage : ContentPage
         if (_filteredImagePickerItems.Count == 0)
             return 1;
 
-        return (int)Math.Ceiling(_filteredImagePickerItems.Count / 12.0);
+        return (int)Math.Ceiling(_filteredImagePickerItems.Count / (double)ImagePickerPageSize);
     }
 
     private void RefreshImagePickerPage()

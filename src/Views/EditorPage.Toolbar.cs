@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using FoxNotes.Helpers;
 using Microsoft.Maui.Controls;
 
@@ -7,7 +6,6 @@ namespace FoxNotes.Views;
 
 public partial class EditorPage : ContentPage
 {
-    [StructLayout(LayoutKind.Auto)]
     private struct ImagePickerState
     {
         public Dictionary<string, ImagePickerItem> itemsByName;

@@ -137,7 +137,7 @@ namespace FoxNotes.Views
             if (_editorClosing || string.IsNullOrEmpty(_pendingLinuxPreviewHtml))
                 return false;
 
-            var nativeWebView = ((PreviewWebView as VisualElement)?.Handler as IElementHandler)?.PlatformView as WebKit.WebView;
+            var nativeWebView = PreviewWebView?.Handler?.PlatformView as WebKit.WebView;
             if (nativeWebView is null)
             {
                 Console.WriteLine($"[PREVIEW LOAD] deferred trigger={trigger} reason=no-handler len={_pendingLinuxPreviewHtml.Length}");
@@ -179,8 +179,8 @@ namespace FoxNotes.Views
             }
             catch (Exception ex)
             {
-                // QueueDraw is not part of a stable public MAUI/WebKit.NET contract, so
-                // keep reflection but make failure non-fatal if a future WebKit.NET renames it.
+                // QueueDraw is not part of a stable public MAUI/WebKitGTK binding contract, so
+                // keep reflection but make failure non-fatal if a future WebKitGTK binding renames it.
                 Console.WriteLine($"[PREVIEW RASTER] queue-draw warning {ex.GetType().Name}: {ex.Message}");
             }
         }
@@ -214,10 +214,10 @@ namespace FoxNotes.Views
 
             // WebKitWebViewHandler.DisconnectHandler clears the webmessage bridge. This is
             // intentionally not called directly here because that API is internal and some
-            // WebKit.NET builds can invoke it while the moved WebView is still connecting.
+            // WebKitGTK binding builds can invoke it while the moved WebView is still connecting.
             try
             {
-                var nativeWebView = ((PreviewWebView as VisualElement)?.Handler as IElementHandler)?.PlatformView as WebKit.WebView;
+                var nativeWebView = PreviewWebView?.Handler?.PlatformView as WebKit.WebView;
                 if (nativeWebView is not null)
                 {
                     try

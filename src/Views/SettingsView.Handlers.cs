@@ -68,11 +68,8 @@ public partial class SettingsView : ContentPage
         if (i < 0 || i >= AnsiColorsList.Count) return;
 
         string hexColor = AnsiColorsList[i];
-        Entry target = _targetColorEntry;
         Console.WriteLine($"[ANSI PICKER] canvas click={hexColor} xy={touch.X:0.0},{touch.Y:0.0} index={i}");
-        int generation = _settingsUiGeneration;
-
-        var commit = new NativeColorCommit { View = this, generation = generation, hexColor = hexColor, target = target };
+        var commit = new NativeColorCommit { View = this, generation = _settingsUiGeneration, hexColor = hexColor, target = _targetColorEntry };
         Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(10), commit.Commit);
     }
 
