@@ -893,30 +893,16 @@ body {
     private string GetHomeSyncDisplayText()
     {
         var lang = LocalizationManager.Current;
-        string provider = GetConfiguredSyncProviderForHome();
+        string provider = GetConfiguredSyncProvider();
 
         return provider switch
         {
             SyncProviderGoogleDrive => lang.SyncProviderGoogleDrive,
-            SyncProviderLocalFolder => GetConfiguredSyncDisplayNameForHome(),
+            SyncProviderLocalFolder => GetConfiguredSyncDisplayName(),
             SyncProviderDropbox => lang.SyncProviderDropbox,
             SyncProviderWebDav => lang.SyncProviderWebDav,
             _ => lang.SyncDefaultDisplayName
         };
-    }
-
-    private string GetConfiguredSyncProviderForHome()
-    {
-        return Preferences.Default.Get(
-            GetWorkspaceSyncKey("Provider"),
-            SyncProviderNone);
-    }
-
-    private string GetConfiguredSyncDisplayNameForHome()
-    {
-        return Preferences.Default.Get(
-            GetWorkspaceSyncKey("DisplayName"),
-            LocalizationManager.Current.SyncDefaultDisplayName);
     }
 
     private string GetHomeLastSyncText()
