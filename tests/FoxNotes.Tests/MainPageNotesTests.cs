@@ -6,7 +6,7 @@ using Microsoft.Maui.Storage;
 
 namespace FoxNotes.Tests;
 
-// Jobs 2-5 and 8-11 of the plan, through MainPage's own controls from the program's start.
+// Folder, filter, new/open/rename/delete/close notes and password change, through MainPage's own controls from the program's start.
 public class MainPageNotesTests
 {
     private static string NewFolder(params string[] notes)

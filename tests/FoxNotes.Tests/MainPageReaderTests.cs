@@ -4,7 +4,7 @@ using Microsoft.Maui.Storage;
 
 namespace FoxNotes.Tests;
 
-// Jobs 6, 12-14 and 16 of the plan: links in the reader, PDF export, find in the note, the sidebar, the vault map.
+// Links in the reader, PDF export, find in the note, the sidebar, the vault map.
 public class MainPageReaderTests
 {
     private static AppHarness StartIn(string folder)

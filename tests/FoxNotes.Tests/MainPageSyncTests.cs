@@ -4,7 +4,7 @@ using Microsoft.Maui.Storage;
 
 namespace FoxNotes.Tests;
 
-// Jobs 17 and 18 of the plan: sync with a backup folder and with WebDAV, from the sync panel.
+// Sync with a backup folder and with WebDAV, from the sync panel.
 public class MainPageSyncTests
 {
     private static AppHarness StartIn(string folder)
